@@ -175,9 +175,10 @@ namespace Torrinex.CacheHandler.Messaging
         /// </summary>
         private static string GetRootDirectory(string codebase)
         {
-           // A trailing backslash is added so the Uri keeps the last folder and GetDirectoryName
+           // A trailing separator is added so the Uri keeps the last folder and GetDirectoryName
            // returns the folder itself, not its parent.
-           var uri = codebase.EndsWith("\\") ? new Uri(codebase) : new Uri(codebase + "\\");
+           var separator = Path.DirectorySeparatorChar.ToString();
+           var uri = codebase.EndsWith(separator) ? new Uri(codebase) : new Uri(codebase + separator);
            var localPath = uri.LocalPath;
            var workingDirectory = Path.GetDirectoryName(localPath);
 
@@ -186,7 +187,7 @@ namespace Torrinex.CacheHandler.Messaging
                throw new DirectoryNotFoundException("No root directory could be resolved. Please ensure that your Umbraco solution is correctly configured.");
            }
 
-            var folders = workingDirectory.Split('\\').ToList();
+            var folders = workingDirectory.Split(Path.DirectorySeparatorChar).ToList();
 
            // A wwwroot folder is required because the repository path is derived from it.
            if (folders.Contains("wwwroot") == false)
@@ -202,7 +203,7 @@ namespace Torrinex.CacheHandler.Messaging
                var countToRemove = folders.Count - index;
                folders.RemoveRange(index, countToRemove);
 
-               return string.Join("\\", folders);
+               return string.Join(separator, folders);
            }
 
            return workingDirectory;
