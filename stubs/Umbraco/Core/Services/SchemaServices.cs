@@ -1,0 +1,299 @@
+// Stand-in for the CMS host: the schema services keep their entities in memory; each Save and
+// Delete raises the static event that a real host raises, with the entity in the event args.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Umbraco.Core.Events;
+using Umbraco.Core.Models;
+using Umbraco.Core.Models.EntityBase;
+
+namespace Umbraco.Core.Services
+{
+    public abstract class MemoryService
+    {
+        private static int _nextId = 1000;
+        private readonly List<IEntity> _entities = new List<IEntity>();
+
+        public IEnumerable<IEntity> GetAll()
+        {
+            lock (_entities)
+                return _entities.ToList();
+        }
+
+        protected void Store(IEntity entity)
+        {
+            lock (_entities)
+            {
+                if (entity.Id == 0)
+                    entity.Id = System.Threading.Interlocked.Increment(ref _nextId);
+                _entities.RemoveAll(x => x.Key == entity.Key);
+                _entities.Add(entity);
+            }
+        }
+
+        protected void Remove(IEntity entity)
+        {
+            lock (_entities)
+                _entities.RemoveAll(x => x.Key == entity.Key);
+        }
+
+        protected static IEnumerable<T> One<T>(T entity)
+        {
+            return new[] { entity };
+        }
+    }
+
+    public class ContentTypeService : MemoryService
+    {
+        public static event TypedEventHandler<ContentTypeService, SaveEventArgs<IContentType>> SavedContentType;
+        public static event TypedEventHandler<ContentTypeService, DeleteEventArgs<IContentType>> DeletedContentType;
+        public static event TypedEventHandler<ContentTypeService, SaveEventArgs<IMediaType>> SavedMediaType;
+        public static event TypedEventHandler<ContentTypeService, DeleteEventArgs<IMediaType>> DeletedMediaType;
+        public static event TypedEventHandler<ContentTypeService, SaveEventArgs<EntityContainer>> SavedContentTypeContainer;
+        public static event TypedEventHandler<ContentTypeService, SaveEventArgs<EntityContainer>> SavedMediaTypeContainer;
+        public static event TypedEventHandler<ContentTypeService, DeleteEventArgs<EntityContainer>> DeletedContentTypeContainer;
+        public static event TypedEventHandler<ContentTypeService, DeleteEventArgs<EntityContainer>> DeletedMediaTypeContainer;
+
+        public void Save(IContentType contentType)
+        {
+            Store(contentType);
+            SavedContentType?.Invoke(this, new SaveEventArgs<IContentType>(One(contentType)));
+        }
+
+        public void Delete(IContentType contentType)
+        {
+            Remove(contentType);
+            DeletedContentType?.Invoke(this, new DeleteEventArgs<IContentType>(One(contentType)));
+        }
+
+        public void Save(IMediaType mediaType)
+        {
+            Store(mediaType);
+            SavedMediaType?.Invoke(this, new SaveEventArgs<IMediaType>(One(mediaType)));
+        }
+
+        public void Delete(IMediaType mediaType)
+        {
+            Remove(mediaType);
+            DeletedMediaType?.Invoke(this, new DeleteEventArgs<IMediaType>(One(mediaType)));
+        }
+
+        public void SaveContainer(EntityContainer container)
+        {
+            Store(container);
+            var handler = container is MediaTypeContainer ? SavedMediaTypeContainer : SavedContentTypeContainer;
+            handler?.Invoke(this, new SaveEventArgs<EntityContainer>(One(container)));
+        }
+
+        public void DeleteContainer(EntityContainer container)
+        {
+            Remove(container);
+            var handler = container is MediaTypeContainer ? DeletedMediaTypeContainer : DeletedContentTypeContainer;
+            handler?.Invoke(this, new DeleteEventArgs<EntityContainer>(One(container)));
+        }
+    }
+
+    public class DataTypeService : MemoryService
+    {
+        public static event TypedEventHandler<DataTypeService, SaveEventArgs<IDataTypeDefinition>> Saved;
+        public static event TypedEventHandler<DataTypeService, DeleteEventArgs<IDataTypeDefinition>> Deleted;
+        public static event TypedEventHandler<DataTypeService, SaveEventArgs<EntityContainer>> SavedContainer;
+        public static event TypedEventHandler<DataTypeService, DeleteEventArgs<EntityContainer>> DeletedContainer;
+
+        public void Save(IDataTypeDefinition dataType)
+        {
+            Store(dataType);
+            Saved?.Invoke(this, new SaveEventArgs<IDataTypeDefinition>(One(dataType)));
+        }
+
+        public void Delete(IDataTypeDefinition dataType)
+        {
+            Remove(dataType);
+            Deleted?.Invoke(this, new DeleteEventArgs<IDataTypeDefinition>(One(dataType)));
+        }
+
+        public void SaveContainer(EntityContainer container)
+        {
+            Store(container);
+            SavedContainer?.Invoke(this, new SaveEventArgs<EntityContainer>(One(container)));
+        }
+
+        public void DeleteContainer(EntityContainer container)
+        {
+            Remove(container);
+            DeletedContainer?.Invoke(this, new DeleteEventArgs<EntityContainer>(One(container)));
+        }
+    }
+
+    public class LocalizationService : MemoryService
+    {
+        public static event TypedEventHandler<LocalizationService, SaveEventArgs<IDictionaryItem>> SavedDictionaryItem;
+        public static event TypedEventHandler<LocalizationService, DeleteEventArgs<IDictionaryItem>> DeletedDictionaryItem;
+        public static event TypedEventHandler<LocalizationService, SaveEventArgs<ILanguage>> SavedLanguage;
+        public static event TypedEventHandler<LocalizationService, DeleteEventArgs<ILanguage>> DeletedLanguage;
+
+        public void Save(IDictionaryItem item)
+        {
+            Store(item);
+            SavedDictionaryItem?.Invoke(this, new SaveEventArgs<IDictionaryItem>(One(item)));
+        }
+
+        public void Delete(IDictionaryItem item)
+        {
+            Remove(item);
+            DeletedDictionaryItem?.Invoke(this, new DeleteEventArgs<IDictionaryItem>(One(item)));
+        }
+
+        public void Save(ILanguage language)
+        {
+            Store(language);
+            SavedLanguage?.Invoke(this, new SaveEventArgs<ILanguage>(One(language)));
+        }
+
+        public void Delete(ILanguage language)
+        {
+            Remove(language);
+            DeletedLanguage?.Invoke(this, new DeleteEventArgs<ILanguage>(One(language)));
+        }
+    }
+
+    public class FileService : MemoryService
+    {
+        public static event TypedEventHandler<FileService, SaveEventArgs<ITemplate>> SavedTemplate;
+        public static event TypedEventHandler<FileService, DeleteEventArgs<ITemplate>> DeletedTemplate;
+        public static event TypedEventHandler<FileService, SaveEventArgs<Script>> SavedScript;
+        public static event TypedEventHandler<FileService, DeleteEventArgs<Script>> DeletedScript;
+        public static event TypedEventHandler<FileService, SaveEventArgs<Stylesheet>> SavedStylesheet;
+        public static event TypedEventHandler<FileService, DeleteEventArgs<Stylesheet>> DeletedStylesheet;
+        public static event TypedEventHandler<FileService, NewEventArgs<IPartialView>> CreatedPartialView;
+        public static event TypedEventHandler<FileService, SaveEventArgs<IPartialView>> SavedPartialView;
+        public static event TypedEventHandler<FileService, DeleteEventArgs<IPartialView>> DeletedPartialView;
+
+        public void Save(ITemplate template)
+        {
+            Store(template);
+            SavedTemplate?.Invoke(this, new SaveEventArgs<ITemplate>(One(template)));
+        }
+
+        public void Delete(ITemplate template)
+        {
+            Remove(template);
+            DeletedTemplate?.Invoke(this, new DeleteEventArgs<ITemplate>(One(template)));
+        }
+
+        public void Save(Script script)
+        {
+            Store(script);
+            SavedScript?.Invoke(this, new SaveEventArgs<Script>(One(script)));
+        }
+
+        public void Delete(Script script)
+        {
+            Remove(script);
+            DeletedScript?.Invoke(this, new DeleteEventArgs<Script>(One(script)));
+        }
+
+        public void Save(Stylesheet stylesheet)
+        {
+            Store(stylesheet);
+            SavedStylesheet?.Invoke(this, new SaveEventArgs<Stylesheet>(One(stylesheet)));
+        }
+
+        public void Delete(Stylesheet stylesheet)
+        {
+            Remove(stylesheet);
+            DeletedStylesheet?.Invoke(this, new DeleteEventArgs<Stylesheet>(One(stylesheet)));
+        }
+
+        /// <summary>
+        /// A partial view seen for the first time raises CreatedPartialView, a known one SavedPartialView.
+        /// </summary>
+        public void Save(IPartialView partialView)
+        {
+            var isNew = GetAll().All(x => x.Key != partialView.Key);
+            Store(partialView);
+            if (isNew)
+                CreatedPartialView?.Invoke(this, new NewEventArgs<IPartialView>(partialView));
+            else
+                SavedPartialView?.Invoke(this, new SaveEventArgs<IPartialView>(One(partialView)));
+        }
+
+        public void Delete(IPartialView partialView)
+        {
+            Remove(partialView);
+            DeletedPartialView?.Invoke(this, new DeleteEventArgs<IPartialView>(One(partialView)));
+        }
+    }
+
+    public class MacroService : MemoryService
+    {
+        public static event TypedEventHandler<MacroService, SaveEventArgs<IMacro>> Saved;
+        public static event TypedEventHandler<MacroService, DeleteEventArgs<IMacro>> Deleted;
+
+        public void Save(IMacro macro)
+        {
+            Store(macro);
+            Saved?.Invoke(this, new SaveEventArgs<IMacro>(One(macro)));
+        }
+
+        public void Delete(IMacro macro)
+        {
+            Remove(macro);
+            Deleted?.Invoke(this, new DeleteEventArgs<IMacro>(One(macro)));
+        }
+    }
+
+    public class RelationService : MemoryService
+    {
+        public static event TypedEventHandler<RelationService, SaveEventArgs<IRelationType>> SavedRelationType;
+        public static event TypedEventHandler<RelationService, DeleteEventArgs<IRelationType>> DeletedRelationType;
+
+        public void Save(IRelationType relationType)
+        {
+            Store(relationType);
+            SavedRelationType?.Invoke(this, new SaveEventArgs<IRelationType>(One(relationType)));
+        }
+
+        public void Delete(IRelationType relationType)
+        {
+            Remove(relationType);
+            DeletedRelationType?.Invoke(this, new DeleteEventArgs<IRelationType>(One(relationType)));
+        }
+    }
+
+    public class MemberTypeService : MemoryService
+    {
+        public static event TypedEventHandler<MemberTypeService, SaveEventArgs<IMemberType>> Saved;
+        public static event TypedEventHandler<MemberTypeService, DeleteEventArgs<IMemberType>> Deleted;
+
+        public void Save(IMemberType memberType)
+        {
+            Store(memberType);
+            Saved?.Invoke(this, new SaveEventArgs<IMemberType>(One(memberType)));
+        }
+
+        public void Delete(IMemberType memberType)
+        {
+            Remove(memberType);
+            Deleted?.Invoke(this, new DeleteEventArgs<IMemberType>(One(memberType)));
+        }
+    }
+
+    public class MemberGroupService : MemoryService
+    {
+        public static event TypedEventHandler<MemberGroupService, SaveEventArgs<IMemberGroup>> Saved;
+        public static event TypedEventHandler<MemberGroupService, DeleteEventArgs<IMemberGroup>> Deleted;
+
+        public void Save(IMemberGroup memberGroup)
+        {
+            Store(memberGroup);
+            Saved?.Invoke(this, new SaveEventArgs<IMemberGroup>(One(memberGroup)));
+        }
+
+        public void Delete(IMemberGroup memberGroup)
+        {
+            Remove(memberGroup);
+            Deleted?.Invoke(this, new DeleteEventArgs<IMemberGroup>(One(memberGroup)));
+        }
+    }
+}
