@@ -4,10 +4,8 @@
 //   POST umbraco/backoffice/api/Entities/PostDelete?type=ContentType&key=<guid>
 // The save goes through the entity's service, which raises its event.
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using System.Net;
-using System.Reflection;
 using System.Web.Http;
 using Newtonsoft.Json.Linq;
 using Umbraco.Core.Models.EntityBase;
@@ -23,7 +21,7 @@ namespace Umbraco.Web.Editors
         {
             var entityType = FindType(type);
             var item = (IEntity)entity.ToObject(entityType);
-            Invoke("Save", item);
+            Services.Save(item);
             return item;
         }
 
@@ -33,18 +31,13 @@ namespace Umbraco.Web.Editors
             var entityType = FindType(type);
             IEntity item = Services.SchemaEntities.FirstOrDefault(e => e.Key == key && entityType.IsInstanceOfType(e));
             if (item == null && entityType == typeof(Content))
-                item = Services.ContentService.GetByIdList(IdsOf(key)).FirstOrDefault();
+                item = Services.ContentService.GetByKey(key);
             if (item == null && entityType == typeof(Media))
-                item = Services.MediaService.GetByIdList(IdsOf(key)).FirstOrDefault();
+                item = Services.MediaService.GetByKey(key);
             if (item == null)
                 throw new HttpResponseException(HttpStatusCode.NotFound);
-            Invoke("Delete", item);
+            Services.Delete(item, Security.GetUserId());
             return item;
-        }
-
-        private IEnumerable<int> IdsOf(Guid key)
-        {
-            return Core.ApplicationContext.Current.DatabaseContext.Database.Fetch<int>("SELECT id FROM umbracoNode WHERE uniqueID = @0", key);
         }
 
         private static Type FindType(string name)
@@ -53,29 +46,6 @@ namespace Umbraco.Web.Editors
             if (type == null)
                 throw new HttpResponseException(HttpStatusCode.BadRequest);
             return type;
-        }
-
-        /// <summary>
-        /// Calls the service method of that name (or its Container form) whose first parameter
-        /// takes the entity; a node service's Delete takes the user id too.
-        /// </summary>
-        private void Invoke(string action, IEntity item)
-        {
-            var services = typeof(ServiceContext).GetProperties().Select(p => p.GetValue(Services));
-            foreach (var service in services)
-            {
-                var method = service.GetType().GetMethods(BindingFlags.Public | BindingFlags.Instance)
-                    .Where(m => (m.Name == action || m.Name == action + "Container") && m.GetParameters().Length >= 1 && m.GetParameters()[0].ParameterType.IsInstanceOfType(item))
-                    .OrderBy(m => m.GetParameters().Length)
-                    .FirstOrDefault();
-                if (method != null)
-                {
-                    var args = method.GetParameters().Length == 1 ? new object[] { item } : new object[] { item, Security.GetUserId() };
-                    method.Invoke(service, args);
-                    return;
-                }
-            }
-            throw new HttpResponseException(HttpStatusCode.BadRequest);
         }
     }
 }

@@ -68,6 +68,11 @@ namespace Umbraco.Core.Services
             return _database.Fetch<T>(Columns + "WHERE id = @0 AND nodeObjectType = @1", id, _nodeObjectType).FirstOrDefault();
         }
 
+        public T GetByKey(Guid key)
+        {
+            return _database.Fetch<T>(Columns + "WHERE uniqueID = @0 AND nodeObjectType = @1", key, _nodeObjectType).FirstOrDefault();
+        }
+
         public IEnumerable<T> GetByIdList(IEnumerable<int> ids)
         {
             var list = ids.ToList();
@@ -89,6 +94,8 @@ namespace Umbraco.Core.Services
         /// </summary>
         public void Save(T item)
         {
+            if (item.Id == 0)
+                item.Id = _database.ExecuteScalar<int>("SELECT id FROM umbracoNode WHERE uniqueID = @0", item.Key);
             if (item.Id != 0)
             {
                 _database.Execute("UPDATE umbracoNode SET text = @0, sortOrder = @1, trashed = @2 WHERE id = @3", item.Name, item.SortOrder, item.Trashed, item.Id);
@@ -232,6 +239,39 @@ namespace Umbraco.Core.Services
         public RelationService RelationService { get; private set; }
         public MemberTypeService MemberTypeService { get; private set; }
         public MemberGroupService MemberGroupService { get; private set; }
+
+        /// <summary>
+        /// Saves the entity through the service whose Save (or SaveContainer) takes it.
+        /// </summary>
+        public void Save(IEntity entity)
+        {
+            Invoke("Save", entity, null);
+        }
+
+        /// <summary>
+        /// Deletes the entity through the service whose Delete (or DeleteContainer) takes it.
+        /// </summary>
+        public void Delete(IEntity entity, int userId)
+        {
+            Invoke("Delete", entity, userId);
+        }
+
+        private void Invoke(string action, IEntity entity, int? userId)
+        {
+            foreach (var service in GetType().GetProperties().Where(p => p.PropertyType != typeof(IEnumerable<IEntity>)).Select(p => p.GetValue(this)))
+            {
+                var method = service.GetType().GetMethods()
+                    .Where(m => (m.Name == action || m.Name == action + "Container") && m.GetParameters().Length >= 1 && m.GetParameters()[0].ParameterType.IsInstanceOfType(entity))
+                    .OrderBy(m => m.GetParameters().Length)
+                    .FirstOrDefault();
+                if (method != null)
+                {
+                    method.Invoke(service, method.GetParameters().Length == 1 ? new object[] { entity } : new object[] { entity, userId ?? 0 });
+                    return;
+                }
+            }
+            throw new ArgumentException("No service takes a " + entity.GetType().Name);
+        }
 
         /// <summary>
         /// Every entity that the schema services hold.
