@@ -179,6 +179,14 @@ namespace Umbraco.Courier.Persistence.V6.NHibernate
 		/// Gets the currently opened NHibernate session
 		/// </summary>
 		/// <returns></returns>
+		/// <summary>
+		/// Looks up and changes member types and their properties in the database.
+		/// </summary>
+		public Helpers.MemberTypeHelper MemberTypeHelper
+		{
+			get { return m_memberTypeHelper; }
+		}
+
 		public static ISession GetCurrentSession()
 		{
 			// Get the current session
@@ -244,6 +252,7 @@ namespace Umbraco.Courier.Persistence.V6.NHibernate
 			NHibernate.Helpers.DataTypeHelper._dtList.Clear();
 		}
 
+		private readonly Helpers.MemberTypeHelper m_memberTypeHelper = new Helpers.MemberTypeHelper();
 		private ISession m_session;
 		/// <summary>
 		/// Static, so one factory is shared by every instance for the life of the process.
@@ -312,7 +321,6 @@ namespace Umbraco.Courier.Persistence.V6.NHibernate
 				.Database(FluentNHibernate.Cfg.Db.MySQLConfiguration.Standard
 				.ConnectionString(c =>
 				  c.Is(connectionString)))
-				.ProxyFactoryFactory("NHibernate.ByteCode.Castle.ProxyFactoryFactory, NHibernate.ByteCode.Castle")
 				.Mappings(m =>
 				{
 					// Add all the assemblies, use the NHibernate Attributes
@@ -335,7 +343,6 @@ namespace Umbraco.Courier.Persistence.V6.NHibernate
 				.IsolationLevel(System.Data.IsolationLevel.ReadCommitted)
 				.ConnectionString(c =>
 				  c.Is(connectionString)))
-				.ProxyFactoryFactory("NHibernate.ByteCode.Castle.ProxyFactoryFactory, NHibernate.ByteCode.Castle")
 				.Mappings(m =>
 			{
 				// Add all the assemblies, use the NHibernate Attributes

@@ -54,7 +54,7 @@ namespace Umbraco.Courier.Persistence.V6.NHibernate
             using (var b = new Bench("Loading factory"))
             {
                 sessions = new ConcurrentDictionary<string, ISession>();
-                var conn = Settings.dbConn;
+                var conn = Umbraco.Courier.Core.Settings.dbConn;
 
                 // The MySQL and MSSQL markers are matched without regard to case, both here and in
                 // the Replace below. For "datalayer=MySQL;server=x;", Replace leaves ";server=x;"

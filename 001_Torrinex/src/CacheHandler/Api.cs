@@ -70,11 +70,11 @@ namespace Torrinex.CacheHandler
             Item item = Source.Provider.Package( id );
 
             // Each task carries exactly one item paired with the provider that listed it.
-            ItemTask task = new ItemTask(fileSystem, new Dictionary<Item, ItemProvider>() { { item, provider } }, string.Empty );
+            ItemTask task = new ItemTask(fileSystem, ActivationManager.MessagingService, new Dictionary<Item, ItemProvider>() { { item, provider } }, string.Empty, string.Empty, string.Empty );
 
             LogManager.Info( "Addded " + provider.Name + " item " + item.ItemId.Id );
 
-            TaskManager.Instance.Add(task);
+            Managers.TaskManager.Instance.Add(task);
         }
     }
 }

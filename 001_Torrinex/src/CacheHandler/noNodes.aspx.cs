@@ -112,8 +112,7 @@ namespace Torrinex.CacheHandler
             switch (eventname)
             {
                 case "courier-extract":
-                    RegisterAsyncTask(new PageAsyncTask(this.PerformCourierExtraction));
-                    ExecuteRegisteredAsyncTasks();
+                    this.PerformCourierExtraction().Wait();
                     endRequest = false;
                     break;
                 

@@ -9,7 +9,7 @@ namespace Umbraco.Courier.Persistence.V6.NHibernate.EntityClasses
     public class UmbracoUserType
     {
 
-        private Iesi.Collections.Generic.ISet<UmbracoUser> _umbracoUsers;
+        private ISet<UmbracoUser> _umbracoUsers;
         private short _id;
         private string _userTypeAlias;
         private string _userTypeDefaultPermissions;
@@ -18,7 +18,7 @@ namespace Umbraco.Courier.Persistence.V6.NHibernate.EntityClasses
         public UmbracoUserType()
         {
             // Starts with an empty set so UmbracoUsers is never null on a new instance.
-            _umbracoUsers = new HashedSet<UmbracoUser>();
+            _umbracoUsers = new HashSet<UmbracoUser>();
             _id = 0;
         }
 
@@ -66,7 +66,7 @@ namespace Umbraco.Courier.Persistence.V6.NHibernate.EntityClasses
             set { _userTypeName = value; }
         }
 
-        public virtual Iesi.Collections.Generic.ISet<UmbracoUser> UmbracoUsers
+        public virtual ISet<UmbracoUser> UmbracoUsers
         {
             get { return _umbracoUsers; }
             set { _umbracoUsers = value; }

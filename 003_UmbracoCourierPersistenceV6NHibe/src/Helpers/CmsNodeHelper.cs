@@ -186,6 +186,26 @@ namespace Umbraco.Courier.Persistence.V6.NHibernate.Helpers
         }
 
         /// <summary>
+        /// The nodes of a type directly below a parent, by sort order; Guid.Empty is the root.
+        /// </summary>
+        public static List<UmbracoNode> GetNodeChildren(Guid parentUniqueId, Guid nodeObjectType, ISession session)
+        {
+            var parentId = -1;
+            if (parentUniqueId != Guid.Empty)
+            {
+                var parent = GetNode(parentUniqueId, session);
+                if (parent == null)
+                    return new List<UmbracoNode>();
+                parentId = parent.Id;
+            }
+            return session.CreateCriteria<UmbracoNode>()
+                .Add(Restrictions.Eq("ParentUmbracoNode.Id", parentId))
+                .Add(Restrictions.Eq("NodeObjectType", nodeObjectType))
+                .AddOrder(Order.Asc("SortOrder"))
+                .List<UmbracoNode>().ToList();
+        }
+
+        /// <summary>
         /// UniqueResult throws when more than one row matches; with no match the result is null
         /// unboxed to Int32.
         /// </summary>

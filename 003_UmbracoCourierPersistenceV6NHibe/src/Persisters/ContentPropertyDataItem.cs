@@ -5,7 +5,6 @@ namespace Umbraco.Courier.Persistence.V6.NHibernate.Persisters
 	using Umbraco.Courier.Core.Helpers;
 	using Umbraco.Courier.Persistence.V6.NHibernate.Helpers;
 	using EntityClasses;
-	using StorageStructures.CmsContent;
 	using Umbraco.Courier.Core.Diagnostics;
 
 	/// <summary>

@@ -102,3 +102,14 @@ namespace Umbraco.Core
         }
     }
 }
+
+namespace umbraco.interfaces
+{
+    /// <summary>
+    /// A data type of the host's legacy API, known by its id.
+    /// </summary>
+    public interface IDataType
+    {
+        System.Guid Id { get; }
+    }
+}

@@ -49,9 +49,9 @@ namespace Torrinex.CacheHandler.EventHandlers
                 var documentsToDeleteIds = Directory.GetFiles(IOHelper.MapPath("~/data/Revision/documents/"), "*.courier.delete")
                     .Select(x =>
                     {
-                        // The file name is taken by splitting on backslashes, which assumes
-                        // Windows paths. The uniqueId is the text before the first dot.
-                        var fileNameWithExt = x.Split('\\').Last();
+                        // The file name is taken by splitting on the platform's directory
+                        // separator. The uniqueId is the text before the first dot.
+                        var fileNameWithExt = x.Split(Path.DirectorySeparatorChar).Last();
                         return fileNameWithExt.Split('.').First();
                     })
                     .ToArray();
@@ -85,7 +85,7 @@ namespace Torrinex.CacheHandler.EventHandlers
                 var mediaToDeleteIds = Directory.GetFiles(IOHelper.MapPath("~/data/Revision/media/"), "*.courier.delete")
                     .Select(x =>
                     {
-                        var fileNameWithExt = x.Split('\\').Last();
+                        var fileNameWithExt = x.Split(Path.DirectorySeparatorChar).Last();
                         var m = fileNameWithExt.Split('.').First();
 
                         // Guid.Parse throws on a file name that is not a GUID, which stops media

@@ -15,11 +15,11 @@ namespace Torrinex.CacheHandler.Managers
     using System.Web.Script.Serialization;
 
     using Umbraco.Core.Configuration;
-    using Umbraco.Core.ObjectResolution;
     using Umbraco.Core.Persistence;
     using Umbraco.Core.Sync;
 
     using Common;
+    using Helpers;
     using FileSystems;
     using Messaging;
     using Models;

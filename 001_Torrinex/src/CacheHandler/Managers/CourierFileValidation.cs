@@ -7,6 +7,7 @@ using Umbraco.Courier.Core.Logging;
 using Torrinex.CacheHandler.FileSystems;
 using Torrinex.CacheHandler.Markers;
 using Torrinex.CacheHandler.Messaging;
+using TrackingLabels = Torrinex.CacheHandler.Messaging.TrackingLabels;
 using Torrinex.CacheHandler.Models;
 
 namespace Torrinex.CacheHandler.Managers

@@ -2,8 +2,6 @@ using System;
 using System.Web;
 using Umbraco.Courier.Core;
 using Umbraco.Courier.Core.ProviderModel;
-using umbraco.cms.businesslogic.media;
-using umbraco.cms.businesslogic.workflow;
 using Umbraco.Core.Models;
 using Umbraco.Core.Services;
 

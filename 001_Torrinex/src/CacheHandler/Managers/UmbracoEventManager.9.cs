@@ -1,9 +1,7 @@
 using System;
 using Torrinex.CacheHandler.Models;
-using Umbraco.Core.Logging;
 using Umbraco.Core.Models;
 using Umbraco.Core.Models.Membership;
-using Umbraco.Core.Publishing;
 using Umbraco.Core.Services;
 
 namespace Torrinex.CacheHandler.Managers

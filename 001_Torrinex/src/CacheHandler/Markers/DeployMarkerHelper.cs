@@ -5,6 +5,8 @@ using Umbraco.Courier.Core.Logging;
 using Torrinex.CacheHandler.FileSystems;
 using Torrinex.CacheHandler.Managers;
 using Torrinex.CacheHandler.Messaging;
+using TrackingActions = Torrinex.CacheHandler.Messaging.TrackingActions;
+using TrackingLabels = Torrinex.CacheHandler.Messaging.TrackingLabels;
 
 namespace Torrinex.CacheHandler.Markers
 {

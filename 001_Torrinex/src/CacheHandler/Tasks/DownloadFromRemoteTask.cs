@@ -5,8 +5,6 @@ using System.Threading;
 using Torrinex.CacheHandler.FileSystems;
 using Umbraco.Core.IO;
 using Umbraco.Courier.Core;
-using Umbraco.Courier.Core.Configuration;
-using Umbraco.Courier.Core.Data;
 using Umbraco.Courier.Core.Helpers;
 using Umbraco.Courier.Core.Interfaces;
 using Umbraco.Courier.Core.Logging;

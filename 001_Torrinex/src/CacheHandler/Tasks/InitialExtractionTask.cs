@@ -4,12 +4,10 @@ using System.IO;
 using System.Linq;
 using Umbraco.Courier.Core;
 using Umbraco.Courier.Core.Collections;
-using Umbraco.Courier.Core.Davinci;
 using Umbraco.Courier.Core.Enums;
 using Umbraco.Courier.Core.Extraction;
 using Umbraco.Courier.Core.Interfaces;
 using Umbraco.Courier.Core.Logging;
-using Umbraco.Courier.Core.Providers;
 using Umbraco.Courier.Core.Tasks;
 
 namespace Torrinex.CacheHandler.Tasks

@@ -3,14 +3,15 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Torrinex.CacheHandler.FileSystems;
+using Torrinex.CacheHandler.Helpers;
 using Torrinex.CacheHandler.Messaging;
 using Umbraco.Courier.Core;
-using Umbraco.Courier.Core.Contexts;
 using Umbraco.Courier.Core.Helpers;
 using Umbraco.Courier.Core.Serialization;
 using Umbraco.Courier.ItemProviders;
 using Umbraco.Courier.Persistence;
 using IO = Umbraco.Courier.Core.Helpers.IO;
+using File = System.IO.File;
 
 
 namespace Torrinex.CacheHandler.Tasks

@@ -58,7 +58,7 @@ namespace Torrinex.CacheHandler.Tasks
                             }
                         }
                         var memberTypeHelper = nhibernatePersiter.MemberTypeHelper;
-                        var session = nhibernatePersiter.GetCurrentSession();
+                        var session = NHibernateProvider.GetCurrentSession();
                         // Deserializes the items a second time; this sequence is what the update
                         // loop walks.
                         var membertypes = allItems.Values.Select(x => x.Deserialize(ExecutionContext) as MemberType);

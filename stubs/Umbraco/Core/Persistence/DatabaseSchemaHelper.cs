@@ -4,16 +4,60 @@
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using Umbraco.Core.Persistence.SqlSyntax;
+
+namespace Umbraco.Core.Persistence.SqlSyntax
+{
+    /// <summary>
+    /// What the schema script needs of a database's dialect.
+    /// </summary>
+    public interface ISqlSyntaxProvider
+    {
+        string IdentityColumn { get; }
+    }
+
+    public class MySqlSyntaxProvider : ISqlSyntaxProvider
+    {
+        public string IdentityColumn
+        {
+            get { return "INT NOT NULL AUTO_INCREMENT PRIMARY KEY"; }
+        }
+    }
+
+    public class SqlServerSyntaxProvider : ISqlSyntaxProvider
+    {
+        public string IdentityColumn
+        {
+            get { return "INT NOT NULL IDENTITY(1,1) PRIMARY KEY"; }
+        }
+    }
+
+    /// <summary>
+    /// SQL Server Compact, kept here in SQLite.
+    /// </summary>
+    public class SqlCeSyntaxProvider : ISqlSyntaxProvider
+    {
+        public string IdentityColumn
+        {
+            get { return "INTEGER PRIMARY KEY AUTOINCREMENT"; }
+        }
+    }
+}
 
 namespace Umbraco.Core.Persistence
 {
     public class DatabaseSchemaHelper
     {
         private readonly Database _database;
+        private readonly ISqlSyntaxProvider _syntax;
 
-        public DatabaseSchemaHelper(Database database)
+        /// <summary>
+        /// Without a syntax provider the dialect follows the database's ADO.NET provider.
+        /// </summary>
+        public DatabaseSchemaHelper(Database database, ISqlSyntaxProvider syntax = null)
         {
             _database = database;
+            _syntax = syntax ?? (database.ProviderName.StartsWith("MySql") ? (ISqlSyntaxProvider)new MySqlSyntaxProvider() : new SqlCeSyntaxProvider());
         }
 
         public void CreateDatabaseSchema()
@@ -25,10 +69,7 @@ namespace Umbraco.Core.Persistence
                 script = reader.ReadToEnd();
             }
 
-            var identity = _database.ProviderName.StartsWith("MySql")
-                ? "INT NOT NULL AUTO_INCREMENT PRIMARY KEY"
-                : "INTEGER PRIMARY KEY AUTOINCREMENT";
-            var parts = script.Replace("{identity}", identity).Split(new[] { "-- data" }, 2, System.StringSplitOptions.None);
+            var parts = script.Replace("{identity}", _syntax.IdentityColumn).Split(new[] { "-- data" }, 2, System.StringSplitOptions.None);
 
             foreach (var statement in Statements(parts[0]))
                 _database.Execute(statement);

@@ -12,6 +12,7 @@ CREATE TABLE IF NOT EXISTS cmsDataType (pk {identity}, nodeId INT NOT NULL, prop
 CREATE TABLE IF NOT EXISTS cmsDataTypePreValues (id {identity}, datatypeNodeId INT NOT NULL, value TEXT NULL, sortorder INT NOT NULL, alias NVARCHAR(50) NULL);
 CREATE TABLE IF NOT EXISTS cmsContentType (pk {identity}, nodeId INT NOT NULL, alias NVARCHAR(255) NULL, icon NVARCHAR(255) NULL, thumbnail NVARCHAR(255) NOT NULL DEFAULT 'folder.png', description NVARCHAR(1500) NULL, isContainer TINYINT(1) NOT NULL DEFAULT 0, allowAtRoot TINYINT(1) NOT NULL DEFAULT 0);
 CREATE TABLE IF NOT EXISTS cmsPropertyTypeGroup (id {identity}, contenttypeNodeId INT NOT NULL, text NVARCHAR(255) NOT NULL, sortorder INT NOT NULL DEFAULT 0);
+CREATE TABLE IF NOT EXISTS cmsContentTypeAllowedContentType (Id INT NOT NULL, AllowedId INT NOT NULL, SortOrder INT NOT NULL DEFAULT 0, PRIMARY KEY (Id, AllowedId));
 CREATE TABLE IF NOT EXISTS cmsPropertyType (id {identity}, dataTypeId INT NOT NULL, contentTypeId INT NOT NULL, propertyTypeGroupId INT NULL, Alias NVARCHAR(255) NOT NULL, Name NVARCHAR(255) NULL, sortOrder INT NOT NULL DEFAULT 0, mandatory TINYINT(1) NOT NULL DEFAULT 0, Description NVARCHAR(2000) NULL, UniqueID CHAR(36) NOT NULL);
 -- data
 INSERT INTO umbracoUserType (userTypeAlias, userTypeName, userTypeDefaultPermissions) VALUES ('admin', 'Administrators', 'CADMOSKTPIURZ:5F7');

@@ -1,0 +1,4 @@
+using System.Web;
+using Torrinex.CacheHandler.Managers;
+
+[assembly: PreApplicationStartMethod(typeof(ActivationManager), "Run")]
