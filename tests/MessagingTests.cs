@@ -14,23 +14,12 @@ namespace Torrinex.Tests
         [Fact]
         public void Each_request_puts_one_message_into_the_receiver_queue()
         {
-            var root = TempFolder.Create();
-            var site = Path.Combine(root, "sites", "wwwroot");
-            var queues = Path.Combine(root, "queues");
-            var bin = Path.Combine(site, "bin");
-            Directory.CreateDirectory(bin);
-            foreach (var dll in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "*.dll"))
-                File.Copy(dll, Path.Combine(bin, Path.GetFileName(dll)));
-
-            var domain = AppDomain.CreateDomain("wwwroot", null, new AppDomainSetup { ApplicationBase = bin });
-            try
+            var queues = TempFolder.Create();
+            string site;
+            using (var wwwroot = Site.Create("wwwroot"))
             {
-                var sender = (SiteSender)domain.CreateInstanceAndUnwrap(typeof(SiteSender).Assembly.FullName, typeof(SiteSender).FullName);
-                sender.SendAll(queues);
-            }
-            finally
-            {
-                AppDomain.Unload(domain);
+                site = wwwroot.Root;
+                wwwroot.Create<SiteSender>().SendAll(queues);
             }
 
             var messages = Directory.GetFiles(Path.Combine(queues, "torrinex.mainservice.receiver")).OrderBy(f => f)
@@ -51,7 +40,7 @@ namespace Torrinex.Tests
             Assert.Equal(new[] { "data/Revision/templates/a.courier" }, copy.FilePaths);
             Assert.Equal("site-one", copy.WebsiteName);
             Assert.Equal(site, copy.WebsiteRootPath);
-            Assert.Equal(Path.Combine(root, "sites", "repository"), copy.GitRepositoryPath);
+            Assert.Equal(Path.Combine(Path.GetDirectoryName(site), "repository"), copy.GitRepositoryPath);
 
             var remove = messages[1]["Body"].ToObject<RemoveAndCommitFilesWithIdentifierRequest>();
             Assert.Equal("Deleted a template", remove.CommitMessage);

@@ -287,11 +287,11 @@ namespace Torrinex.CacheHandler.Managers
                     var httpRuntime = typeof(HttpRuntime);
                     // FileChangesMonitor is a non-public static member of HttpRuntime. Stopping it
                     // keeps the folder creation below from raising further change notifications.
-                    // The reflection fails with a null reference if the member is not present.
+                    // Mono's HttpRuntime has no such member; there nothing is stopped.
                     var filesChangesMonitor = httpRuntime.GetProperty("FileChangesMonitor", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
-                    var value = filesChangesMonitor.GetValue(null);
-                    var stopMethod = value.GetType().GetMethod("Stop", BindingFlags.Instance | BindingFlags.NonPublic);
-                    stopMethod.Invoke(value, new object[] { });
+                    var value = filesChangesMonitor?.GetValue(null);
+                    var stopMethod = value?.GetType().GetMethod("Stop", BindingFlags.Instance | BindingFlags.NonPublic);
+                    stopMethod?.Invoke(value, new object[] { });
                 }
 
                 CreateFolderIfNotExists(baseDirectory, "App_Plugins");
@@ -604,7 +604,7 @@ namespace Torrinex.CacheHandler.Managers
             // HACK because ConfigurationElement is inherently readonly and there's no other way to change the ConnectionString value at runtime for Sql Ce connection
             var fi = typeof(ConfigurationElement).GetField(
                 "_bReadOnly",
-                BindingFlags.NonPublic | BindingFlags.Instance);
+                BindingFlags.NonPublic | BindingFlags.Instance) ?? typeof(ConfigurationElement).GetField("readOnly", BindingFlags.NonPublic | BindingFlags.Instance); // Mono names it readOnly
 
             fi.SetValue(settings, false);
 

@@ -49,11 +49,10 @@ namespace Torrinex.CacheHandler.Managers
 
                 var cacheDelegate = _cacheDelegates[itemTypeName];
 
-                // Deleted dictionary entries are identified by their Guid in string form, not by
-                // the text key used when saving.
+                // Deleted dictionary entries are identified by the text key used when saving.
                 cacheDelegate.ClearCache(
                     cacheDelegate.CourierItemProviderType,
-                    new ItemIdentifier[] { new ItemIdentifier(id.ToString(), cacheDelegate.CourierEntityId) },
+                    new ItemIdentifier[] { new ItemIdentifier(name, cacheDelegate.CourierEntityId) },
                     name);
             }
         }

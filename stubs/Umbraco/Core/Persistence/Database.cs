@@ -13,7 +13,7 @@ namespace Umbraco.Core.Persistence
 {
     public class Database : IDisposable
     {
-        private static readonly Regex ParameterPattern = new Regex(@"(?<!@)@(\w+)", RegexOptions.Compiled);
+        private static readonly Regex ParameterPattern = new Regex(@"'(?:[^']|'')*'|(?<!@)@(\w+)", RegexOptions.Compiled);
         private readonly DbProviderFactory _factory;
 
         public Database(string connectionString, string providerName)
@@ -29,7 +29,8 @@ namespace Umbraco.Core.Persistence
 
         /// <summary>
         /// Runs a statement; `@0`, `@1`… take the arguments by position, `@name` the member of an
-        /// object argument, and a list argument expands into a comma-separated list.
+        /// object argument, and a list argument expands into a comma-separated list (an @ in a
+        /// quoted string is text).
         /// </summary>
         public int Execute(string sql, params object[] args)
         {
@@ -84,6 +85,8 @@ namespace Umbraco.Core.Persistence
         {
             return ParameterPattern.Replace(sql, match =>
             {
+                if (!match.Groups[1].Success)
+                    return match.Value;
                 var name = match.Groups[1].Value;
                 int index;
                 object value;
