@@ -1,17 +1,16 @@
 using System;
 using System.IO;
+using System.Web.Hosting;
 using System.Xml.Linq;
 
 namespace Torrinex.Tests
 {
     /// <summary>
     /// A site folder (its bin holding the build, its web.config the tests' configuration, changed
-    /// as asked) and an application domain laid out on it as ASP.NET lays out a site's.
+    /// as asked), hosted by ASP.NET in an application domain of its own.
     /// </summary>
     internal sealed class Site : IDisposable
     {
-        private readonly AppDomain _domain;
-
         private Site(string root, Action<XDocument> configure)
         {
             Root = root;
@@ -23,12 +22,6 @@ namespace Torrinex.Tests
             var config = XDocument.Load(typeof(Site).Assembly.Location + ".config");
             configure?.Invoke(config);
             config.Save(Path.Combine(root, "web.config"));
-
-            var setup = new AppDomainSetup { ApplicationBase = root, PrivateBinPath = "bin", ConfigurationFile = Path.Combine(root, "web.config") };
-            _domain = AppDomain.CreateDomain("site", null, setup);
-            _domain.SetData(".appPath", root + Path.DirectorySeparatorChar);
-            _domain.SetData(".appVPath", "/");
-            _domain.SetData(".appId", "site");
         }
 
         public string Root { get; private set; }
@@ -44,16 +37,15 @@ namespace Torrinex.Tests
         }
 
         /// <summary>
-        /// An instance of the type made in the site's domain.
+        /// An instance of the type made in an application domain that hosts the site.
         /// </summary>
         public T Create<T>() where T : MarshalByRefObject
         {
-            return (T)_domain.CreateInstanceAndUnwrap(typeof(T).Assembly.FullName, typeof(T).FullName);
+            return (T)ApplicationHost.CreateApplicationHost(typeof(T), "/", Root);
         }
 
         public void Dispose()
         {
-            AppDomain.Unload(_domain);
         }
     }
 }
