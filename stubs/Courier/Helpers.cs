@@ -7,7 +7,6 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
-using System.Web;
 using Newtonsoft.Json;
 using Umbraco.Courier.Core.Logging;
 
@@ -54,7 +53,7 @@ namespace Umbraco.Courier.Core.Helpers
         {
             if (_assemblies == null)
             {
-                var bin = HttpRuntime.AppDomainAppId != null ? HttpRuntime.BinDirectory : AppDomain.CurrentDomain.BaseDirectory;
+                var bin = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, AppDomain.CurrentDomain.RelativeSearchPath ?? string.Empty);
                 foreach (var file in Directory.GetFiles(bin, "*.dll"))
                 {
                     try

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Web;
 
 namespace Torrinex.CacheHandler.Helpers
 {
@@ -36,7 +35,7 @@ namespace Torrinex.CacheHandler.Helpers
                 return loaded;
             }
 
-            var binDirectory = HttpRuntime.AppDomainAppId != null ? HttpRuntime.BinDirectory : AppDomain.CurrentDomain.BaseDirectory;
+            var binDirectory = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, AppDomain.CurrentDomain.RelativeSearchPath ?? string.Empty);
             var path = Path.Combine(binDirectory, requested.Name + ".dll");
             if (!File.Exists(path))
             {

@@ -1,18 +1,17 @@
 // Stand-in for the CMS host: maps "~/" paths to the site's folder.
 using System;
 using System.IO;
-using System.Web.Hosting;
 
 namespace Umbraco.Core.IO
 {
     public static class IOHelper
     {
         /// <summary>
-        /// The site root is the hosting environment's physical path, else the application's base folder.
+        /// The site root: the application's base folder.
         /// </summary>
         public static string Root
         {
-            get { return HostingEnvironment.ApplicationPhysicalPath ?? AppDomain.CurrentDomain.BaseDirectory; }
+            get { return AppDomain.CurrentDomain.BaseDirectory; }
         }
 
         public static string MapPath(string path)

@@ -217,13 +217,13 @@ namespace Umbraco.Core.Services
             MediaService = new MediaService(database);
             EntityService = new EntityService(database);
             UserService = new UserService(database);
-            ContentTypeService = new ContentTypeService();
+            ContentTypeService = new ContentTypeService(database);
             DataTypeService = new DataTypeService();
             LocalizationService = new LocalizationService();
             FileService = new FileService();
             MacroService = new MacroService();
             RelationService = new RelationService();
-            MemberTypeService = new MemberTypeService();
+            MemberTypeService = new MemberTypeService(database);
             MemberGroupService = new MemberGroupService();
         }
 

@@ -1,11 +1,13 @@
-// Stand-in for the CMS host: the schema services keep their entities in memory; each Save and
-// Delete raises the static event that a real host raises, with the entity in the event args.
+// Stand-in for the CMS host: the schema services keep their entities in memory (document, media
+// and member types in the database too); each Save and Delete raises the static event that a real
+// host raises, with the entity in the event args.
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using Umbraco.Core.Events;
 using Umbraco.Core.Models;
 using Umbraco.Core.Models.EntityBase;
+using Umbraco.Core.Persistence;
 
 namespace Umbraco.Core.Services
 {
@@ -45,6 +47,13 @@ namespace Umbraco.Core.Services
 
     public class ContentTypeService : MemoryService
     {
+        private readonly ContentTypeStore _store;
+
+        public ContentTypeService(Database database)
+        {
+            _store = new ContentTypeStore(database);
+        }
+
         public static event TypedEventHandler<ContentTypeService, SaveEventArgs<IContentType>> SavedContentType;
         public static event TypedEventHandler<ContentTypeService, DeleteEventArgs<IContentType>> DeletedContentType;
         public static event TypedEventHandler<ContentTypeService, SaveEventArgs<IMediaType>> SavedMediaType;
@@ -56,24 +65,28 @@ namespace Umbraco.Core.Services
 
         public void Save(IContentType contentType)
         {
+            _store.Save((ContentTypeBase)contentType, ContentTypeStore.DocumentType);
             Store(contentType);
             SavedContentType?.Invoke(this, new SaveEventArgs<IContentType>(One(contentType)));
         }
 
         public void Delete(IContentType contentType)
         {
+            _store.Delete((ContentTypeBase)contentType);
             Remove(contentType);
             DeletedContentType?.Invoke(this, new DeleteEventArgs<IContentType>(One(contentType)));
         }
 
         public void Save(IMediaType mediaType)
         {
+            _store.Save((ContentTypeBase)mediaType, ContentTypeStore.MediaType);
             Store(mediaType);
             SavedMediaType?.Invoke(this, new SaveEventArgs<IMediaType>(One(mediaType)));
         }
 
         public void Delete(IMediaType mediaType)
         {
+            _store.Delete((ContentTypeBase)mediaType);
             Remove(mediaType);
             DeletedMediaType?.Invoke(this, new DeleteEventArgs<IMediaType>(One(mediaType)));
         }
@@ -263,17 +276,26 @@ namespace Umbraco.Core.Services
 
     public class MemberTypeService : MemoryService
     {
+        private readonly ContentTypeStore _store;
+
+        public MemberTypeService(Database database)
+        {
+            _store = new ContentTypeStore(database);
+        }
+
         public static event TypedEventHandler<MemberTypeService, SaveEventArgs<IMemberType>> Saved;
         public static event TypedEventHandler<MemberTypeService, DeleteEventArgs<IMemberType>> Deleted;
 
         public void Save(IMemberType memberType)
         {
+            _store.Save((ContentTypeBase)memberType, ContentTypeStore.MemberType);
             Store(memberType);
             Saved?.Invoke(this, new SaveEventArgs<IMemberType>(One(memberType)));
         }
 
         public void Delete(IMemberType memberType)
         {
+            _store.Delete((ContentTypeBase)memberType);
             Remove(memberType);
             Deleted?.Invoke(this, new DeleteEventArgs<IMemberType>(One(memberType)));
         }
