@@ -8,6 +8,7 @@ using Umbraco.Courier.Core;
 using Umbraco.Courier.Core.Interfaces;
 using Umbraco.Courier.ItemProviders;
 using System.IO;
+using File = System.IO.File;
 
 namespace Torrinex.CacheHandler.UI
 {

@@ -66,7 +66,7 @@ namespace Torrinex.CacheHandler.UI
         /// </summary>
         /// <param name="itask">The itask.</param>
         /// <returns></returns>
-        internal static TaskStatus TaskEntryToTask(TaskManager.TaskEntry itask)
+        internal static TaskStatus TaskEntryToTask(this TaskManager.TaskEntry itask)
         {
             // Complete is always true for a task entry taken from the TaskManager. Error is set
             // only when the entry holds an exception.
@@ -94,7 +94,7 @@ namespace Torrinex.CacheHandler.UI
         /// </summary>
         /// <param name="itask">The itask.</param>
         /// <returns></returns>
-        internal static TaskStatus ItaskToTask(IRevisionTask itask)
+        internal static TaskStatus ItaskToTask(this IRevisionTask itask)
         {
             // Complete needs both a completion time and every item done. For example, 10 of 10
             // items with Completed still at MinValue gives false.

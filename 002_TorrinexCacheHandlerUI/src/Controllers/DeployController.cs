@@ -13,7 +13,6 @@ using Torrinex.CacheHandler.UI.Models;
 using Torrinex.CacheHandler.UI.Settings;
 using Umbraco.Courier.Core;
 using Umbraco.Courier.Core.Collections.Manifests;
-using Umbraco.Courier.Core.Configuration;
 using Umbraco.Courier.Core.Enums;
 using Umbraco.Courier.Core.Extensions;
 using Umbraco.Courier.Core.Helpers;
@@ -27,6 +26,8 @@ using Umbraco.Courier.Core.Exceptions;
 using Umbraco.Courier.Core.Common.Extensions;
 using Umbraco.Web.WebApi;
 using IFileSystem = Torrinex.CacheHandler.FileSystems.IFileSystem;
+using TaskManager = Umbraco.Courier.Core.TaskManager;
+using Item = Umbraco.Courier.Core.Collections.Manifests.Item;
 
 namespace Torrinex.CacheHandler.UI.Controllers
 {

@@ -18,6 +18,7 @@ using Umbraco.Courier.Core.Tasks;
 using Umbraco.Courier.RepositoryProviders;
 using Umbraco.Web;
 using Umbraco.Web.WebApi;
+using TaskManager = Umbraco.Courier.Core.TaskManager;
 
 namespace Torrinex.CacheHandler.UI.Controllers
 {
@@ -154,7 +155,7 @@ namespace Torrinex.CacheHandler.UI.Controllers
         protected override bool IsAuthorized(System.Web.Http.Controllers.HttpActionContext actionContext)
         {
 
-            if (!actionContext.Request.IsLocal())
+            if (!ExtensionMethods.HttpRequestMessageExtensions.IsLocal(actionContext.Request))
             {
                 return false;
             }
