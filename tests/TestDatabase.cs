@@ -29,6 +29,20 @@ namespace Torrinex.Tests
         }
 
         /// <summary>
+        /// An enabled administrator with all apps, whose stored password is the one given.
+        /// </summary>
+        public static void AddUser(string login, string password)
+        {
+            var database = Fresh().DatabaseContext.Database;
+            if (database.ExecuteScalar<int>("SELECT COUNT(*) FROM umbracoUser WHERE userLogin = @0", login) > 0)
+                return;
+            database.Execute("INSERT INTO umbracoUser (userDisabled, userNoConsole, userType, userName, userLogin, userPassword, userEmail, userLanguage) VALUES (0, 0, 1, @0, @0, @1, @2, 'en')", login, password, login + "@example.org");
+            var id = database.ExecuteScalar<int>("SELECT id FROM umbracoUser WHERE userLogin = @0", login);
+            foreach (var app in new[] { "content", "media", "settings", "developer" })
+                database.Execute("INSERT INTO umbracoUser2app ([user], app) VALUES (@0, @1)", id, app);
+        }
+
+        /// <summary>
         /// Waits up to 30 seconds for the condition.
         /// </summary>
         public static void WaitFor(Func<bool> condition, string what)
