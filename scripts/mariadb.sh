@@ -1,6 +1,7 @@
 #!/usr/bin/env bash
 # Starts MariaDB as a plain background process on 127.0.0.1:3306, in MSSQL sql-mode so that the
-# project's T-SQL runs unchanged, and creates the database and user `umbraco` (password `umbraco`).
+# project's T-SQL runs unchanged, and creates the database and user `umbraco` (password `umbraco`),
+# who may also create databases named umbraco… (the tests give some a database of their own).
 # Works on a fresh machine and when the server is already running. Stop: kill "$(cat .run/mariadb/mysqld.pid)".
 set -euo pipefail
 here=$(cd "$(dirname "$0")/.." && pwd)
@@ -23,7 +24,7 @@ mariadb --socket="$data/mysqld.sock" -uroot <<'SQL'
 CREATE DATABASE IF NOT EXISTS umbraco;
 CREATE USER IF NOT EXISTS 'umbraco'@'127.0.0.1' IDENTIFIED BY 'umbraco';
 CREATE USER IF NOT EXISTS 'umbraco'@'localhost' IDENTIFIED BY 'umbraco';
-GRANT ALL PRIVILEGES ON umbraco.* TO 'umbraco'@'127.0.0.1';
-GRANT ALL PRIVILEGES ON umbraco.* TO 'umbraco'@'localhost';
+GRANT ALL PRIVILEGES ON `umbraco%`.* TO 'umbraco'@'127.0.0.1';
+GRANT ALL PRIVILEGES ON `umbraco%`.* TO 'umbraco'@'localhost';
 SQL
 echo "MariaDB is running on 127.0.0.1:3306 (data in $data)"

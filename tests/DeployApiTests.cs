@@ -101,10 +101,14 @@ namespace Torrinex.Tests
             }
         }
 
-        internal static Site SignedInSite()
+        /// <summary>
+        /// A site on a database (umbraco unless named) that has the user deployer.
+        /// </summary>
+        internal static Site SignedInSite(string database = "umbraco")
         {
-            TestDatabase.AddUser("deployer", "secret");
-            return Site.Create();
+            TestDatabase.Fresh();
+            TestDatabase.AddUser(TestDatabase.Fresh(database), "deployer", "secret");
+            return Site.Create(configure: config => config.Root.Element("connectionStrings").Element("add").SetAttributeValue("connectionString", TestDatabase.ConnectionString(database)));
         }
 
         internal static string[] Credentials

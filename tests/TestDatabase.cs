@@ -1,39 +1,46 @@
 using System;
+using System.Configuration;
 using System.Diagnostics;
 using System.Threading;
 using MySql.Data.MySqlClient;
 using Umbraco.Core;
+using Umbraco.Core.Persistence;
 
 namespace Torrinex.Tests
 {
     internal static class TestDatabase
     {
-        private const string FreshMark = "TORRINEX_TESTS_DATABASE_FRESH";
-
         /// <summary>
-        /// Once a test run (the mark is the process's, so site domains share it): an empty umbraco
-        /// database, then the host's schema and default data in it.
+        /// The umbraco database, emptied once a test run, with the host's schema and default data.
         /// </summary>
         public static ApplicationContext Fresh()
         {
-            if (Environment.GetEnvironmentVariable(FreshMark) == null)
-            {
-                using (var connection = new MySqlConnection("Server=127.0.0.1;Port=3306;Uid=umbraco;Pwd=umbraco;SslMode=None"))
-                {
-                    connection.Open();
-                    new MySqlCommand("DROP DATABASE IF EXISTS umbraco; CREATE DATABASE umbraco", connection).ExecuteNonQuery();
-                }
-                Environment.SetEnvironmentVariable(FreshMark, "1");
-            }
+            Recreate("umbraco");
             return ApplicationContext.EnsureContext();
         }
 
         /// <summary>
-        /// An enabled administrator with all apps, whose stored password is the one given.
+        /// A database of the test's own, emptied once a test run, with the schema and default data.
         /// </summary>
-        public static void AddUser(string login, string password)
+        public static Database Fresh(string name)
         {
-            var database = Fresh().DatabaseContext.Database;
+            Recreate(name);
+            var database = new UmbracoDatabase(ConnectionString(name), "MySql.Data.MySqlClient");
+            new DatabaseSchemaHelper(database).CreateDatabaseSchema();
+            return database;
+        }
+
+        public static string ConnectionString(string name)
+        {
+            var builder = new MySqlConnectionStringBuilder(ConfigurationManager.ConnectionStrings["umbracoDbDSN"].ConnectionString) { Database = name ?? string.Empty };
+            return builder.ConnectionString;
+        }
+
+        /// <summary>
+        /// An enabled administrator with some apps, whose stored password is the one given.
+        /// </summary>
+        public static void AddUser(Database database, string login, string password)
+        {
             if (database.ExecuteScalar<int>("SELECT COUNT(*) FROM umbracoUser WHERE userLogin = @0", login) > 0)
                 return;
             database.Execute("INSERT INTO umbracoUser (userDisabled, userNoConsole, userType, userName, userLogin, userPassword, userEmail, userLanguage) VALUES (0, 0, 1, @0, @0, @1, @2, 'en')", login, password, login + "@example.org");
@@ -54,6 +61,23 @@ namespace Torrinex.Tests
                     throw new TimeoutException("Waited in vain for " + what);
                 Thread.Sleep(100);
             }
+        }
+
+        /// <summary>
+        /// Drops and creates the database once a test run; the mark is the process's, so the
+        /// site domains of a run share it.
+        /// </summary>
+        private static void Recreate(string name)
+        {
+            var mark = "TORRINEX_TESTS_FRESH_" + name;
+            if (Environment.GetEnvironmentVariable(mark) != null)
+                return;
+            using (var connection = new MySqlConnection(ConnectionString(null)))
+            {
+                connection.Open();
+                new MySqlCommand("DROP DATABASE IF EXISTS `" + name + "`; CREATE DATABASE `" + name + "`", connection).ExecuteNonQuery();
+            }
+            Environment.SetEnvironmentVariable(mark, "1");
         }
     }
 }
