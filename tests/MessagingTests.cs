@@ -14,15 +14,14 @@ namespace Torrinex.Tests
         [Fact]
         public void Each_request_puts_one_message_into_the_receiver_queue()
         {
-            var queues = TempFolder.Create();
             string site;
             using (var wwwroot = Site.Create("wwwroot"))
             {
                 site = wwwroot.Root;
-                wwwroot.Create<SiteSender>().SendAll(queues);
+                wwwroot.Create<SiteSender>().SendAll();
             }
 
-            var messages = Directory.GetFiles(Path.Combine(queues, "torrinex.mainservice.receiver")).OrderBy(f => f)
+            var messages = Directory.GetFiles(Path.Combine(site, "App_Data", "queues", "torrinex.mainservice.receiver")).OrderBy(f => f)
                 .Select(f => JObject.Parse(File.ReadAllText(f))).ToList();
             Assert.Equal(new[]
             {
@@ -76,15 +75,14 @@ namespace Torrinex.Tests
         }
 
         /// <summary>
-        /// Runs in an application domain whose base is a site's bin folder, as the site's code does.
+        /// Runs in the site's application domain, as the site's code does.
         /// </summary>
         public class SiteSender : MarshalByRefObject
         {
             public static readonly Guid Correlation = new Guid("8d0c5f8e-4a5b-4f3c-9a43-1c1d2e3f4a5b");
 
-            public void SendAll(string queueRoot)
+            public void SendAll()
             {
-                Environment.SetEnvironmentVariable("RebusQueueRoot", queueRoot);
                 var service = new MessagingService();
                 service.Initialize("site-one");
                 service.SendCopyAndCommitRequest(Correlation, new List<string> { "data/Revision/templates/a.courier" }, "Saved a template", "editor@example.org", "Ed Itor");

@@ -16,10 +16,10 @@ namespace Torrinex.Tests
         [Fact]
         public void Comparing_reports_the_differences_of_data_types_and_of_document_types()
         {
-            Environment.SetEnvironmentVariable("CourierRemotesFolder", TempFolder.Create());
             var context = new ExecutionContext();
-            var local = new CourierWebserviceRepositoryProvider(context, 0, "http://127.0.0.1:9001");
-            var remote = new CourierWebserviceRepositoryProvider(context, 0, "http://127.0.0.1:9002");
+            var run = Guid.NewGuid();
+            var local = new CourierWebserviceRepositoryProvider(context, 0, "http://127.0.0.1:9001/" + run);
+            var remote = new CourierWebserviceRepositoryProvider(context, 0, "http://127.0.0.1:9002/" + run);
             var dataType = new ItemIdentifier(Guid.NewGuid().ToString(), ItemProviderIds.dataTypeItemProviderGuid);
             local.Extract(new DataType { ItemId = dataType, Name = "Colours", PropertyEditorAlias = "Umbraco.ColorPicker", Prevalues = { new DataTypePrevalue { Value = "red" } } });
             remote.Extract(new DataType { ItemId = dataType, Name = "Colours", PropertyEditorAlias = "Umbraco.DropDown", Prevalues = { new DataTypePrevalue { Value = "red" }, new DataTypePrevalue { Value = "blue", SortOrder = 1 } } });

@@ -203,15 +203,15 @@ namespace Umbraco.Courier.Core
 
         /// <summary>
         /// Where the remote environments' folders are: the appSettings key or environment variable
-        /// CourierRemotesFolder, else App_Data/courier/remotes of the site.
+        /// CourierRemotesFolder (a relative path is below the site), else App_Data/courier/remotes.
         /// </summary>
         public static string RemotesFolder
         {
             get
             {
-                return ConfigurationManager.AppSettings["CourierRemotesFolder"]
-                       ?? Environment.GetEnvironmentVariable("CourierRemotesFolder")
-                       ?? IOHelper.MapPath("~/App_Data/courier/remotes");
+                return IOHelper.MapPath(ConfigurationManager.AppSettings["CourierRemotesFolder"]
+                                        ?? Environment.GetEnvironmentVariable("CourierRemotesFolder")
+                                        ?? "~/App_Data/courier/remotes");
             }
         }
     }

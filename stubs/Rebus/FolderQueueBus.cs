@@ -16,7 +16,8 @@ namespace Rebus.Transports.Msmq
     public class FolderQueueBus : IBus
     {
         /// <summary>
-        /// The appSettings key, then the environment variable, that name the root of the queue folders.
+        /// The appSettings key, then the environment variable, that name the root of the queue
+        /// folders; a relative path is below the application's base folder.
         /// </summary>
         public const string QueueRootSetting = "RebusQueueRoot";
 
@@ -34,9 +35,10 @@ namespace Rebus.Transports.Msmq
         {
             get
             {
-                return ConfigurationManager.AppSettings[QueueRootSetting]
-                       ?? Environment.GetEnvironmentVariable(QueueRootSetting)
-                       ?? Path.Combine(Path.GetTempPath(), "rebus-queues");
+                var root = ConfigurationManager.AppSettings[QueueRootSetting]
+                           ?? Environment.GetEnvironmentVariable(QueueRootSetting)
+                           ?? Path.Combine(Path.GetTempPath(), "rebus-queues");
+                return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, root);
             }
         }
 

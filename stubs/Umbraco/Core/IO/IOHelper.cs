@@ -14,9 +14,12 @@ namespace Umbraco.Core.IO
             get { return AppDomain.CurrentDomain.BaseDirectory; }
         }
 
+        /// <summary>
+        /// "~/x" and a relative "x" are below the site root; an absolute path stays as it is.
+        /// </summary>
         public static string MapPath(string path)
         {
-            if (path.StartsWith(Root))
+            if (!path.StartsWith("~") && Path.IsPathRooted(path))
                 return path;
             var relative = path.TrimStart('~').TrimStart('/', '\\').Replace('\\', '/');
             return Path.Combine(Root, relative.Replace('/', Path.DirectorySeparatorChar));
