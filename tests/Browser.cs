@@ -46,10 +46,12 @@ namespace Torrinex.Tests
             private readonly byte[] _body;
             private readonly Dictionary<string, string> _headers;
             private readonly string _remoteAddress;
+            private readonly string _path;
 
             public Request(string page, string query, TextWriter output, string method, string body, string[] headers, string remoteAddress)
                 : base(page, query, output)
             {
+                _path = "/" + page;
                 _method = method;
                 _body = body == null ? new byte[0] : Encoding.UTF8.GetBytes(body);
                 _remoteAddress = remoteAddress;
@@ -68,6 +70,9 @@ namespace Torrinex.Tests
             public int Status { get; private set; }
 
             public override string GetHttpVerbName() { return _method; }
+            public override string GetUriPath() { return _path; }
+            public override string GetFilePath() { return _path; }
+            public override string GetPathInfo() { return string.Empty; }
             public override string GetRemoteAddress() { return _remoteAddress; }
             public override string GetServerName() { return "localhost"; }
             public override byte[] GetPreloadedEntityBody() { return _body; }

@@ -23,16 +23,16 @@ namespace Torrinex.CacheHandler
             // failing one are not processed.
             try
             {
-                LogManager.Info("Deleting " + fileSystem.RelativeCacheDataFolder);
+                LogManager.Info("Deleting " + fileSystem.AbsoluteCacheDataFolderPath);
 
-                if ( System.IO.Directory.Exists(fileSystem.RelativeCacheDataFolder) )
+                if ( System.IO.Directory.Exists(fileSystem.AbsoluteCacheDataFolderPath) )
                 {
                     // Deleting recursively clears every cached file and subfolder, so no stale
                     // item survives the rebuild; the folder is recreated right after because later
                     // tasks write into it.
-                    System.IO.Directory.Delete(fileSystem.RelativeCacheDataFolder, true);
+                    System.IO.Directory.Delete(fileSystem.AbsoluteCacheDataFolderPath, true);
                 }
-                System.IO.Directory.CreateDirectory(fileSystem.RelativeCacheDataFolder);
+                System.IO.Directory.CreateDirectory(fileSystem.AbsoluteCacheDataFolderPath);
 
                 foreach ( ItemProvider ip in ItemProviderCollection.Instance.GetProvidersByIndex() )
                 {
