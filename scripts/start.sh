@@ -49,8 +49,8 @@ sed -e "s|@RUN@|$run|g" -e "s|@SITE@|$site|g" -e "s|@PORT@|$port|g" -e "s|@FASTC
 nohup nginx -c "$run/nginx.conf" -p "$run" >"$run/nginx.out" 2>&1 &
 echo $! > "$run/nginx.pid.start"
 
-for _ in $(seq 30); do
-    curl -s -o /dev/null "http://127.0.0.1:$port/" && break
+for _ in $(seq 60); do
+    [ "$(curl -s -o /dev/null -w '%{http_code}' "http://127.0.0.1:$port/")" = 404 ] && break
     sleep 1
 done
 echo "The site is at http://127.0.0.1:$port/ (folder $site, log $site/App_Data/Logs/CourierTraceLog.txt)"

@@ -102,9 +102,9 @@ namespace Torrinex.Tests
         }
 
         /// <summary>
-        /// A site on a database (umbraco unless named) that has the user deployer.
+        /// A site on a database (the tests' unless named) that has the user deployer.
         /// </summary>
-        internal static Site SignedInSite(string database = "umbraco")
+        internal static Site SignedInSite(string database = TestDatabase.Name)
         {
             TestDatabase.Fresh();
             TestDatabase.AddUser(TestDatabase.Fresh(database), "deployer", "secret");

@@ -7,8 +7,8 @@ using System.Xml.Linq;
 namespace Torrinex.Tests
 {
     /// <summary>
-    /// A copy of the example site (its bin holding the build, its web.config changed as asked),
-    /// hosted by ASP.NET in an application domain of its own.
+    /// A copy of the example site (its bin holding the build, its web.config on the tests' database
+    /// and changed as asked), hosted by ASP.NET in an application domain of its own.
     /// </summary>
     internal sealed class Site : IDisposable
     {
@@ -22,6 +22,7 @@ namespace Torrinex.Tests
                 File.Copy(dll, Path.Combine(bin, Path.GetFileName(dll)));
 
             var config = XDocument.Load(Path.Combine(root, "web.config"));
+            config.Root.Element("connectionStrings").Element("add").SetAttributeValue("connectionString", TestDatabase.ConnectionString(TestDatabase.Name));
             configure?.Invoke(config);
             config.Save(Path.Combine(root, "web.config"));
         }

@@ -70,7 +70,7 @@ namespace Torrinex.Tests
         {
             using (var site = Site.Create(configure: config => config.Root.Element("appSettings").Elements("add").Single(a => (string)a.Attribute("key") == "umbracoConfigurationStatus").SetAttributeValue("value", "7.6.0")))
             {
-                TestDatabase.AddUser(TestDatabase.Fresh("umbraco"), "deployer", "secret");
+                TestDatabase.AddUser(TestDatabase.Fresh(TestDatabase.Name), "deployer", "secret");
                 var browser = site.Create<Browser>();
                 Assert.Equal(401, browser.Send("GET", "umbraco/Upgrades/MinorVersionUpgradeService/GetUpgradeSteps").Status);
                 Assert.Equal("UmbracoVersion", (string)DeployApiTests.Get(browser, "umbraco/Upgrades/MinorVersionUpgradeService/GetUpgradeSteps")["Steps"][0]["Name"]);

@@ -5,24 +5,37 @@ using System.Threading;
 using MySql.Data.MySqlClient;
 using Umbraco.Core;
 using Umbraco.Core.Persistence;
+using Umbraco.Core.Services;
+using Umbraco.Courier.Persistence.ProviderModel;
 
 namespace Torrinex.Tests
 {
     internal static class TestDatabase
     {
         /// <summary>
-        /// The umbraco database, emptied once a test run, with the host's schema and default data.
+        /// The tests' database (not the running site's umbraco database).
+        /// </summary>
+        public const string Name = "umbraco_tests";
+
+        /// <summary>
+        /// The host's context and the persistence provider on the tests' database, emptied once a
+        /// test run, with the host's schema and default data.
         /// </summary>
         public static ApplicationContext Fresh()
         {
-            Recreate("umbraco");
-            return ApplicationContext.EnsureContext();
+            var database = Fresh(Name);
+            if (ApplicationContext.Current == null)
+            {
+                ApplicationContext.Current = new ApplicationContext(new DatabaseContext(database), new ServiceContext(database));
+                ItemPersistenceProviderCollection.Instance.Default.ConnectionString = new ConnectionStringSettings("umbracoDbDSN", ConnectionString(Name), "MySql.Data.MySqlClient");
+            }
+            return ApplicationContext.Current;
         }
 
         /// <summary>
         /// A database of the test's own, emptied once a test run, with the schema and default data.
         /// </summary>
-        public static Database Fresh(string name)
+        public static UmbracoDatabase Fresh(string name)
         {
             Recreate(name);
             var database = new UmbracoDatabase(ConnectionString(name), "MySql.Data.MySqlClient");

@@ -112,7 +112,6 @@ namespace Umbraco.Core.Models
     {
         public string ItemKey { get; set; }
         public Guid? ParentId { get; set; }
-        public Dictionary<string, string> Translations { get; set; }
     }
 
     public interface ILanguage : IEntity

@@ -218,8 +218,8 @@ namespace Umbraco.Core.Services
             EntityService = new EntityService(database);
             UserService = new UserService(database);
             ContentTypeService = new ContentTypeService(database);
-            DataTypeService = new DataTypeService();
-            LocalizationService = new LocalizationService();
+            DataTypeService = new DataTypeService(database);
+            LocalizationService = new LocalizationService(database);
             FileService = new FileService();
             MacroService = new MacroService();
             RelationService = new RelationService();

@@ -1,6 +1,6 @@
-// Stand-in for the CMS host: the schema services keep their entities in memory (document, media
-// and member types in the database too); each Save and Delete raises the static event that a real
-// host raises, with the entity in the event args.
+// Stand-in for the CMS host: the schema services keep their entities in memory, or in the database
+// where the persistence provider reads them too; each Save and Delete raises the static event that a
+// real host raises, with the entity in the event args.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -16,7 +16,7 @@ namespace Umbraco.Core.Services
         private static int _nextId = 1000;
         private readonly List<IEntity> _entities = new List<IEntity>();
 
-        public IEnumerable<IEntity> GetAll()
+        public virtual IEnumerable<IEntity> GetAll()
         {
             lock (_entities)
                 return _entities.ToList();
@@ -106,22 +106,62 @@ namespace Umbraco.Core.Services
         }
     }
 
+    /// <summary>
+    /// Data types live in the database (umbracoNode, cmsDataType, cmsDataTypePreValues), where the
+    /// persistence provider writes them too; their containers in memory.
+    /// </summary>
     public class DataTypeService : MemoryService
     {
+        private static readonly Guid NodeObjectType = new Guid("30a2a501-1978-4ddb-a57b-f7efed43ba3c");
+        private readonly Database _database;
+
+        public DataTypeService(Database database)
+        {
+            _database = database;
+        }
+
         public static event TypedEventHandler<DataTypeService, SaveEventArgs<IDataTypeDefinition>> Saved;
         public static event TypedEventHandler<DataTypeService, DeleteEventArgs<IDataTypeDefinition>> Deleted;
         public static event TypedEventHandler<DataTypeService, SaveEventArgs<EntityContainer>> SavedContainer;
         public static event TypedEventHandler<DataTypeService, DeleteEventArgs<EntityContainer>> DeletedContainer;
 
+        public override IEnumerable<IEntity> GetAll()
+        {
+            var dataTypes = _database.Fetch<DataTypeDefinition>("SELECT n.id, n.uniqueID AS [Key], n.text AS Name, d.propertyEditorAlias AS PropertyEditorAlias, d.dbType AS DatabaseType FROM umbracoNode n INNER JOIN cmsDataType d ON d.nodeId = n.id");
+            foreach (var dataType in dataTypes)
+                dataType.Prevalues = _database.Fetch<string>("SELECT value FROM cmsDataTypePreValues WHERE datatypeNodeId = @0 ORDER BY sortorder", dataType.Id);
+            return base.GetAll().Concat(dataTypes);
+        }
+
         public void Save(IDataTypeDefinition dataType)
         {
-            Store(dataType);
+            var definition = (DataTypeDefinition)dataType;
+            var id = _database.ExecuteScalar<int>("SELECT id FROM umbracoNode WHERE uniqueID = @0", dataType.Key);
+            if (id == 0)
+            {
+                _database.Execute("INSERT INTO umbracoNode (trashed, parentID, nodeUser, level, path, sortOrder, uniqueID, text, nodeObjectType, createDate) VALUES (0, -1, 0, 1, '-1', 0, @0, @1, @2, @3)",
+                    dataType.Key, dataType.Name, NodeObjectType, DateTime.Now);
+                id = _database.ExecuteScalar<int>("SELECT id FROM umbracoNode WHERE uniqueID = @0", dataType.Key);
+                _database.Execute("INSERT INTO cmsDataType (nodeId, propertyEditorAlias, dbType) VALUES (@0, @1, @2)", id, dataType.PropertyEditorAlias, definition.DatabaseType ?? "Ntext");
+            }
+            else
+            {
+                _database.Execute("UPDATE umbracoNode SET text = @0 WHERE id = @1", dataType.Name, id);
+                _database.Execute("UPDATE cmsDataType SET propertyEditorAlias = @0, dbType = @1 WHERE nodeId = @2", dataType.PropertyEditorAlias, definition.DatabaseType ?? "Ntext", id);
+            }
+            dataType.Id = id;
+            _database.Execute("DELETE FROM cmsDataTypePreValues WHERE datatypeNodeId = @0", id);
+            for (var i = 0; i < definition.Prevalues.Count; i++)
+                _database.Execute("INSERT INTO cmsDataTypePreValues (datatypeNodeId, value, sortorder, alias) VALUES (@0, @1, @2, '')", id, definition.Prevalues[i], i);
             Saved?.Invoke(this, new SaveEventArgs<IDataTypeDefinition>(One(dataType)));
         }
 
         public void Delete(IDataTypeDefinition dataType)
         {
-            Remove(dataType);
+            var id = _database.ExecuteScalar<int>("SELECT id FROM umbracoNode WHERE uniqueID = @0", dataType.Key);
+            _database.Execute("DELETE FROM cmsDataTypePreValues WHERE datatypeNodeId = @0", id);
+            _database.Execute("DELETE FROM cmsDataType WHERE nodeId = @0", id);
+            _database.Execute("DELETE FROM umbracoNode WHERE id = @0", id);
             Deleted?.Invoke(this, new DeleteEventArgs<IDataTypeDefinition>(One(dataType)));
         }
 
@@ -138,22 +178,43 @@ namespace Umbraco.Core.Services
         }
     }
 
+    /// <summary>
+    /// Dictionary items live in the database (cmsDictionary), where the persistence provider
+    /// reads them; languages in memory.
+    /// </summary>
     public class LocalizationService : MemoryService
     {
+        private static readonly Guid DictionaryRoot = new Guid("41c7638d-f529-4bff-853e-59a0c2fb1bde");
+        private readonly Database _database;
+
+        public LocalizationService(Database database)
+        {
+            _database = database;
+        }
         public static event TypedEventHandler<LocalizationService, SaveEventArgs<IDictionaryItem>> SavedDictionaryItem;
         public static event TypedEventHandler<LocalizationService, DeleteEventArgs<IDictionaryItem>> DeletedDictionaryItem;
         public static event TypedEventHandler<LocalizationService, SaveEventArgs<ILanguage>> SavedLanguage;
         public static event TypedEventHandler<LocalizationService, DeleteEventArgs<ILanguage>> DeletedLanguage;
 
+        public override IEnumerable<IEntity> GetAll()
+        {
+            return base.GetAll().Concat(_database.Fetch<DictionaryItem>("SELECT id AS [Key], [key] AS ItemKey, parent AS ParentId FROM cmsDictionary"));
+        }
+
         public void Save(IDictionaryItem item)
         {
-            Store(item);
+            var parent = ((DictionaryItem)item).ParentId ?? DictionaryRoot;
+            if (_database.ExecuteScalar<int>("SELECT COUNT(*) FROM cmsDictionary WHERE id = @0", item.Key) == 0)
+                _database.Execute("INSERT INTO cmsDictionary (id, parent, [key]) VALUES (@0, @1, @2)", item.Key, parent, item.ItemKey);
+            else
+                _database.Execute("UPDATE cmsDictionary SET parent = @0, [key] = @1 WHERE id = @2", parent, item.ItemKey, item.Key);
             SavedDictionaryItem?.Invoke(this, new SaveEventArgs<IDictionaryItem>(One(item)));
         }
 
         public void Delete(IDictionaryItem item)
         {
-            Remove(item);
+            _database.Execute("DELETE FROM cmsLanguageText WHERE UniqueId = @0", item.Key);
+            _database.Execute("DELETE FROM cmsDictionary WHERE id = @0", item.Key);
             DeletedDictionaryItem?.Invoke(this, new DeleteEventArgs<IDictionaryItem>(One(item)));
         }
 
