@@ -20,7 +20,7 @@ namespace Torrinex.Tests
     /// Sends requests through the ASP.NET pipeline of the site whose domain it is made in, as a
     /// web server hands them on.
     /// </summary>
-    public class Browser : MarshalByRefObject
+    public class Browser : SiteObject
     {
         public string RemoteAddress = "127.0.0.1";
 
@@ -33,11 +33,6 @@ namespace Torrinex.Tests
             if (!request.Done.WaitOne(TimeSpan.FromSeconds(120)))
                 throw new TimeoutException(method + " " + pathAndQuery);
             return new Response { Status = request.Status, Body = output.ToString() };
-        }
-
-        public override object InitializeLifetimeService()
-        {
-            return null;
         }
 
         private class Request : SimpleWorkerRequest

@@ -48,7 +48,7 @@ namespace Torrinex.Tests
         /// Saves and deletes through the host's services in a site, with the change tracking of
         /// the site's start attached.
         /// </summary>
-        public class SavesAndDeletes : MarshalByRefObject
+        public class SavesAndDeletes : SiteObject
         {
             public void Run()
             {

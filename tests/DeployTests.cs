@@ -34,7 +34,7 @@ namespace Torrinex.Tests
                 site.Create<DeploysBrokenRevision>().Run();
         }
 
-        public class Deploys : MarshalByRefObject
+        public class Deploys : SiteObject
         {
             public void Run()
             {
@@ -62,7 +62,7 @@ namespace Torrinex.Tests
             }
         }
 
-        public class DeploysBrokenRevision : MarshalByRefObject
+        public class DeploysBrokenRevision : SiteObject
         {
             public void Run()
             {

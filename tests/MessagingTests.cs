@@ -77,7 +77,7 @@ namespace Torrinex.Tests
         /// <summary>
         /// Runs in the site's application domain, as the site's code does.
         /// </summary>
-        public class SiteSender : MarshalByRefObject
+        public class SiteSender : SiteObject
         {
             public static readonly Guid Correlation = new Guid("8d0c5f8e-4a5b-4f3c-9a43-1c1d2e3f4a5b");
 

@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Web;
 using System.Web.Hosting;
 using System.Xml.Linq;
 
@@ -12,6 +14,8 @@ namespace Torrinex.Tests
     /// </summary>
     internal sealed class Site : IDisposable
     {
+        private readonly List<SiteObject> _hosted = new List<SiteObject>();
+
         private Site(string root, Action<XDocument> configure)
         {
             Root = root;
@@ -53,13 +57,20 @@ namespace Torrinex.Tests
         /// <summary>
         /// An instance of the type made in an application domain that hosts the site.
         /// </summary>
-        public T Create<T>() where T : MarshalByRefObject
+        public T Create<T>() where T : SiteObject
         {
-            return (T)ApplicationHost.CreateApplicationHost(typeof(T), "/", Root);
+            var hosted = (T)ApplicationHost.CreateApplicationHost(typeof(T), "/", Root);
+            _hosted.Add(hosted);
+            return hosted;
         }
 
+        /// <summary>
+        /// Shuts the site's application domains down.
+        /// </summary>
         public void Dispose()
         {
+            foreach (var hosted in _hosted)
+                hosted.Stop();
         }
 
         /// <summary>
@@ -76,6 +87,22 @@ namespace Torrinex.Tests
                 Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(to, relative)));
                 File.Copy(file, Path.Combine(to, relative));
             }
+        }
+    }
+
+    /// <summary>
+    /// What a test makes in a site's application domain.
+    /// </summary>
+    public abstract class SiteObject : MarshalByRefObject
+    {
+        public void Stop()
+        {
+            HttpRuntime.UnloadAppDomain();
+        }
+
+        public override object InitializeLifetimeService()
+        {
+            return null;
         }
     }
 }

@@ -104,7 +104,7 @@ namespace Torrinex.Tests
             }
         }
 
-        public class Regenerates : MarshalByRefObject
+        public class Regenerates : SiteObject
         {
             public void Run()
             {

@@ -45,7 +45,7 @@ namespace Torrinex.Tests
         /// The pre-application start of a local site; gives the connection string's provider and
         /// the users of the data file with their passwords and number of apps.
         /// </summary>
-        public class LocalStart : MarshalByRefObject
+        public class LocalStart : SiteObject
         {
             public string Run()
             {

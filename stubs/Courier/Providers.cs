@@ -10,6 +10,7 @@ using Umbraco.Core;
 using Umbraco.Core.Models.EntityBase;
 using Umbraco.Core.Services;
 using Umbraco.Courier.Core.Logging;
+using Umbraco.Courier.Persistence.ProviderModel;
 using Umbraco.Courier.ItemProviders;
 using Models = Umbraco.Core.Models;
 using Media = Umbraco.Courier.ItemProviders.Media;
@@ -131,14 +132,9 @@ namespace Umbraco.Courier.Core
 
         private ItemCrud Crud(string operation)
         {
-            var persistence = ItemPersistenceProviderCollectionDefault();
+            var persistence = ItemPersistenceProviderCollection.Instance.Default;
             var crud = persistence == null ? null : persistence.GetCrudForType(ItemType);
             return crud != null && crud.Implements(operation) ? crud : null;
-        }
-
-        private static ItemCrudProvider ItemPersistenceProviderCollectionDefault()
-        {
-            return Umbraco.Courier.Persistence.ProviderModel.ItemPersistenceProviderCollection.Instance.Default;
         }
 
         private object CallGeneric(ItemCrud crud, string method, object argument)
