@@ -18,8 +18,8 @@ namespace Torrinex.Tests
         public void Saving_schema_items_writes_their_files_and_deleting_them_removes_the_files()
         {
             TestDatabase.Fresh();
-            using (var site = Site.Create())
-                site.Create<SavesAndDeletes>().Run();
+            var site = Site.Create();
+            site.Create<SavesAndDeletes>().Run();
         }
 
         [Fact]

@@ -18,87 +18,79 @@ namespace Torrinex.Tests
         [Fact]
         public void The_environment_is_local_or_the_one_the_marker_names()
         {
-            using (var site = SignedInSite())
-            {
-                var browser = site.Create<Browser>();
-                var local = Get(browser, Api + "Environment");
-                Assert.Equal("local", (string)local["source"]);
-                Assert.Equal("Development", (string)local["destination"]);
-                Assert.Equal("http://127.0.0.1:8081", (string)local["url"]);
-                Assert.Equal("torrinex-demo", (string)local["alias"]);
-                Assert.True((bool)local["localEnvironment"]);
-                Assert.Equal(new[] { "development", "staging", "live" }, local["available"].Select(e => (string)e["type"]));
+            var site = SignedInSite();
+            var browser = site.Create<Browser>();
+            var local = Get(browser, Api + "Environment");
+            Assert.Equal("local", (string)local["source"]);
+            Assert.Equal("Development", (string)local["destination"]);
+            Assert.Equal("http://127.0.0.1:8081", (string)local["url"]);
+            Assert.Equal("torrinex-demo", (string)local["alias"]);
+            Assert.True((bool)local["localEnvironment"]);
+            Assert.Equal(new[] { "development", "staging", "live" }, local["available"].Select(e => (string)e["type"]));
 
-                var environment = Path.Combine(Path.GetDirectoryName(site.Root), "environment");
-                Directory.CreateDirectory(environment);
-                File.WriteAllText(Path.Combine(environment, "staging"), string.Empty);
-                var staging = Get(browser, Api + "Environment");
-                Assert.Equal("Staging", (string)staging["source"]);
-                Assert.Equal("Live", (string)staging["destination"]);
-                Assert.Equal(new[] { "development", "live" }, staging["available"].Select(e => (string)e["type"]));
-            }
+            var environment = Path.Combine(Path.GetDirectoryName(site.Root), "environment");
+            Directory.CreateDirectory(environment);
+            File.WriteAllText(Path.Combine(environment, "staging"), string.Empty);
+            var staging = Get(browser, Api + "Environment");
+            Assert.Equal("Staging", (string)staging["source"]);
+            Assert.Equal("Live", (string)staging["destination"]);
+            Assert.Equal(new[] { "development", "live" }, staging["available"].Select(e => (string)e["type"]));
         }
 
         [Fact]
         public void A_queued_page_is_packaged_and_deployed_to_the_next_environment()
         {
-            using (var site = SignedInSite())
-            {
-                var browser = site.Create<Browser>();
-                var page = Post(browser, "umbraco/backoffice/api/Entities/PostSave?type=Content", "{\"Name\":\"Products\"}");
-                var child = Post(browser, "umbraco/backoffice/api/Entities/PostSave?type=Content", "{\"Name\":\"Kettle\",\"ParentId\":" + page["Id"] + "}");
+            var site = SignedInSite();
+            var browser = site.Create<Browser>();
+            var page = Post(browser, "umbraco/backoffice/api/Entities/PostSave?type=Content", "{\"Name\":\"Products\"}");
+            var child = Post(browser, "umbraco/backoffice/api/Entities/PostSave?type=Content", "{\"Name\":\"Kettle\",\"ParentId\":" + page["Id"] + "}");
 
-                var queued = Post(browser, Api + "AddToManifest", "{\"rootId\":" + page["Id"] + ",\"includeDescendants\":true}");
-                var queueId = (string)queued["id"];
-                Assert.True((bool)Get(browser, Api + "GetManifest?queueId=" + queueId)["Providers"][0]["Items"][0]["IncludeChildren"]);
+            var queued = Post(browser, Api + "AddToManifest", "{\"rootId\":" + page["Id"] + ",\"includeDescendants\":true}");
+            var queueId = (string)queued["id"];
+            Assert.True((bool)Get(browser, Api + "GetManifest?queueId=" + queueId)["Providers"][0]["Items"][0]["IncludeChildren"]);
 
-                Post(browser, Api + "Package?queueId=" + queueId, null);
-                WaitForTask(browser, queueId);
-                var deployment = Get(browser, Api + "GetDeployment?queueId=" + queueId);
-                Assert.Equal(new[] { "Products", "Kettle" }, deployment["deployment"][ItemProviderIds.documentItemProviderGuid.ToString()].Select(i => (string)i["Name"]));
+            Post(browser, Api + "Package?queueId=" + queueId, null);
+            WaitForTask(browser, queueId);
+            var deployment = Get(browser, Api + "GetDeployment?queueId=" + queueId);
+            Assert.Equal(new[] { "Products", "Kettle" }, deployment["deployment"][ItemProviderIds.documentItemProviderGuid.ToString()].Select(i => (string)i["Name"]));
 
-                var deploy = Post(browser, Api + "DeployQueue?queueId=" + queueId, null);
-                WaitForTask(browser, (string)deploy["id"]);
-                var remote = Path.Combine(site.Root, "App_Data", "courier", "remotes", "http___127.0.0.1_8081");
-                Assert.Contains("<Name>Kettle</Name>", File.ReadAllText(Path.Combine(remote, "documents", child["Key"] + ".courier")));
-                Assert.True(File.Exists(Path.Combine(remote, "properties", page["Key"] + ".courier")));
-                Assert.Equal(JTokenType.Null, Get(browser, Api + "GetManifest?queueId=" + queueId).Type);
-            }
+            var deploy = Post(browser, Api + "DeployQueue?queueId=" + queueId, null);
+            WaitForTask(browser, (string)deploy["id"]);
+            var remote = Path.Combine(site.Root, "App_Data", "courier", "remotes", "http___127.0.0.1_8081");
+            Assert.Contains("<Name>Kettle</Name>", File.ReadAllText(Path.Combine(remote, "documents", child["Key"] + ".courier")));
+            Assert.True(File.Exists(Path.Combine(remote, "properties", page["Key"] + ".courier")));
+            Assert.Equal(JTokenType.Null, Get(browser, Api + "GetManifest?queueId=" + queueId).Type);
         }
 
         [Fact]
         public void Pulled_remote_content_is_restored_into_the_site()
         {
-            using (var site = SignedInSite())
-            {
-                var browser = site.Create<Browser>();
-                var key = Guid.NewGuid();
-                var remote = Path.Combine(site.Root, "App_Data", "courier", "remotes", "http___127.0.0.1_8081", "documents");
-                Directory.CreateDirectory(remote);
-                var document = new Document { ItemId = new ItemIdentifier(key.ToString(), ItemProviderIds.documentItemProviderGuid), Name = "Pulled page", UniqueId = key };
-                File.WriteAllBytes(Path.Combine(remote, key + ".courier"), Serializer.Serialize(document, typeof(Document)));
+            var site = SignedInSite();
+            var browser = site.Create<Browser>();
+            var key = Guid.NewGuid();
+            var remote = Path.Combine(site.Root, "App_Data", "courier", "remotes", "http___127.0.0.1_8081", "documents");
+            Directory.CreateDirectory(remote);
+            var document = new Document { ItemId = new ItemIdentifier(key.ToString(), ItemProviderIds.documentItemProviderGuid), Name = "Pulled page", UniqueId = key };
+            File.WriteAllBytes(Path.Combine(remote, key + ".courier"), Serializer.Serialize(document, typeof(Document)));
 
-                WaitForTask(browser, (string)Post(browser, Api + "PullRemoteContent", null)["id"]);
-                Assert.True(File.Exists(site.MapPath("app_data/courier/revisions/_restore/documents/" + key + ".courier")));
+            WaitForTask(browser, (string)Post(browser, Api + "PullRemoteContent", null)["id"]);
+            Assert.True(File.Exists(site.MapPath("app_data/courier/revisions/_restore/documents/" + key + ".courier")));
 
-                WaitForTask(browser, (string)Post(browser, Api + "RestoreWebSite", null)["id"]);
-                var database = TestDatabase.Fresh().DatabaseContext.Database;
-                Assert.Equal("Pulled page", database.ExecuteScalar<string>("SELECT text FROM umbracoNode WHERE uniqueID = @0", key));
-            }
+            WaitForTask(browser, (string)Post(browser, Api + "RestoreWebSite", null)["id"]);
+            var database = TestDatabase.Fresh().DatabaseContext.Database;
+            Assert.Equal("Pulled page", database.ExecuteScalar<string>("SELECT text FROM umbracoNode WHERE uniqueID = @0", key));
         }
 
         [Fact]
         public void Clearing_the_queue_removes_its_manifest()
         {
-            using (var site = SignedInSite())
-            {
-                var browser = site.Create<Browser>();
-                var queueId = (string)Post(browser, Api + "AddToManifest", "{\"rootId\":-1,\"provider\":\"" + ItemProviderIds.templateItemProviderGuid + "\"}")["id"];
-                Assert.Equal(JTokenType.Object, Get(browser, Api + "GetManifest?queueId=" + queueId).Type);
+            var site = SignedInSite();
+            var browser = site.Create<Browser>();
+            var queueId = (string)Post(browser, Api + "AddToManifest", "{\"rootId\":-1,\"provider\":\"" + ItemProviderIds.templateItemProviderGuid + "\"}")["id"];
+            Assert.Equal(JTokenType.Object, Get(browser, Api + "GetManifest?queueId=" + queueId).Type);
 
-                Assert.True((bool)Post(browser, Api + "ClearQueue?queueId=" + queueId, null));
-                Assert.Equal(JTokenType.Null, Get(browser, Api + "GetManifest?queueId=" + queueId).Type);
-            }
+            Assert.True((bool)Post(browser, Api + "ClearQueue?queueId=" + queueId, null));
+            Assert.Equal(JTokenType.Null, Get(browser, Api + "GetManifest?queueId=" + queueId).Type);
         }
 
         /// <summary>

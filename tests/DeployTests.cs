@@ -22,16 +22,16 @@ namespace Torrinex.Tests
         public void A_deploy_marker_imports_the_users_and_extracts_the_revision()
         {
             TestDatabase.Fresh();
-            using (var site = Site.Create())
-                site.Create<Deploys>().Run();
+            var site = Site.Create();
+            site.Create<Deploys>().Run();
         }
 
         [Fact]
         public void A_failing_extraction_is_retried_once_then_marked_failed()
         {
             TestDatabase.Fresh();
-            using (var site = Site.Create())
-                site.Create<DeploysBrokenRevision>().Run();
+            var site = Site.Create();
+            site.Create<DeploysBrokenRevision>().Run();
         }
 
         public class Deploys : SiteObject

@@ -15,11 +15,9 @@ namespace Torrinex.Tests
         public void Each_request_puts_one_message_into_the_receiver_queue()
         {
             string site;
-            using (var wwwroot = Site.Create("wwwroot"))
-            {
-                site = wwwroot.Root;
-                wwwroot.Create<SiteSender>().SendAll();
-            }
+            var wwwroot = Site.Create("wwwroot");
+            site = wwwroot.Root;
+            wwwroot.Create<SiteSender>().SendAll();
 
             var messages = Directory.GetFiles(Path.Combine(site, "App_Data", "queues", "torrinex.mainservice.receiver")).OrderBy(f => f)
                 .Select(f => JObject.Parse(File.ReadAllText(f))).ToList();

@@ -1,8 +1,6 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Web;
 using System.Web.Hosting;
 using System.Xml.Linq;
 
@@ -12,10 +10,8 @@ namespace Torrinex.Tests
     /// A copy of the example site (its bin holding the build, its web.config on the tests' database
     /// and changed as asked), hosted by ASP.NET in an application domain of its own.
     /// </summary>
-    internal sealed class Site : IDisposable
+    internal sealed class Site
     {
-        private readonly List<SiteObject> _hosted = new List<SiteObject>();
-
         private Site(string root, Action<XDocument> configure)
         {
             Root = root;
@@ -59,18 +55,7 @@ namespace Torrinex.Tests
         /// </summary>
         public T Create<T>() where T : SiteObject
         {
-            var hosted = (T)ApplicationHost.CreateApplicationHost(typeof(T), "/", Root);
-            _hosted.Add(hosted);
-            return hosted;
-        }
-
-        /// <summary>
-        /// Shuts the site's application domains down.
-        /// </summary>
-        public void Dispose()
-        {
-            foreach (var hosted in _hosted)
-                hosted.Stop();
+            return (T)ApplicationHost.CreateApplicationHost(typeof(T), "/", Root);
         }
 
         /// <summary>
@@ -91,15 +76,10 @@ namespace Torrinex.Tests
     }
 
     /// <summary>
-    /// What a test makes in a site's application domain.
+    /// What a test makes in a site's application domain; it lives as long as the test run.
     /// </summary>
     public abstract class SiteObject : MarshalByRefObject
     {
-        public void Stop()
-        {
-            HttpRuntime.UnloadAppDomain();
-        }
-
         public override object InitializeLifetimeService()
         {
             return null;

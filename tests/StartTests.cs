@@ -14,31 +14,29 @@ namespace Torrinex.Tests
         [Fact]
         public void A_first_local_start_creates_the_data_file_with_the_users_and_a_second_leaves_it()
         {
-            using (var site = Site.Create("site", config =>
+            var site = Site.Create("site", config =>
             {
                 var dsn = config.Root.Element("connectionStrings").Element("add");
                 dsn.SetAttributeValue("connectionString", "Server=;Database=;User ID=;Password=");
                 dsn.SetAttributeValue("providerName", "System.Data.SqlClient");
-            }))
-            {
-                Directory.CreateDirectory(site.MapPath("data/backoffice/users"));
-                File.WriteAllText(site.MapPath("data/backoffice/users/jane.courier"),
-                    "{\"Name\":\"Jane\",\"Email\":\"jane@example.org\",\"HashedPasword\":\"legacy\",\"ModernHashedPasword\":\"modern\"}");
+            });
+            Directory.CreateDirectory(site.MapPath("data/backoffice/users"));
+            File.WriteAllText(site.MapPath("data/backoffice/users/jane.courier"),
+                "{\"Name\":\"Jane\",\"Email\":\"jane@example.org\",\"HashedPasword\":\"legacy\",\"ModernHashedPasword\":\"modern\"}");
 
-                var start = site.Create<LocalStart>();
-                Assert.Equal("System.Data.SqlServerCe.4.0|jane@example.org:legacy:8", start.Run());
-                Assert.True(Directory.Exists(site.MapPath("App_Code")));
-                Assert.True(Directory.Exists(site.MapPath("App_Plugins")));
-                Assert.True(File.Exists(site.MapPath("data/deploy-initialize")));
+            var start = site.Create<LocalStart>();
+            Assert.Equal("System.Data.SqlServerCe.4.0|jane@example.org:legacy:8", start.Run());
+            Assert.True(Directory.Exists(site.MapPath("App_Code")));
+            Assert.True(Directory.Exists(site.MapPath("App_Plugins")));
+            Assert.True(File.Exists(site.MapPath("data/deploy-initialize")));
 
-                File.Delete(site.MapPath("data/deploy-initialize"));
-                var written = File.GetLastWriteTimeUtc(site.MapPath("App_Data/Umbraco.sdf"));
-                File.WriteAllText(site.MapPath("data/backoffice/users/joe.courier"), "{\"Name\":\"Joe\",\"Email\":\"joe@example.org\"}");
+            File.Delete(site.MapPath("data/deploy-initialize"));
+            var written = File.GetLastWriteTimeUtc(site.MapPath("App_Data/Umbraco.sdf"));
+            File.WriteAllText(site.MapPath("data/backoffice/users/joe.courier"), "{\"Name\":\"Joe\",\"Email\":\"joe@example.org\"}");
 
-                Assert.Equal("System.Data.SqlServerCe.4.0|jane@example.org:legacy:8", site.Create<LocalStart>().Run());
-                Assert.False(File.Exists(site.MapPath("data/deploy-initialize")));
-                Assert.Equal(written, File.GetLastWriteTimeUtc(site.MapPath("App_Data/Umbraco.sdf")));
-            }
+            Assert.Equal("System.Data.SqlServerCe.4.0|jane@example.org:legacy:8", site.Create<LocalStart>().Run());
+            Assert.False(File.Exists(site.MapPath("data/deploy-initialize")));
+            Assert.Equal(written, File.GetLastWriteTimeUtc(site.MapPath("App_Data/Umbraco.sdf")));
         }
 
         /// <summary>

@@ -41,43 +41,39 @@ namespace Torrinex.Tests
         [Fact]
         public void Content_menus_offer_transfer_where_there_is_a_next_environment_and_restore_on_the_root()
         {
-            using (var site = DeployApiTests.SignedInSite())
-            {
-                var browser = site.Create<Browser>();
-                Assert.Equal(new[] { "create", "refreshNode", "Queue for transfer", "Restore" }, Menu(browser, "content", "-1"));
-                Assert.Equal(new[] { "create", "delete", "refreshNode", "Queue for transfer" }, Menu(browser, "media", "1234"));
-                Assert.Equal(new[] { "create", "refreshNode" }, Menu(browser, "settings", "-1"));
+            var site = DeployApiTests.SignedInSite();
+            var browser = site.Create<Browser>();
+            Assert.Equal(new[] { "create", "refreshNode", "Queue for transfer", "Restore" }, Menu(browser, "content", "-1"));
+            Assert.Equal(new[] { "create", "delete", "refreshNode", "Queue for transfer" }, Menu(browser, "media", "1234"));
+            Assert.Equal(new[] { "create", "refreshNode" }, Menu(browser, "settings", "-1"));
 
-                var environment = Path.Combine(Path.GetDirectoryName(site.Root), "environment");
-                Directory.CreateDirectory(environment);
-                File.WriteAllText(Path.Combine(environment, "live"), string.Empty);
-                Assert.Equal(new[] { "create", "refreshNode" }, Menu(browser, "blueprints", "-1"));
-            }
+            var environment = Path.Combine(Path.GetDirectoryName(site.Root), "environment");
+            Directory.CreateDirectory(environment);
+            File.WriteAllText(Path.Combine(environment, "live"), string.Empty);
+            Assert.Equal(new[] { "create", "refreshNode" }, Menu(browser, "blueprints", "-1"));
         }
 
         [Fact]
         public void The_document_types_menu_has_no_import_or_export()
         {
-            using (var site = DeployApiTests.SignedInSite())
-                Assert.Equal(new[] { "create", "refreshNode" }, Menu(site.Create<Browser>(), "documentTypes", "-1"));
+            var site = DeployApiTests.SignedInSite();
+            Assert.Equal(new[] { "create", "refreshNode" }, Menu(site.Create<Browser>(), "documentTypes", "-1"));
         }
 
         [Fact]
         public void A_local_restore_is_refused_to_a_remote_request_and_to_a_site_with_content()
         {
-            using (var site = DeployApiTests.SignedInSite("umbraco_local_restore"))
-            {
-                var browser = site.Create<Browser>();
-                const string login = "{\"login\":\"deployer\",\"password\":\"secret\"}";
-                browser.RemoteAddress = "192.0.2.10";
-                Assert.Equal(401, browser.Send("POST", "umbraco/api/LocalRestore/PullRemoteContent", login).Status);
-                browser.RemoteAddress = "127.0.0.1";
-                Assert.Equal(400, browser.Send("POST", "umbraco/api/LocalRestore/PullRemoteContent", "{\"login\":\"deployer\",\"password\":\"wrong\"}").Status);
-                Assert.Equal(200, browser.Send("POST", "umbraco/api/LocalRestore/PullRemoteContent", login).Status);
+            var site = DeployApiTests.SignedInSite("umbraco_local_restore");
+            var browser = site.Create<Browser>();
+            const string login = "{\"login\":\"deployer\",\"password\":\"secret\"}";
+            browser.RemoteAddress = "192.0.2.10";
+            Assert.Equal(401, browser.Send("POST", "umbraco/api/LocalRestore/PullRemoteContent", login).Status);
+            browser.RemoteAddress = "127.0.0.1";
+            Assert.Equal(400, browser.Send("POST", "umbraco/api/LocalRestore/PullRemoteContent", "{\"login\":\"deployer\",\"password\":\"wrong\"}").Status);
+            Assert.Equal(200, browser.Send("POST", "umbraco/api/LocalRestore/PullRemoteContent", login).Status);
 
-                DeployApiTests.Post(browser, "umbraco/backoffice/api/Entities/PostSave?type=Content", "{\"Name\":\"Home\"}");
-                Assert.Equal(401, browser.Send("POST", "umbraco/api/LocalRestore/RestoreWebSite", string.Empty).Status);
-            }
+            DeployApiTests.Post(browser, "umbraco/backoffice/api/Entities/PostSave?type=Content", "{\"Name\":\"Home\"}");
+            Assert.Equal(401, browser.Send("POST", "umbraco/api/LocalRestore/RestoreWebSite", string.Empty).Status);
         }
 
         private static string[] Menu(Browser browser, string tree, string id)
