@@ -115,19 +115,10 @@ namespace Umbraco.Core
             }
         }
 
-        protected void Application_BeginRequest(object sender, EventArgs e)
-        {
-            OnBeginRequest(new HttpContextWrapper(Context));
-        }
-
         /// <summary>
         /// Runs between Starting and Started: the web layer maps its routes here.
         /// </summary>
         protected virtual void OnApplicationStarting(ApplicationContext context)
-        {
-        }
-
-        protected virtual void OnBeginRequest(HttpContextBase context)
         {
         }
 

@@ -22,19 +22,14 @@ namespace Umbraco.Core.Services
 
         public void Save(ContentTypeBase contentType, Guid nodeObjectType)
         {
-            var id = _database.ExecuteScalar<int>("SELECT id FROM umbracoNode WHERE uniqueID = @0", contentType.Key);
-            if (id == 0)
+            int id;
+            if (RootNode.Save(_database, contentType.Key, contentType.Name, nodeObjectType, out id))
             {
-                _database.Execute("INSERT INTO umbracoNode (trashed, parentID, nodeUser, level, path, sortOrder, uniqueID, text, nodeObjectType, createDate) VALUES (0, -1, 0, 1, '-1', 0, @0, @1, @2, @3)",
-                    contentType.Key, contentType.Name, nodeObjectType, DateTime.Now);
-                id = _database.ExecuteScalar<int>("SELECT id FROM umbracoNode WHERE uniqueID = @0", contentType.Key);
-                _database.Execute("UPDATE umbracoNode SET path = @0 WHERE id = @1", "-1," + id, id);
                 _database.Execute("INSERT INTO cmsContentType (nodeId, alias, icon, thumbnail, description, isContainer, allowAtRoot) VALUES (@0, @1, @2, @3, @4, @5, @6)",
                     id, contentType.Alias, contentType.Icon, contentType.Thumbnail ?? "folder.png", contentType.Description, contentType.IsContainer, contentType.AllowAtRoot);
             }
             else
             {
-                _database.Execute("UPDATE umbracoNode SET text = @0 WHERE id = @1", contentType.Name, id);
                 _database.Execute("UPDATE cmsContentType SET alias = @0, icon = @1, thumbnail = @2, description = @3, isContainer = @4, allowAtRoot = @5 WHERE nodeId = @6",
                     contentType.Alias, contentType.Icon, contentType.Thumbnail ?? "folder.png", contentType.Description, contentType.IsContainer, contentType.AllowAtRoot, id);
             }

@@ -136,19 +136,11 @@ namespace Umbraco.Core.Services
         public void Save(IDataTypeDefinition dataType)
         {
             var definition = (DataTypeDefinition)dataType;
-            var id = _database.ExecuteScalar<int>("SELECT id FROM umbracoNode WHERE uniqueID = @0", dataType.Key);
-            if (id == 0)
-            {
-                _database.Execute("INSERT INTO umbracoNode (trashed, parentID, nodeUser, level, path, sortOrder, uniqueID, text, nodeObjectType, createDate) VALUES (0, -1, 0, 1, '-1', 0, @0, @1, @2, @3)",
-                    dataType.Key, dataType.Name, NodeObjectType, DateTime.Now);
-                id = _database.ExecuteScalar<int>("SELECT id FROM umbracoNode WHERE uniqueID = @0", dataType.Key);
+            int id;
+            if (RootNode.Save(_database, dataType.Key, dataType.Name, NodeObjectType, out id))
                 _database.Execute("INSERT INTO cmsDataType (nodeId, propertyEditorAlias, dbType) VALUES (@0, @1, @2)", id, dataType.PropertyEditorAlias, definition.DatabaseType ?? "Ntext");
-            }
             else
-            {
-                _database.Execute("UPDATE umbracoNode SET text = @0 WHERE id = @1", dataType.Name, id);
                 _database.Execute("UPDATE cmsDataType SET propertyEditorAlias = @0, dbType = @1 WHERE nodeId = @2", dataType.PropertyEditorAlias, definition.DatabaseType ?? "Ntext", id);
-            }
             dataType.Id = id;
             _database.Execute("DELETE FROM cmsDataTypePreValues WHERE datatypeNodeId = @0", id);
             for (var i = 0; i < definition.Prevalues.Count; i++)
