@@ -65,7 +65,7 @@ namespace Torrinex.Tests
         [Fact]
         public void Pulled_remote_content_is_restored_into_the_site()
         {
-            var site = SignedInSite();
+            var site = SignedInSite(folderName: "Site");
             var browser = site.Create<Browser>();
             var key = Guid.NewGuid();
             var remote = Path.Combine(site.Root, "App_Data", "courier", "remotes", "http___127.0.0.1_8081", "documents");
@@ -75,10 +75,12 @@ namespace Torrinex.Tests
 
             WaitForTask(browser, (string)Post(browser, Api + "PullRemoteContent", null)["id"]);
             Assert.True(File.Exists(site.MapPath("app_data/courier/revisions/_restore/documents/" + key + ".courier")));
+            Assert.True((bool)Get(browser, Api + "Environment")["pendingRestoreAvailable"]);
 
             WaitForTask(browser, (string)Post(browser, Api + "RestoreWebSite", null)["id"]);
             var database = TestDatabase.Fresh().DatabaseContext.Database;
             Assert.Equal("Pulled page", database.ExecuteScalar<string>("SELECT text FROM umbracoNode WHERE uniqueID = @0", key));
+            Assert.False((bool)Get(browser, Api + "Environment")["pendingRestoreAvailable"]);
         }
 
         [Fact]
@@ -96,11 +98,11 @@ namespace Torrinex.Tests
         /// <summary>
         /// A site on a database (the tests' unless named) that has the user deployer.
         /// </summary>
-        internal static Site SignedInSite(string database = TestDatabase.Name)
+        internal static Site SignedInSite(string database = TestDatabase.Name, string folderName = "wwwroot")
         {
             TestDatabase.Fresh();
             TestDatabase.AddUser(TestDatabase.Fresh(database), "deployer", "secret");
-            return Site.Create(configure: config => config.Root.Element("connectionStrings").Element("add").SetAttributeValue("connectionString", TestDatabase.ConnectionString(database)));
+            return Site.Create(folderName, config => config.Root.Element("connectionStrings").Element("add").SetAttributeValue("connectionString", TestDatabase.ConnectionString(database)));
         }
 
         internal static string[] Credentials

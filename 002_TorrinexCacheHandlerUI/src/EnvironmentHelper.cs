@@ -143,7 +143,7 @@ namespace Torrinex.CacheHandler.UI
         {
             if (HttpContext.Current == null) return false;
             var pendingRestoreFolder =
-                new DirectoryInfo(HttpContext.Current.Server.MapPath("~/App_Data/courier/revisions/_restore"));
+                new DirectoryInfo(HttpContext.Current.Server.MapPath("~/app_data/courier/revisions/_restore"));
             // A restore counts as pending only when the _restore folder holds at least one
             // subdirectory; files alone are ignored.
             if (pendingRestoreFolder.Exists && pendingRestoreFolder.EnumerateDirectories().Any())

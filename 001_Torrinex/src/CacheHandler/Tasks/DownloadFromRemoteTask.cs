@@ -97,9 +97,7 @@ namespace Torrinex.CacheHandler.Tasks
             // process all the available providers
             foreach (var provider in providers)
             {
-                // The path is lowercased so it matches the lowercased keys in filesToAdd. This
-                // lets a package already written under another casing be recognised and skipped.
-                var folderPath = System.IO.Path.Combine(_fileSystem.AbsoluteRestoreDataFolderPath, provider.ExtractionDirectory).ToLower();
+                var folderPath = System.IO.Path.Combine(_fileSystem.AbsoluteRestoreDataFolderPath, provider.ExtractionDirectory);
                 System.IO.Directory.CreateDirectory(folderPath);
                 var items = RootItems(provider);
                 ProcessItems(provider, folderPath, items, filesToAdd);
@@ -149,7 +147,7 @@ namespace Torrinex.CacheHandler.Tasks
                     // downloaded, because the dictionary was already cleared.
                     if (provider != null)
                     {
-                        var folderPath = System.IO.Path.Combine(_fileSystem.AbsoluteRestoreDataFolderPath, provider.ExtractionDirectory).ToLower();
+                        var folderPath = System.IO.Path.Combine(_fileSystem.AbsoluteRestoreDataFolderPath, provider.ExtractionDirectory);
                         System.IO.Directory.CreateDirectory(folderPath);
                         foreach (var itemIdBatch in group.Select(x => x.id).InGroupsOf(Umbraco.Courier.Core.Settings.BatchSize))
                         {
@@ -325,10 +323,11 @@ namespace Torrinex.CacheHandler.Tasks
                 // File names come from the sanitized item id, so two packages with the same id
                 // write to the same path.
                 var fileName = Umbraco.Courier.Core.Helpers.IO.SanitizeFileName(item.ItemId.Id) + "." + Umbraco.Courier.Core.Settings.fileExt;
-                var packagePath = System.IO.Path.Combine(folderPath, fileName).ToLower();
-                // If a package path was already written, the item is skipped entirely. That means
-                // its resources and child dependencies are not gathered a second time.
-                if (filesToAdd.ContainsKey(packagePath) == false)
+                var packagePath = System.IO.Path.Combine(folderPath, fileName);
+                // If a package path was already written, under any casing, the item is skipped
+                // entirely. That means its resources and child dependencies are not gathered a
+                // second time.
+                if (filesToAdd.ContainsKey(packagePath.ToLower()) == false)
                 {
                     if (_includeResources)
                     {
