@@ -45,11 +45,12 @@ namespace Torrinex.Tests
                 File.WriteAllText(Path.Combine(fileSystem.AbsoluteBackofficeUserFolder, "jane.courier"),
                     "{\"Name\":\"Jane\",\"Email\":\"jane@example.org\",\"UserType\":\"editor\",\"HashedPasword\":\"legacy\",\"ModernHashedPasword\":\"modern\"}");
                 File.WriteAllText(fileSystem.AbsoluteDeployMarkerPath, string.Empty);
+                // The host opens its database at start, before the first deploy.
+                var database = ApplicationContext.EnsureContext().DatabaseContext.Database;
 
                 new DeployManager(fileSystem, null, true).Deploy();
 
                 TestDatabase.WaitFor(() => File.Exists(fileSystem.AbsoluteDeployCompleteMarkerPath), "deploy-complete");
-                var database = ApplicationContext.EnsureContext().DatabaseContext.Database;
                 TestDatabase.WaitFor(() => database.ExecuteScalar<int>("SELECT COUNT(*) FROM umbracoUser WHERE userEmail = @0", "jane@example.org") == 1, "the imported user");
                 var userId = database.ExecuteScalar<int>("SELECT id FROM umbracoUser WHERE userEmail = @0", "jane@example.org");
                 Assert.Equal("legacy", database.ExecuteScalar<string>("SELECT userPassword FROM umbracoUser WHERE id = @0", userId));
