@@ -1,6 +1,7 @@
-// Stand-in for the CMS host: document, media and member types are kept in the database as well
+// Stand-in for the CMS host: document, media and member types are kept in the database
 // (umbracoNode, cmsContentType, cmsPropertyType), where the persistence provider reads them.
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using Umbraco.Core.Models;
 using Umbraco.Core.Persistence;
@@ -18,6 +19,17 @@ namespace Umbraco.Core.Services
         public ContentTypeStore(Database database)
         {
             _database = database;
+        }
+
+        /// <summary>
+        /// The content types of the node object type, with their property types in their order.
+        /// </summary>
+        public List<T> GetAll<T>(Guid nodeObjectType) where T : ContentTypeBase, new()
+        {
+            var contentTypes = _database.Fetch<T>("SELECT n.id, n.uniqueID AS [Key], n.text AS Name, c.alias, c.icon, c.thumbnail, c.description, c.isContainer, c.allowAtRoot FROM umbracoNode n INNER JOIN cmsContentType c ON c.nodeId = n.id WHERE n.nodeObjectType = @0 ORDER BY n.id", nodeObjectType);
+            foreach (var contentType in contentTypes)
+                contentType.PropertyTypes = _database.Fetch<PropertyType>("SELECT p.UniqueID AS [Key], p.Alias, p.Name, p.Description, p.mandatory, p.sortOrder, d.uniqueID AS DataTypeDefinitionKey FROM cmsPropertyType p LEFT JOIN umbracoNode d ON d.id = p.dataTypeId AND p.dataTypeId > 0 WHERE p.contentTypeId = @0 ORDER BY p.sortOrder", contentType.Id);
+            return contentTypes;
         }
 
         public void Save(ContentTypeBase contentType, Guid nodeObjectType)
@@ -39,12 +51,13 @@ namespace Umbraco.Core.Services
             foreach (var property in contentType.PropertyTypes)
             {
                 var propertyId = _database.ExecuteScalar<int>("SELECT id FROM cmsPropertyType WHERE contentTypeId = @0 AND Alias = @1", id, property.Alias);
+                var dataTypeId = _database.ExecuteScalar<int?>("SELECT id FROM umbracoNode WHERE uniqueID = @0", property.DataTypeDefinitionKey) ?? -1;
                 if (propertyId == 0)
-                    _database.Execute("INSERT INTO cmsPropertyType (dataTypeId, contentTypeId, Alias, Name, sortOrder, mandatory, Description, UniqueID) VALUES (-1, @0, @1, @2, @3, @4, @5, @6)",
-                        id, property.Alias, property.Name, sortOrder, property.Mandatory, property.Description, property.Key);
+                    _database.Execute("INSERT INTO cmsPropertyType (dataTypeId, contentTypeId, Alias, Name, sortOrder, mandatory, Description, UniqueID) VALUES (@7, @0, @1, @2, @3, @4, @5, @6)",
+                        id, property.Alias, property.Name, sortOrder, property.Mandatory, property.Description, property.Key, dataTypeId);
                 else
-                    _database.Execute("UPDATE cmsPropertyType SET Name = @0, sortOrder = @1, mandatory = @2, Description = @3, UniqueID = @4 WHERE id = @5",
-                        property.Name, sortOrder, property.Mandatory, property.Description, property.Key, propertyId);
+                    _database.Execute("UPDATE cmsPropertyType SET Name = @0, sortOrder = @1, mandatory = @2, Description = @3, UniqueID = @4, dataTypeId = @6 WHERE id = @5",
+                        property.Name, sortOrder, property.Mandatory, property.Description, property.Key, propertyId, dataTypeId);
                 sortOrder++;
             }
             var aliases = contentType.PropertyTypes.Select(p => p.Alias).ToList();

@@ -217,8 +217,8 @@ namespace Umbraco.Core.Services
             MediaService = new MediaService(database);
             EntityService = new EntityService(database);
             UserService = new UserService(database);
-            ContentTypeService = new ContentTypeService(database);
             DataTypeService = new DataTypeService(database);
+            ContentTypeService = new ContentTypeService(database);
             LocalizationService = new LocalizationService(database);
             FileService = new FileService();
             MacroService = new MacroService();
@@ -231,8 +231,9 @@ namespace Umbraco.Core.Services
         public MediaService MediaService { get; private set; }
         public EntityService EntityService { get; private set; }
         public UserService UserService { get; private set; }
-        public ContentTypeService ContentTypeService { get; private set; }
+        // Data types first: a data type container is theirs, though ContentTypeService takes any container.
         public DataTypeService DataTypeService { get; private set; }
+        public ContentTypeService ContentTypeService { get; private set; }
         public LocalizationService LocalizationService { get; private set; }
         public FileService FileService { get; private set; }
         public MacroService MacroService { get; private set; }

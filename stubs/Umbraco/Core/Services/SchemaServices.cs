@@ -1,42 +1,74 @@
-// Stand-in for the CMS host: the schema services keep their entities in memory, or in the database
-// where the persistence provider reads them too; each Save and Delete raises the static event that a
-// real host raises, with the entity in the event args.
+// Stand-in for the CMS host: the schema services keep their entities in the database where the
+// persistence provider reads them too, the others in one file under the site's App_Data; each Save
+// and Delete raises the static event that a real host raises, with the entity in the event args.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using Newtonsoft.Json;
 using Umbraco.Core.Events;
+using Umbraco.Core.IO;
 using Umbraco.Core.Models;
 using Umbraco.Core.Models.EntityBase;
 using Umbraco.Core.Persistence;
+using File = System.IO.File;
 
 namespace Umbraco.Core.Services
 {
+    /// <summary>
+    /// Holds a service's entities in memory and, for every service together, in one file under the
+    /// site's App_Data, from which they are read again at the next start.
+    /// </summary>
     public abstract class MemoryService
     {
-        private static int _nextId = 1000;
-        private readonly List<IEntity> _entities = new List<IEntity>();
+        private static readonly string HeldPath = IOHelper.MapPath("~/App_Data/HostEntities.json");
+        private static readonly JsonSerializerSettings HeldSettings = new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.Auto, Formatting = Formatting.Indented };
+        private static readonly Dictionary<string, List<IEntity>> Held = File.Exists(HeldPath)
+            ? JsonConvert.DeserializeObject<Dictionary<string, List<IEntity>>>(File.ReadAllText(HeldPath), HeldSettings)
+            : new Dictionary<string, List<IEntity>>();
+        private static int _nextId = Held.Values.SelectMany(x => x).Select(x => x.Id).Concat(new[] { 1000 }).Max();
+        private readonly List<IEntity> _entities;
+
+        protected MemoryService()
+        {
+            lock (Held)
+            {
+                if (!Held.TryGetValue(GetType().Name, out _entities))
+                    Held[GetType().Name] = _entities = new List<IEntity>();
+            }
+        }
 
         public virtual IEnumerable<IEntity> GetAll()
         {
-            lock (_entities)
+            lock (Held)
                 return _entities.ToList();
         }
 
         protected void Store(IEntity entity)
         {
-            lock (_entities)
+            lock (Held)
             {
                 if (entity.Id == 0)
-                    entity.Id = System.Threading.Interlocked.Increment(ref _nextId);
+                    entity.Id = ++_nextId;
                 _entities.RemoveAll(x => x.Key == entity.Key);
                 _entities.Add(entity);
+                Write();
             }
         }
 
         protected void Remove(IEntity entity)
         {
-            lock (_entities)
+            lock (Held)
+            {
                 _entities.RemoveAll(x => x.Key == entity.Key);
+                Write();
+            }
+        }
+
+        private static void Write()
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(HeldPath));
+            File.WriteAllText(HeldPath, JsonConvert.SerializeObject(Held, HeldSettings));
         }
 
         protected static IEnumerable<T> One<T>(T entity)
@@ -45,6 +77,9 @@ namespace Umbraco.Core.Services
         }
     }
 
+    /// <summary>
+    /// Document and media types live in the database; their containers in memory.
+    /// </summary>
     public class ContentTypeService : MemoryService
     {
         private readonly ContentTypeStore _store;
@@ -63,31 +98,32 @@ namespace Umbraco.Core.Services
         public static event TypedEventHandler<ContentTypeService, DeleteEventArgs<EntityContainer>> DeletedContentTypeContainer;
         public static event TypedEventHandler<ContentTypeService, DeleteEventArgs<EntityContainer>> DeletedMediaTypeContainer;
 
+        public override IEnumerable<IEntity> GetAll()
+        {
+            return base.GetAll().Concat(_store.GetAll<ContentType>(ContentTypeStore.DocumentType)).Concat(_store.GetAll<MediaType>(ContentTypeStore.MediaType));
+        }
+
         public void Save(IContentType contentType)
         {
             _store.Save((ContentTypeBase)contentType, ContentTypeStore.DocumentType);
-            Store(contentType);
             SavedContentType?.Invoke(this, new SaveEventArgs<IContentType>(One(contentType)));
         }
 
         public void Delete(IContentType contentType)
         {
             _store.Delete((ContentTypeBase)contentType);
-            Remove(contentType);
             DeletedContentType?.Invoke(this, new DeleteEventArgs<IContentType>(One(contentType)));
         }
 
         public void Save(IMediaType mediaType)
         {
             _store.Save((ContentTypeBase)mediaType, ContentTypeStore.MediaType);
-            Store(mediaType);
             SavedMediaType?.Invoke(this, new SaveEventArgs<IMediaType>(One(mediaType)));
         }
 
         public void Delete(IMediaType mediaType)
         {
             _store.Delete((ContentTypeBase)mediaType);
-            Remove(mediaType);
             DeletedMediaType?.Invoke(this, new DeleteEventArgs<IMediaType>(One(mediaType)));
         }
 
@@ -157,13 +193,13 @@ namespace Umbraco.Core.Services
             Deleted?.Invoke(this, new DeleteEventArgs<IDataTypeDefinition>(One(dataType)));
         }
 
-        public void SaveContainer(EntityContainer container)
+        public void SaveContainer(DataTypeContainer container)
         {
             Store(container);
             SavedContainer?.Invoke(this, new SaveEventArgs<EntityContainer>(One(container)));
         }
 
-        public void DeleteContainer(EntityContainer container)
+        public void DeleteContainer(DataTypeContainer container)
         {
             Remove(container);
             DeletedContainer?.Invoke(this, new DeleteEventArgs<EntityContainer>(One(container)));
@@ -327,6 +363,9 @@ namespace Umbraco.Core.Services
         }
     }
 
+    /// <summary>
+    /// Member types live in the database.
+    /// </summary>
     public class MemberTypeService : MemoryService
     {
         private readonly ContentTypeStore _store;
@@ -339,17 +378,20 @@ namespace Umbraco.Core.Services
         public static event TypedEventHandler<MemberTypeService, SaveEventArgs<IMemberType>> Saved;
         public static event TypedEventHandler<MemberTypeService, DeleteEventArgs<IMemberType>> Deleted;
 
+        public override IEnumerable<IEntity> GetAll()
+        {
+            return _store.GetAll<MemberType>(ContentTypeStore.MemberType);
+        }
+
         public void Save(IMemberType memberType)
         {
             _store.Save((ContentTypeBase)memberType, ContentTypeStore.MemberType);
-            Store(memberType);
             Saved?.Invoke(this, new SaveEventArgs<IMemberType>(One(memberType)));
         }
 
         public void Delete(IMemberType memberType)
         {
             _store.Delete((ContentTypeBase)memberType);
-            Remove(memberType);
             Deleted?.Invoke(this, new DeleteEventArgs<IMemberType>(One(memberType)));
         }
     }
