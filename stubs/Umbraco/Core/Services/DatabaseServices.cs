@@ -217,8 +217,8 @@ namespace Umbraco.Core.Services
             MediaService = new MediaService(database);
             EntityService = new EntityService(database);
             UserService = new UserService(database);
-            DataTypeService = new DataTypeService(database);
             ContentTypeService = new ContentTypeService(database);
+            DataTypeService = new DataTypeService(database);
             LocalizationService = new LocalizationService(database);
             FileService = new FileService();
             MacroService = new MacroService();
