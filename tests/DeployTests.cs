@@ -41,6 +41,8 @@ namespace Torrinex.Tests
                 var fileSystem = new FileSystem(AppDomain.CurrentDomain.BaseDirectory);
                 var key = Guid.NewGuid();
                 WriteItem(fileSystem, "documenttypes", new DocumentType { ItemId = new ItemIdentifier(key.ToString(), ItemProviderIds.documentTypeItemProviderGuid), Name = "News", Alias = "news", UniqueId = key });
+                var twin = Guid.NewGuid();
+                WriteItem(fileSystem, "documenttypes", new DocumentType { ItemId = new ItemIdentifier(twin.ToString(), ItemProviderIds.documentTypeItemProviderGuid), Name = "News", Alias = "news", UniqueId = twin });
                 Directory.CreateDirectory(fileSystem.AbsoluteBackofficeUserFolder);
                 File.WriteAllText(Path.Combine(fileSystem.AbsoluteBackofficeUserFolder, "jane.courier"),
                     "{\"Name\":\"Jane\",\"Email\":\"jane@example.org\",\"UserType\":\"editor\",\"HashedPasword\":\"legacy\",\"ModernHashedPasword\":\"modern\"}");
@@ -48,7 +50,12 @@ namespace Torrinex.Tests
                 // The host opens its database at start, before the first deploy.
                 var database = ApplicationContext.EnsureContext().DatabaseContext.Database;
 
-                new DeployManager(fileSystem, null, true).Deploy();
+                var deployManager = new DeployManager(fileSystem, null, true);
+                // A deploy refused for duplicate aliases leaves the way open for the next one.
+                Assert.Throws<InvalidDataException>(() => deployManager.Deploy());
+                File.Delete(Path.Combine(fileSystem.AbsoluteCacheDataFolderPath, "documenttypes", twin + ".courier"));
+                File.WriteAllText(fileSystem.AbsoluteDeployMarkerPath, string.Empty);
+                deployManager.Deploy();
 
                 TestDatabase.WaitFor(() => File.Exists(fileSystem.AbsoluteDeployCompleteMarkerPath), "deploy-complete");
                 TestDatabase.WaitFor(() => database.ExecuteScalar<int>("SELECT COUNT(*) FROM umbracoUser WHERE userEmail = @0", "jane@example.org") == 1, "the imported user");

@@ -70,6 +70,8 @@ namespace Torrinex.Tests
         {
             var exception = Assert.Throws<DirectoryNotFoundException>(() => new MessagingService().Initialize("site-one"));
             Assert.Contains("No wwwroot folder", exception.Message);
+            // A site with no identifier is not initialized, so no folder is looked for.
+            Assert.Null(Record.Exception(() => new MessagingService().Initialize(null)));
         }
 
         /// <summary>

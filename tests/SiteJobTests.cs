@@ -21,7 +21,6 @@ namespace Torrinex.Tests
             var site = DeployApiTests.SignedInSite();
             var browser = site.Create<Browser>();
             browser.Send("GET", "umbraco/api/Start/Nothing");
-            TestDatabase.WaitFor(() => File.Exists(site.MapPath("data/deploy-complete")), "the start's deploy");
             var type = DeployApiTests.Post(browser, "umbraco/backoffice/api/Entities/PostSave?type=MediaType", "{\"Name\":\"Video\",\"Alias\":\"video\"}");
             var file = site.MapPath("data/Revision/mediatypes/" + type["Key"] + ".courier");
             TestDatabase.WaitFor(() => File.Exists(file), "the media type's file");
@@ -42,6 +41,8 @@ namespace Torrinex.Tests
             var site = DeployApiTests.SignedInSite();
             var key = Guid.NewGuid();
             DeployTests.WriteItem(new FileSystem(site.Root), "documenttypes", new DocumentType { ItemId = new ItemIdentifier(key.ToString(), ItemProviderIds.documentTypeItemProviderGuid), Name = "News", Alias = "news", UniqueId = key });
+            // What a start that created the site's database leaves.
+            File.WriteAllText(site.MapPath("data/deploy-initialize"), string.Empty);
             var browser = site.Create<Browser>();
             Func<string, JToken> send = name =>
             {

@@ -2,6 +2,7 @@ using System;
 using System.Configuration;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Xml.Linq;
 using Torrinex.CacheHandler.Managers;
 using Umbraco.Core.Persistence;
@@ -37,6 +38,26 @@ namespace Torrinex.Tests
             Assert.Equal("System.Data.SqlServerCe.4.0|jane@example.org:legacy:8", site.Create<LocalStart>().Run());
             Assert.False(File.Exists(site.MapPath("data/deploy-initialize")));
             Assert.Equal(written, File.GetLastWriteTimeUtc(site.MapPath("App_Data/Umbraco.sdf")));
+
+            // A site on a database server gets no data file and no full deploy.
+            var served = Site.Create("served");
+            served.Create<LocalStart>().Start();
+            Assert.False(File.Exists(served.MapPath("App_Data/Umbraco.sdf")));
+            Assert.False(File.Exists(served.MapPath("data/deploy-initialize")));
+
+            // The deploy-database marker creates the data file, also with no version setting.
+            var marked = Site.Create("marked", config =>
+            {
+                var dsn = config.Root.Element("connectionStrings").Element("add");
+                dsn.SetAttributeValue("connectionString", "Server=;Database=;User ID=;Password=");
+                dsn.SetAttributeValue("providerName", "System.Data.SqlClient");
+                config.Root.Element("appSettings").Elements("add").Single(a => (string)a.Attribute("key") == "umbracoConfigurationStatus").Remove();
+            });
+            Directory.CreateDirectory(marked.MapPath("data"));
+            File.WriteAllText(marked.MapPath("data/deploy-database"), string.Empty);
+            marked.Create<LocalStart>().Initialize();
+            Assert.True(File.Exists(marked.MapPath("App_Data/Umbraco.sdf")));
+            Assert.True(File.Exists(marked.MapPath("data/deploy-initialize")));
         }
 
         /// <summary>
@@ -52,6 +73,17 @@ namespace Torrinex.Tests
                 var database = new Database(settings.ConnectionString, settings.ProviderName);
                 var users = database.Fetch<string>("SELECT userEmail || ':' || userPassword || ':' || (SELECT COUNT(*) FROM umbracoUser2app WHERE [user] = u.id) FROM umbracoUser u WHERE id > 0");
                 return settings.ProviderName + "|" + string.Join(",", users);
+            }
+
+            public void Start()
+            {
+                ActivationManager.Run();
+            }
+
+            public void Initialize()
+            {
+                typeof(ActivationManager).GetMethod("ApplicationInitialized", BindingFlags.Instance | BindingFlags.NonPublic)
+                    .Invoke(new ActivationManager(), new object[] { null, null });
             }
         }
     }

@@ -19,8 +19,8 @@ namespace Torrinex.CacheHandler
         public static void RegenerateEverything(IFileSystem fileSystem)
         {
             LogManager.Info("Triggered regen-all");
-            // Any failure stops the whole rebuild and is only logged, so providers after the
-            // failing one are not processed.
+            // Any failure stops the whole rebuild, so providers after the failing one are not
+            // processed; it is logged and passed on to the caller.
             try
             {
                 LogManager.Info("Deleting " + fileSystem.AbsoluteCacheDataFolderPath);
@@ -42,6 +42,7 @@ namespace Torrinex.CacheHandler
             catch ( Exception e )
             {
                 LogManager.Error(e);
+                throw;
             }
         }
 

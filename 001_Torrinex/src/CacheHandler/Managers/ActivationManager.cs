@@ -96,10 +96,7 @@ namespace Torrinex.CacheHandler.Managers
                     var connectionStringDetails = ConfigurationManager.ConnectionStrings[UmbracoConnectionStringName];
                     if (connectionStringDetails.ProviderName.Equals(SqlServerProviderName) && connectionStringDetails.ConnectionString.Equals(EmptyConnectionString))
                     {
-                        var umbracoVersionStr = ConfigurationManager.AppSettings["umbracoConfigurationStatus"];
-                        // This throws if umbracoConfigurationStatus is missing or has a suffix
-                        // such as "-beta". GetVersionFromConfig, by contrast, strips the suffix.
-                        var umbracoVersion = new Version(umbracoVersionStr);
+                        var umbracoVersion = GetVersionFromConfig();
 
                         CourierLogHelper.Info<ActivationManager>("ApplicationInitialized :: Creating Sql CE database");
                         if (EnsureSqlCeDatabase(SqlCeConnectionString(baseDirectory), SqlCeProviderName, baseDirectory, umbracoVersion))
@@ -334,10 +331,10 @@ namespace Torrinex.CacheHandler.Managers
                             SetConnectionStringData(connectionStringDetails, sqlCeConnectionString, SqlCeProviderName);
                         }
 
-                        // The database is created only when its .sdf file does not exist yet. When
-                        // it is created, deploy-initialize is written so the next stage runs a
-                        // full deploy.
-                        if (EnsureSqlCeDatabase(sqlCeConnectionString, SqlCeProviderName, baseDirectory, umbracoVersion))
+                        // The database is created only for a SQL CE connection string and when its
+                        // .sdf file does not exist yet. When it is created, deploy-initialize is
+                        // written so the next stage runs a full deploy.
+                        if (connectionStringDetails.ProviderName.Equals(SqlCeProviderName) && EnsureSqlCeDatabase(sqlCeConnectionString, SqlCeProviderName, baseDirectory, umbracoVersion))
                         {
                             CourierLogHelper.Info<ActivationManager>("Run :: Creating Sql CE database");
                             CreateMarkerFile(baseDirectory, InitializeMarker);
@@ -590,7 +587,7 @@ namespace Torrinex.CacheHandler.Managers
             var dirInfo = new DirectoryInfo(currentDirectory);
 
             // could not find git directory all the way down to the root of the volume, so just exit
-            if (dirInfo.Parent == null || dirInfo.Parent == dirInfo.Root)
+            if (dirInfo.Parent == null || dirInfo.Parent.FullName == dirInfo.Root.FullName)
             {
                 return string.Empty;
             }

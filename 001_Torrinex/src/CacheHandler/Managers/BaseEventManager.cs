@@ -191,6 +191,12 @@ namespace Torrinex.CacheHandler.Managers
             {
                 foreach (var id in ids)
                 {
+                    // An id already packaged as a child of an earlier one is not packaged again.
+                    if (itemsCached.Any(x => x.Key.ItemId == id))
+                    {
+                        continue;
+                    }
+
                     var itemProvider = ItemProviderCollection.Instance.GetProvider(id.ProviderId, ctx);
                     // The stale cached copy is removed before the item is packaged again from the
                     // repository.

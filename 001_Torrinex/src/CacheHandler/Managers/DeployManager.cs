@@ -206,9 +206,21 @@ namespace Torrinex.CacheHandler.Managers
                         //Delete the marker _file
                         _markerHelper.RemoveDeployMarker();
 
-                        _courierFileValidation.CheckForDuplicateAliases();
+                        try
+                        {
+                            _courierFileValidation.CheckForDuplicateAliases();
 
-                        Run();
+                            Run();
+                        }
+                        catch
+                        {
+                            // A run that could not start turns the watcher back on and clears the
+                            // flag, so that the next deploy marker can start one.
+                            _watcher.EnableRaisingEvents = true;
+                            _running = false;
+                            _runningTasks = null;
+                            throw;
+                        }
                     }
                 }
             }

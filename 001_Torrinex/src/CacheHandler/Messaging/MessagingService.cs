@@ -37,9 +37,8 @@ namespace Torrinex.CacheHandler.Messaging
         /// </summary>
         public void Initialize(string siteIdentifier)
         {
-            // Returns early once an identifier is already set, so only the first call configures
-            // and starts the bus.
-            if (string.IsNullOrEmpty(_siteIdentifier) == false)
+            // Returns early when the site has no identifier; the bus is then not started.
+            if (string.IsNullOrEmpty(siteIdentifier))
             {
                 CourierLogHelper.Warn<MessagingService>("MessagingService could NOT be initialized, because website could not be identified.");
                 return;

@@ -163,7 +163,7 @@ namespace Torrinex.CacheHandler.Tasks
                             // added in the meantime.
                             var current = CompletedRevisionItems;
                             var addedItems = ProcessItemIds(folderPath, itemIds, filesToAdd);
-                            UpdateMessage(null, (total, completed) => current + addedItems);
+                            UpdateMessage(null, (total, completed) => current + addedItems - completed);
                         }
                     }
                 }
@@ -222,7 +222,7 @@ namespace Torrinex.CacheHandler.Tasks
                     {
                         var current = CompletedRevisionItems;
                         var addedItems = ProcessItemIds(folderPath, itemIdBatch.ToArray(), filesToAdd);
-                        UpdateMessage(null, (total, completed) => current + addedItems);
+                        UpdateMessage(null, (total, completed) => current + addedItems - completed);
                     }
                 }
                 catch (Exception e)

@@ -89,17 +89,17 @@ namespace Torrinex.CacheHandler.Tasks
                 revision.Context.Events.EventQueueExecuting += Events_EventQueueExecuting;
                 revision.Context.Events.EventExecuting += Events_EventExecuting;
                                 
-                CurrentActivity = "Populating graph, please wait";
-                // The graph must be populated before TotalRevisionItems is read from it, and the
-                // ignored lists and filter are assigned afterwards so they apply to extraction
-                // rather than to building the graph.
-                revision.PopulateGraph();
-
                 //Assign the ignored items list
                 revision.IgnoredItems = IgnoredItems;
                 revision.IgnoredResources = IgnoredResources;
 
                 revision.Filter = this.Filter;
+
+                CurrentActivity = "Populating graph, please wait";
+                // The graph must be populated before TotalRevisionItems is read from it, and after
+                // the ignored lists and filter are assigned, so that it leaves out what they
+                // exclude.
+                revision.PopulateGraph();
 
                 TotalRevisionItems = revision.ExtractionGraph.CountUnique();
 

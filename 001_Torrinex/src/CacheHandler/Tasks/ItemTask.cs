@@ -100,9 +100,8 @@ namespace Torrinex.CacheHandler.Tasks
                         var oldPath = Path.Combine(path, oldFilename);
                         if (File.Exists(oldPath))
                         {
-                            // The legacy file is only deleted on disk and is not added to the
-                            // removal request.
                             File.Delete(oldPath);
+                            filesToRemove.Add(oldPath);
                         }
                     }
                 }
