@@ -21,17 +21,22 @@ namespace Torrinex.Tests
             var local = new CourierWebserviceRepositoryProvider(context, 0, "http://127.0.0.1:9001/" + run);
             var remote = new CourierWebserviceRepositoryProvider(context, 0, "http://127.0.0.1:9002/" + run);
             var dataType = new ItemIdentifier(Guid.NewGuid().ToString(), ItemProviderIds.dataTypeItemProviderGuid);
-            local.Extract(new DataType { ItemId = dataType, Name = "Colours", PropertyEditorAlias = "Umbraco.ColorPicker", Prevalues = { new DataTypePrevalue { Value = "red" } } });
-            remote.Extract(new DataType { ItemId = dataType, Name = "Colours", PropertyEditorAlias = "Umbraco.DropDown", Prevalues = { new DataTypePrevalue { Value = "red" }, new DataTypePrevalue { Value = "blue", SortOrder = 1 } } });
+            var saved = new DateTime(2026, 1, 2, 3, 4, 5);
+            local.Extract(new DataType { ItemId = dataType, TimeStamp = saved, Name = "Colours", PropertyEditorAlias = "Umbraco.ColorPicker", Prevalues = { new DataTypePrevalue { Value = "red" } } });
+            remote.Extract(new DataType { ItemId = dataType, TimeStamp = saved.AddSeconds(125), Name = "Colours", PropertyEditorAlias = "Umbraco.DropDown", Prevalues = { new DataTypePrevalue { Value = "red" }, new DataTypePrevalue { Value = "blue", SortOrder = 1 } } });
             var documentType = new ItemIdentifier(Guid.NewGuid().ToString(), ItemProviderIds.documentTypeItemProviderGuid);
             var title = Guid.NewGuid();
-            local.Extract(new DocumentType { ItemId = documentType, Name = "Page", Alias = "page", Properties = { new ContentTypeProperty { UniqueId = title, Name = "Title", Alias = "title" }, new ContentTypeProperty { UniqueId = Guid.NewGuid(), Name = "Body", Alias = "body" } } });
-            remote.Extract(new DocumentType { ItemId = documentType, Name = "Page", Alias = "webPage", Properties = { new ContentTypeProperty { UniqueId = title, Name = "Title", Alias = "heading" } } });
+            local.Extract(new DocumentType { ItemId = documentType, TimeStamp = saved, Name = "Page", Alias = "page", Properties = { new ContentTypeProperty { UniqueId = title, Name = "Title", Alias = "title" }, new ContentTypeProperty { UniqueId = Guid.NewGuid(), Name = "Body", Alias = "body" } } });
+            remote.Extract(new DocumentType { ItemId = documentType, TimeStamp = saved.AddHours(1), Name = "Page", Alias = "webPage", Properties = { new ContentTypeProperty { UniqueId = title, Name = "Title", Alias = "heading" } } });
             var folder = TempFolder.Create();
             var compare = new CompareHelper(context, remote, local, folder);
 
-            Assert.Equal(new[] { "PropertyEditorAlias", "Prevalues", "Configuration" }, compare.Compare(dataType, "Colours").Issues.Select(i => i.Property));
-            var issues = compare.Compare(documentType, "Page").Issues.ToList();
+            var dataTypeReport = compare.Compare(dataType, "Colours");
+            Assert.Equal(new[] { "PropertyEditorAlias", "Prevalues", "Configuration" }, dataTypeReport.Issues.Select(i => i.Property));
+            Assert.Equal(125, dataTypeReport.TimeSpan);
+            var documentTypeReport = compare.Compare(documentType, "Page");
+            Assert.Equal(3600, documentTypeReport.TimeSpan);
+            var issues = documentTypeReport.Issues.ToList();
             Assert.Equal(new[] { "Alias", "Alias", null }, issues.Select(i => i.Property));
             Assert.Equal("The 'Body' field is missing", issues[2].Title);
             Assert.Null(compare.Compare(new ItemIdentifier("x", ItemProviderIds.templateItemProviderGuid), "Home").Issues);

@@ -110,14 +110,13 @@ namespace Torrinex.CacheHandler.UI
         }
 
         /// <summary>
-        /// TimeSpan takes only the Seconds component of the difference. A 2-minute-5-second gap
-        /// gives 5, not 125.
+        /// TimeSpan is the whole difference in seconds. A 2-minute-5-second gap gives 125.
         /// </summary>
         private ItemCompareReport CompareDataTypes(DataType local, DataType remote)
         {
             var report = new ItemCompareReport(local.ItemId, local.Name) 
             { 
-                TimeSpan = remote.TimeStamp.Subtract(local.TimeStamp).Seconds 
+                TimeSpan = (int)remote.TimeStamp.Subtract(local.TimeStamp).TotalSeconds 
             };
 
             var issues = new List<ItemCompareIssue>();
@@ -131,11 +130,10 @@ namespace Torrinex.CacheHandler.UI
                 "Number of datatype pre-values are different",
                 "Local has " + local.Prevalues.Count + ", remote website has " + remote.Prevalues.Count);
             // Values are sorted by SortOrder, then Alias, so ordering in the packages does not
-            // matter. They are joined with no separator, so values "ab","c" and "a","bc" compare
-            // equal.
+            // matter. They are joined with a line break, so values "ab","c" and "a","bc" differ.
             CompareValue(
-                string.Join("", local.Prevalues.OrderBy(x => x.SortOrder).ThenBy(x => x.Alias).Select(x => x.Value)).Trim(),
-                string.Join("", remote.Prevalues.OrderBy(x => x.SortOrder).ThenBy(x => x.Alias).Select(x => x.Value)).Trim(),
+                string.Join("\n", local.Prevalues.OrderBy(x => x.SortOrder).ThenBy(x => x.Alias).Select(x => x.Value)).Trim(),
+                string.Join("\n", remote.Prevalues.OrderBy(x => x.SortOrder).ThenBy(x => x.Alias).Select(x => x.Value)).Trim(),
                 issues, "Configuration",
                 "Datatype configuration has changed",
                 "The configuration on local is different from the configuration on the remote website");
@@ -154,7 +152,7 @@ namespace Torrinex.CacheHandler.UI
         {
             var report = new ItemCompareReport(local.ItemId, local.Name)
             {
-                TimeSpan = remote.TimeStamp.Subtract(local.TimeStamp).Seconds
+                TimeSpan = (int)remote.TimeStamp.Subtract(local.TimeStamp).TotalSeconds
             };
 
             issues = new List<ItemCompareIssue>();
@@ -171,7 +169,7 @@ namespace Torrinex.CacheHandler.UI
             // String.Join uses each element's ToString. If those are type names rather than
             // values, differing contents would compare equal. Order matters, so the same set in a
             // different order counts as changed.
-            CompareValue(string.Join(",", local.AllowedChildContentTypes), string.Join(",", remote.AllowedChildContentTypes), issues, "MasterContentTypes",
+            CompareValue(string.Join(",", local.AllowedChildContentTypes), string.Join(",", remote.AllowedChildContentTypes), issues, "AllowedChildContentTypes",
                 "Allowed Content types are different",
                 "The remote website allow a different collection of child content types");
 
@@ -262,7 +260,7 @@ namespace Torrinex.CacheHandler.UI
                         "The '" + contentTypeProperty.Name + "' field's alias is different",
                         "The remote website uses a different alias for the '" + contentTypeProperty.Name + "' field");
 
-                    CompareValue(contentTypeProperty.Description, remoteProperty.Description, issues, "Name",
+                    CompareValue(contentTypeProperty.Description, remoteProperty.Description, issues, "Description",
                         "The '" + contentTypeProperty.Name + "' field's description is different",
                         "The remote website uses a different description for the '" + contentTypeProperty.Name + "' field");
 
@@ -270,15 +268,15 @@ namespace Torrinex.CacheHandler.UI
                         "The '" + contentTypeProperty.Name + "' field's tab is different",
                         "The remote website has the '" + contentTypeProperty.Name + "' field on a different tab");
 
-                    CompareValue(contentTypeProperty.SortOrder, remoteProperty.SortOrder, issues, "Name",
+                    CompareValue(contentTypeProperty.SortOrder, remoteProperty.SortOrder, issues, "SortOrder",
                         "The '" + contentTypeProperty.Name + "' field's sort order is different",
                         "The remote website has a different sort order for the '" + contentTypeProperty.Name + "' field");
 
-                    CompareValue(contentTypeProperty.Validation, remoteProperty.Validation, issues, "Name",
+                    CompareValue(contentTypeProperty.Validation, remoteProperty.Validation, issues, "Validation",
                         "The '" + contentTypeProperty.Name + "' field's validation setting is different",
                         "The remote website uses a different regular expression for validating the '" + contentTypeProperty.Name + "' field");
 
-                    CompareValue(contentTypeProperty.Mandatory, remoteProperty.Mandatory, issues, "Name",
+                    CompareValue(contentTypeProperty.Mandatory, remoteProperty.Mandatory, issues, "Mandatory",
                         "The '" + contentTypeProperty.Name + "' field's mandatory setting is different",
                         "The remote website uses a different mandatory validation on the '" + contentTypeProperty.Name + "' field");
                 }

@@ -27,7 +27,8 @@ namespace Torrinex.CacheHandler.UI.Tree
             var treeType = sender.TreeAlias;
             // When the sender has no alias, the TreeType query string is used instead.
             if (string.IsNullOrEmpty(treeType)) treeType = e.QueryStrings.Get("TreeType");
-            if (contentTrees.Contains(treeType))
+            // A menu that already holds these items, from TreeIntergration, is left alone.
+            if (contentTrees.Contains(treeType) && !e.Menu.Items.Any(i => i.Name == "Queue for transfer" || i.Name == "Restore"))
             {
                 var envHelper = new EnvironmentHelper(HttpContext.Current.Request.Url.Authority);
                 // "Queue for transfer" is offered only when there is a next environment to

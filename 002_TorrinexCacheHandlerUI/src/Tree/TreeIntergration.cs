@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Web;
 using Torrinex.CacheHandler;
 using Umbraco.Core;
 using Umbraco.Core.Events;
@@ -31,8 +32,8 @@ namespace Torrinex.CacheHandler.UI.Tree
 
             // Only the content and media trees get these items, and the comparison is
             // case-sensitive, so an alias arriving from the query string in another casing adds
-            // nothing.
-            if (cpTreeAliases.Contains(treeAlias))
+            // nothing. A menu that already holds these items, from TreeIntegration, is left alone.
+            if (cpTreeAliases.Contains(treeAlias) && !e.Menu.Items.Any(i => i.Name == "Queue for transfer" || i.Name == "Restore"))
             {
                 var queueItem = new MenuItem();
                 queueItem.Name = "Queue for transfer";
@@ -41,7 +42,9 @@ namespace Torrinex.CacheHandler.UI.Tree
                 // The dialog path is relative to the back office and must match the deploy
                 // plugin's view location.
                 queueItem.LaunchDialogView("../app_plugins/deploy/views/queue.html", "Queue for transfer");
-                e.Menu.Items.Add(queueItem);
+                // Offered only when there is a next environment to transfer to.
+                if (new EnvironmentHelper(HttpContext.Current.Request.Url.Authority).GetNextEnvironment() != null)
+                    e.Menu.Items.Add(queueItem);
 
                 //The root of a tree also gets a restore menu item.
                 if (e.NodeId == "-1")
