@@ -38,10 +38,13 @@ namespace Torrinex.Tests
             Assert.Equal("Umbraco.ColorPicker", Database.ExecuteScalar<string>("SELECT propertyEditorAlias FROM cmsDataType WHERE nodeId = @0", nodeId));
             Assert.Equal(new[] { "red:0", "green:1" }, Prevalues(nodeId));
 
-            Persist(DataType(key, "Colours", "green", "blue"));
+            // A second unit of work in the same session is committed too.
+            var sizes = Guid.NewGuid();
+            Persist(DataType(key, "Colours", "green", "blue"), DataType(sizes, "Sizes", "small"));
 
             Assert.Equal(new[] { "green:0", "blue:1" }, Prevalues(nodeId));
             Assert.Equal(1, Database.ExecuteScalar<int>("SELECT COUNT(*) FROM cmsDataType WHERE nodeId = @0", nodeId));
+            Assert.Equal(1, Database.ExecuteScalar<int>("SELECT COUNT(*) FROM umbracoNode WHERE uniqueID = @0", sizes));
         }
 
         [Fact]
@@ -136,13 +139,19 @@ namespace Torrinex.Tests
             return dataType;
         }
 
-        private static void Persist(DataType dataType)
+        /// <summary>
+        /// Each data type in a transaction of its own, all in one session.
+        /// </summary>
+        private static void Persist(params DataType[] dataTypes)
         {
             var provider = Provider;
             provider.OpenSession("test");
-            provider.BeginTransaction("test");
-            provider.GetCrudForType(typeof(DataType)).PersistItem(dataType);
-            provider.CommitTransaction("test");
+            foreach (var dataType in dataTypes)
+            {
+                provider.BeginTransaction("test");
+                provider.GetCrudForType(typeof(DataType)).PersistItem(dataType);
+                provider.CommitTransaction("test");
+            }
             provider.CloseSession("test");
         }
 

@@ -168,11 +168,13 @@ namespace Umbraco.Courier.Persistence.V6.NHibernate
 		/// <param name="key"></param>
 		public override void CommitTransaction(string key)
 		{
-			// Does nothing when no transaction was begun. The field is not cleared after commit,
-			// so BeginTransaction will not start a new one until CloseSession runs.
+			// Does nothing when no transaction was begun. The field is cleared after commit, so
+			// the next BeginTransaction starts a new one in the same session.
 			if (m_transaction != null)
 			{
 				m_transaction.Commit();
+				m_transaction.Dispose();
+				m_transaction = null;
 			}
 		}
 		/// <summary>
@@ -249,7 +251,8 @@ namespace Umbraco.Courier.Persistence.V6.NHibernate
 		{
 			// Drops the data type list cached in DataTypeHelper so entries loaded in an earlier
 			// session are not reused.
-			NHibernate.Helpers.DataTypeHelper._dtList.Clear();
+			lock (NHibernate.Helpers.DataTypeHelper._dtList)
+				NHibernate.Helpers.DataTypeHelper._dtList.Clear();
 		}
 
 		private readonly Helpers.MemberTypeHelper m_memberTypeHelper = new Helpers.MemberTypeHelper();

@@ -365,10 +365,10 @@ namespace Umbraco.Courier.Persistence.V6.NHibernate
             var types = TypeFinder.FindClassesOfType<ItemCrud>(false, false);
             foreach (var type in types)
             {
-                var attrs = type.GetCustomAttributes(false);
+                var attrs = type.GetCustomAttributes(typeof(ItemCrudAttribute), false);
 
-                // Only the first custom attribute is checked. An ItemCrudAttribute that appears
-                // later on the type is not seen.
+                // Only the type's item-crud attributes are read, whatever other attributes it
+                // carries.
                 if (attrs.Length > 0 && attrs[0] is ItemCrudAttribute)
                 {
                     var attr = (ItemCrudAttribute)attrs[0];

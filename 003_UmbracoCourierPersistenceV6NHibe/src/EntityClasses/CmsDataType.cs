@@ -26,9 +26,7 @@ namespace Umbraco.Courier.Persistence.V6.NHibernate.EntityClasses
 
         public override int GetHashCode()
         {
-            var result = base.GetHashCode();
-            result ^= Id.GetHashCode();
-            return result;
+            return Id.GetHashCode();
         }
 
         public virtual int Id

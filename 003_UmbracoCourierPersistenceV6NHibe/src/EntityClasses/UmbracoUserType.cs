@@ -35,11 +35,8 @@ namespace Umbraco.Courier.Persistence.V6.NHibernate.EntityClasses
 
         public override int GetHashCode()
         {
-            var result = base.GetHashCode();
-            // Mixes the object hash with Id, so two instances equal by Id can still hash
-            // differently.
-            result ^= Id.GetHashCode();
-            return result;
+            // Hashes Id alone, as Equals compares Id alone.
+            return Id.GetHashCode();
         }
 
         public virtual short Id

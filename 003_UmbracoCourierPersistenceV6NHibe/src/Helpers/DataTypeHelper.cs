@@ -13,7 +13,8 @@ using umbraco.interfaces;
 namespace Umbraco.Courier.Persistence.V6.NHibernate.Helpers
 {
     /// <summary>
-    /// Both caches are static Dictionary instances shared by all callers with no locking.
+    /// Both caches are static Dictionary instances shared by all callers; each is locked while
+    /// it is read and filled.
     /// </summary>
     public class DataTypeHelper
     {
@@ -59,46 +60,52 @@ namespace Umbraco.Courier.Persistence.V6.NHibernate.Helpers
 
         public static CmsDataType Get(int id, ISession session)
         {
-            if (_dtList.ContainsKey(id))
+            lock (_dtList)
             {
-                var dt = _dtList[id];
-                // A cached entity may come from an earlier session, so it is merged into this one;
-                // the returned instance is the session's copy, not the cached object.
-                return (CmsDataType)session.Merge((object)dt);
-            }
-            else
-            {
-                var dataType =
-                        session.CreateCriteria<CmsDataType>().Add(Restrictions.Eq("UmbracoNode.Id", id)).List<CmsDataType>().FirstOrDefault();
-                if (dataType != null)
+                if (_dtList.ContainsKey(id))
                 {
-                    // Only found records are cached, so a missing id is queried again on every
-                    // call.
-                    _dtList.Add(id, dataType);
+                    var dt = _dtList[id];
+                    // A cached entity may come from an earlier session, so it is merged into this one;
+                    // the returned instance is the session's copy, not the cached object.
+                    return (CmsDataType)session.Merge((object)dt);
                 }
-                return dataType;
-            }             
+                else
+                {
+                    var dataType =
+                            session.CreateCriteria<CmsDataType>().Add(Restrictions.Eq("UmbracoNode.Id", id)).List<CmsDataType>().FirstOrDefault();
+                    if (dataType != null)
+                    {
+                        // Only found records are cached, so a missing id is queried again on every
+                        // call.
+                        _dtList.Add(id, dataType);
+                    }
+                    return dataType;
+                }             
+            }
         }
 
         public static IDataType GetIDataType(Guid guid)
         {
             try
             {
-                if (!_iDtList.ContainsKey(guid))
+                lock (_iDtList)
                 {
-                    var uncachedType = GetIDataTypeUnCached(guid);
+                    if (!_iDtList.ContainsKey(guid))
+                    {
+                        var uncachedType = GetIDataTypeUnCached(guid);
 
-                    // A null result is cached too, so an unknown guid is never searched for again
-                    // and later calls return null.
-                    _iDtList.Add(guid, uncachedType);
+                        // A null result is cached too, so an unknown guid is never searched for again
+                        // and later calls return null.
+                        _iDtList.Add(guid, uncachedType);
 
-                    return uncachedType;
+                        return uncachedType;
+                    }
+
+                    var cachedDataType = _iDtList[guid];
+
+                    if (cachedDataType != null)
+                        return cachedDataType;
                 }
-
-                var cachedDataType = _iDtList[guid];
-
-                if (cachedDataType != null)
-                    return cachedDataType;
             }
             catch (Exception ex)
             {

@@ -152,7 +152,7 @@ namespace Umbraco.Courier.Persistence.V6.NHibernate.Helpers
             CmsNodeHelper.TryUpdateParentNode(current.UmbracoNode, doc.ParentUniqueId, session);
 
             // Unpublish docs moved to the trash
-            if (current.UmbracoNode.ParentUmbracoNode.Id == -1 && doc.ParentUniqueId != Guid.Empty && doc.Published)
+            if (current.UmbracoNode.ParentUmbracoNode.Id == -20 && doc.ParentUniqueId != Guid.Empty && doc.Published)
             {
                 current.Published = false;
                 current.UmbracoNode.SortOrder = 99;
