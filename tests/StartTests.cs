@@ -15,12 +15,13 @@ namespace Torrinex.Tests
         [Fact]
         public void A_first_local_start_creates_the_data_file_with_the_users_and_a_second_leaves_it()
         {
-            var site = Site.Create("site", config =>
+            Action<XDocument> emptySqlServer = config =>
             {
                 var dsn = config.Root.Element("connectionStrings").Element("add");
                 dsn.SetAttributeValue("connectionString", "Server=;Database=;User ID=;Password=");
                 dsn.SetAttributeValue("providerName", "System.Data.SqlClient");
-            });
+            };
+            var site = Site.Create("site", emptySqlServer);
             Directory.CreateDirectory(site.MapPath("data/backoffice/users"));
             File.WriteAllText(site.MapPath("data/backoffice/users/jane.courier"),
                 "{\"Name\":\"Jane\",\"Email\":\"jane@example.org\",\"HashedPasword\":\"legacy\",\"ModernHashedPasword\":\"modern\"}");
@@ -48,9 +49,7 @@ namespace Torrinex.Tests
             // The deploy-database marker creates the data file, also with no version setting.
             var marked = Site.Create("marked", config =>
             {
-                var dsn = config.Root.Element("connectionStrings").Element("add");
-                dsn.SetAttributeValue("connectionString", "Server=;Database=;User ID=;Password=");
-                dsn.SetAttributeValue("providerName", "System.Data.SqlClient");
+                emptySqlServer(config);
                 config.Root.Element("appSettings").Elements("add").Single(a => (string)a.Attribute("key") == "umbracoConfigurationStatus").Remove();
             });
             Directory.CreateDirectory(marked.MapPath("data"));

@@ -35,11 +35,12 @@ namespace Torrinex.CacheHandler.UI.ExtensionMethods
         public static T PreviousIf<T>(this IEnumerable<T> source, T current)
         {
             var asList = source.ToList();
+            var index = asList.IndexOf(current);
             // For the first item, or an item not in the list, nothing is taken and default(T)
             // is returned.
             return asList
-                    .Skip(asList.IndexOf(current) - 1)
-                    .Take(asList.IndexOf(current) > 0 ? 1 : 0)
+                    .Skip(index - 1)
+                    .Take(index > 0 ? 1 : 0)
                     .FirstOrDefault();
         }
     }
