@@ -76,7 +76,7 @@ namespace Torrinex.CacheHandler.Managers
             {
                 var type = assembly.GetType(specificType);
                 // Only public nested types are returned. The Instance flag does not filter nested
-                // types. The key is the CLR full name with '+', which is what line 243 looks up.
+                // types. The key is the CLR full name with '+', as the Dictionary block expects.
                 var types = type.GetNestedTypes(BindingFlags.Instance | BindingFlags.Public);
 
                 foreach (var nestedType in types)
@@ -340,7 +340,7 @@ namespace Torrinex.CacheHandler.Managers
             if (this._typeLookup.ContainsKey("umbraco.cms.businesslogic.web.StylesheetProperty"))
             {
                 // The property is cached under the stylesheet provider and Stylesheet type, unlike
-                // the Core StylesheetProperty on line 142, which has its own provider.
+                // the Core StylesheetProperty in the FileService block, which has its own provider.
                 this._cacheDelegates.Add("umbraco.cms.businesslogic.web.StylesheetProperty", new CacheDelegate(ItemProviderIds.stylesheetItemProviderGuid, typeof(Stylesheet), ClearCache, SendToCache));
 
                 var type = this._typeLookup["umbraco.cms.businesslogic.web.StylesheetProperty"];

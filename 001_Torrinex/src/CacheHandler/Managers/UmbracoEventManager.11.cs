@@ -1,8 +1,0 @@
-using Torrinex.CacheHandler.Helpers;
-using Torrinex.CacheHandler.Models;
-
-namespace Torrinex.CacheHandler.Managers {
-    internal partial class UmbracoEventManager : BaseEventManager
-    {
-    }
-}
