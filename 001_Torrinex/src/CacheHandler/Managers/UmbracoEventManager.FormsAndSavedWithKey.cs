@@ -63,27 +63,27 @@ namespace Torrinex.CacheHandler.Managers
         {
             foreach (dynamic se in ((dynamic)args).SavedEntities)
             {
-                Guid Key = se.Key;
-                string Name = se.Name;
+                Guid key = se.Key;
+                string name = se.Name;
                 Type entityType = se.GetType();
-                string sEntityType = entityType.FullName;
-                CacheDelegate cacheDelegate = _cacheDelegates[sEntityType];
+                string typeName = entityType.FullName;
+                CacheDelegate cacheDelegate = _cacheDelegates[typeName];
                 // When the delegate has a properties id, the key is sent twice, once per id, so
                 // the entity and its properties are cached together; Guid.Empty means the entity
                 // id alone.
-                ItemIdentifier[] ItemIdentifiers = cacheDelegate.CourierPropertiesId == Guid.Empty ? new[]
+                ItemIdentifier[] itemIdentifiers = cacheDelegate.CourierPropertiesId == Guid.Empty ? new[]
                                                                                                     { 
-                                                                                                        new ItemIdentifier(Key.ToString(), cacheDelegate.CourierEntityId)
+                                                                                                        new ItemIdentifier(key.ToString(), cacheDelegate.CourierEntityId)
                                                                                                     } :
                                                                                                     new[]
                                                                                                     { 
-                                                                                                        new ItemIdentifier(Key.ToString(), cacheDelegate.CourierEntityId),
-                                                                                                        new ItemIdentifier(Key.ToString(), cacheDelegate.CourierPropertiesId) 
+                                                                                                        new ItemIdentifier(key.ToString(), cacheDelegate.CourierEntityId),
+                                                                                                        new ItemIdentifier(key.ToString(), cacheDelegate.CourierPropertiesId) 
                                                                                                     };
                 cacheDelegate.SendToCache(
                     cacheDelegate.CourierItemProviderType,
-                    ItemIdentifiers,
-                    Name);
+                    itemIdentifiers,
+                    name);
             }
         }
         #endregion

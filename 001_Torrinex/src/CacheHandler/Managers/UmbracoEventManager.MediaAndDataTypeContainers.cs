@@ -11,17 +11,17 @@ namespace Torrinex.CacheHandler.Managers
         {
             // The event args are read dynamically, so a missing SavedEntities member or a non-Guid
             // Key fails only at runtime; an empty collection does nothing.
-            foreach (dynamic cacheUPThing in ((dynamic)args).SavedEntities)
+            foreach (dynamic container in ((dynamic)args).SavedEntities)
             {
                 // The folder's Guid key, not its numeric id, identifies the item, so the same
                 // folder maps to the same cache entry across saves and deletes.
-                var guid = (Guid)cacheUPThing.Key;
-                string contentText = cacheUPThing.Name;
+                var guid = (Guid)container.Key;
+                string name = container.Name;
 
-                const string entityName = "Umbraco.Core.Models.MediaTypeContainer";
+                const string typeName = "Umbraco.Core.Models.MediaTypeContainer";
                 // The indexer throws if no handler is registered under this exact type name, which
                 // stops processing of any remaining folders in the event.
-                var cacheDelegate = _cacheDelegates[entityName];
+                var cacheDelegate = _cacheDelegates[typeName];
 
                 // When CourierPropertiesId is Guid.Empty only the entity identifier is sent;
                 // otherwise the same key is paired with both the entity id and the properties id,
@@ -30,19 +30,19 @@ namespace Torrinex.CacheHandler.Managers
                     ? new[] { new ItemIdentifier(guid.ToString(), cacheDelegate.CourierEntityId) }
                     : new[] { new ItemIdentifier(guid.ToString(), cacheDelegate.CourierEntityId), new ItemIdentifier(guid.ToString(), cacheDelegate.CourierPropertiesId) };
 
-                cacheDelegate.SendToCache(cacheDelegate.CourierItemProviderType, items, contentText);
+                cacheDelegate.SendToCache(cacheDelegate.CourierItemProviderType, items, name);
             }
         }
 
         private void DeletedMediaTypeContainer(object sender, EventArgs args)
         {
-            foreach (dynamic cacheUPThing in ((dynamic)args).DeletedEntities)
+            foreach (dynamic container in ((dynamic)args).DeletedEntities)
             {
-                var guid = (Guid)cacheUPThing.Key;
-                string contentText = cacheUPThing.Name;
+                var guid = (Guid)container.Key;
+                string name = container.Name;
 
-                const string entityName = "Umbraco.Core.Models.MediaTypeContainer";
-                var cacheDelegate = _cacheDelegates[entityName];
+                const string typeName = "Umbraco.Core.Models.MediaTypeContainer";
+                var cacheDelegate = _cacheDelegates[typeName];
 
                 var items = cacheDelegate.CourierPropertiesId == Guid.Empty
                     ? new[] { new ItemIdentifier(guid.ToString(), cacheDelegate.CourierEntityId) }
@@ -50,7 +50,7 @@ namespace Torrinex.CacheHandler.Managers
 
                 // Deletion removes both identifiers built above, mirroring what the save handler
                 // added, so the two must stay built the same way.
-                cacheDelegate.ClearCache(cacheDelegate.CourierItemProviderType, items, contentText);
+                cacheDelegate.ClearCache(cacheDelegate.CourierItemProviderType, items, name);
             }
         }
 
@@ -63,37 +63,37 @@ namespace Torrinex.CacheHandler.Managers
         /// </summary>
         private void SavedDataTypeContainer(object sender, EventArgs args)
         {
-            foreach (dynamic cacheUPThing in ((dynamic)args).SavedEntities)
+            foreach (dynamic container in ((dynamic)args).SavedEntities)
             {
-                var guid = (Guid)cacheUPThing.Key;
-                string contentText = cacheUPThing.Name;
+                var guid = (Guid)container.Key;
+                string name = container.Name;
 
-                const string entityName = "Umbraco.Core.Models.DataTypeContainer";
-                var cacheDelegate = _cacheDelegates[entityName];
+                const string typeName = "Umbraco.Core.Models.DataTypeContainer";
+                var cacheDelegate = _cacheDelegates[typeName];
 
                 var items = cacheDelegate.CourierPropertiesId == Guid.Empty
                     ? new[] { new ItemIdentifier(guid.ToString(), cacheDelegate.CourierEntityId) }
                     : new[] { new ItemIdentifier(guid.ToString(), cacheDelegate.CourierEntityId), new ItemIdentifier(guid.ToString(), cacheDelegate.CourierPropertiesId) };
 
-                cacheDelegate.SendToCache(cacheDelegate.CourierItemProviderType, items, contentText);
+                cacheDelegate.SendToCache(cacheDelegate.CourierItemProviderType, items, name);
             }
         }
 
         private void DeletedDataTypeContainer(object sender, EventArgs args)
         {
-            foreach (dynamic cacheUPThing in ((dynamic)args).DeletedEntities)
+            foreach (dynamic container in ((dynamic)args).DeletedEntities)
             {
-                var guid = (Guid)cacheUPThing.Key;
-                string contentText = cacheUPThing.Name;
+                var guid = (Guid)container.Key;
+                string name = container.Name;
 
-                const string entityName = "Umbraco.Core.Models.DataTypeContainer";
-                var cacheDelegate = _cacheDelegates[entityName];
+                const string typeName = "Umbraco.Core.Models.DataTypeContainer";
+                var cacheDelegate = _cacheDelegates[typeName];
 
                 var items = cacheDelegate.CourierPropertiesId == Guid.Empty
                     ? new[] { new ItemIdentifier(guid.ToString(), cacheDelegate.CourierEntityId) }
                     : new[] { new ItemIdentifier(guid.ToString(), cacheDelegate.CourierEntityId), new ItemIdentifier(guid.ToString(), cacheDelegate.CourierPropertiesId) };
 
-                cacheDelegate.ClearCache(cacheDelegate.CourierItemProviderType, items, contentText);
+                cacheDelegate.ClearCache(cacheDelegate.CourierItemProviderType, items, name);
             }
         }
 

@@ -19,24 +19,24 @@ namespace Torrinex.CacheHandler.Managers
         {
             const String SECTION_FILE_NAME = "access.config";
 
-            dynamic eventType = args;
+            dynamic eventArgs = args;
             Type type = null;
-            String type_FullName = null;
+            String typeName = null;
 
             // Every saved rule lives in the single access.config section, so only the first
             // entity's type is needed to pick the delegate, and one cache item is sent however
             // many rules were saved.
-            foreach (dynamic savedEntity in (IEnumerable)eventType.SavedEntities)
+            foreach (dynamic savedEntity in (IEnumerable)eventArgs.SavedEntities)
             {
                 type = ((Object)savedEntity).GetType();
-                type_FullName = type.FullName;
+                typeName = type.FullName;
                 break;
             }
 
             // An empty SavedEntities collection leaves type null, so nothing is sent.
             if (type != null)
             {
-                CacheDelegate cacheDelegate = _cacheDelegates[type_FullName];
+                CacheDelegate cacheDelegate = _cacheDelegates[typeName];
                 cacheDelegate.SendToCache(cacheDelegate.CourierItemProviderType, new[] { new ItemIdentifier(SECTION_FILE_NAME, cacheDelegate.CourierEntityId) }, SECTION_FILE_NAME);
             }
         }
@@ -45,16 +45,16 @@ namespace Torrinex.CacheHandler.Managers
         {
             const String SECTION_FILE_NAME = "access.config";
 
-            dynamic eventType = args;
+            dynamic eventArgs = args;
             Type type = null;
-            String type_FullName = null;
+            String typeName = null;
 
             // As with saving, only the first entity's type matters because all rules share one
             // section file.
-            foreach (dynamic deletedEntity in (IEnumerable)eventType.DeletedEntities)
+            foreach (dynamic deletedEntity in (IEnumerable)eventArgs.DeletedEntities)
             {
                 type = ((Object)deletedEntity).GetType();
-                type_FullName = type.FullName;
+                typeName = type.FullName;
                 break;
             }
 
@@ -62,7 +62,7 @@ namespace Torrinex.CacheHandler.Managers
             // access.config section, not the individual rule that was removed.
             if (type != null)
             {
-                CacheDelegate cacheDelegate = _cacheDelegates[type_FullName];
+                CacheDelegate cacheDelegate = _cacheDelegates[typeName];
                 cacheDelegate.SendToCache(cacheDelegate.CourierItemProviderType, new[] { new ItemIdentifier(SECTION_FILE_NAME, cacheDelegate.CourierEntityId) }, SECTION_FILE_NAME);
             }
         }
@@ -80,14 +80,14 @@ namespace Torrinex.CacheHandler.Managers
             {
                 foreach (Object savedEntity in savedEntities)
                 {
-                    Type type = ((Object)savedEntity).GetType();
-                    String type_FullName = type.FullName;
+                    Type type = savedEntity.GetType();
+                    String typeName = type.FullName;
                     String savedEntityName = GetPropertyValueAsString(type, savedEntity, "Name");
                     PartialViewInfo partialViewInfo = GetFilePathFromPartialViewEntity(savedEntity, type);
 
                     // The delegate is looked up by the entity's runtime full type name, so each
                     // entity type raised here must have a registered delegate.
-                    CacheDelegate cacheDelegate = _cacheDelegates[type_FullName];
+                    CacheDelegate cacheDelegate = _cacheDelegates[typeName];
 
                     cacheDelegate.SendToCache(cacheDelegate.CourierItemProviderType, new[] { new ItemIdentifier(partialViewInfo.VirtualPath, cacheDelegate.CourierEntityId) }, savedEntityName);
 
@@ -101,8 +101,8 @@ namespace Torrinex.CacheHandler.Managers
 
                         // The event carries no Macro entity, so the macro delegate is looked up by
                         // this literal full type name instead of a runtime type.
-                        String macro_FullName = "Umbraco.Core.Models.Macro";
-                        CacheDelegate macroCacheDelegate = _cacheDelegates[macro_FullName];
+                        String macroTypeName = "Umbraco.Core.Models.Macro";
+                        CacheDelegate macroCacheDelegate = _cacheDelegates[macroTypeName];
                         macroCacheDelegate.SendToCache(macroCacheDelegate.CourierItemProviderType, new[] { new ItemIdentifier(macroAlias, macroCacheDelegate.CourierEntityId) }, macroAlias);
                     }
                 }
@@ -116,12 +116,12 @@ namespace Torrinex.CacheHandler.Managers
             {
                 foreach (Object deletedEntity in deletedEntities)
                 {
-                    Type type = ((Object)deletedEntity).GetType();
-                    String type_FullName = type.FullName;
+                    Type type = deletedEntity.GetType();
+                    String typeName = type.FullName;
                     String deletedEntityName = GetPropertyValueAsString(type, deletedEntity, "Name");
                     PartialViewInfo partialViewInfo = GetFilePathFromPartialViewEntity(deletedEntity, type);
 
-                    CacheDelegate cacheDelegate = _cacheDelegates[type_FullName];
+                    CacheDelegate cacheDelegate = _cacheDelegates[typeName];
 
                     // Only the partial view is cleared. Any macro derived from it is left in the
                     // cache.
@@ -132,28 +132,28 @@ namespace Torrinex.CacheHandler.Managers
 
         private void CreatedEntityWithBasePath(object sender, EventArgs args)
         {
-            Type eventType = args.GetType();
+            Type argsType = args.GetType();
             // The created entity is read by reflection from the "Entity" property of the args, so
             // the args type must expose it.
-            PropertyInfo eventTypeEntityPropertyInfo = eventType.GetProperty("Entity");
-            Object eventTypeEntity = eventTypeEntityPropertyInfo.GetValue(args);
+            PropertyInfo entityProperty = argsType.GetProperty("Entity");
+            Object entity = entityProperty.GetValue(args);
 
-            Type type = eventTypeEntity.GetType();
-            String type_FullName = type.FullName;
-            String eventTypeEntityName = GetPropertyValueAsString(type, eventTypeEntity, "Name");
-            PartialViewInfo partialViewInfo = GetFilePathFromPartialViewEntity(eventTypeEntity, type);
+            Type type = entity.GetType();
+            String typeName = type.FullName;
+            String entityName = GetPropertyValueAsString(type, entity, "Name");
+            PartialViewInfo partialViewInfo = GetFilePathFromPartialViewEntity(entity, type);
 
-            CacheDelegate cacheDelegate = _cacheDelegates[type_FullName];
+            CacheDelegate cacheDelegate = _cacheDelegates[typeName];
 
-            cacheDelegate.SendToCache(cacheDelegate.CourierItemProviderType, new[] { new ItemIdentifier(partialViewInfo.VirtualPath, cacheDelegate.CourierEntityId) }, eventTypeEntityName);
+            cacheDelegate.SendToCache(cacheDelegate.CourierItemProviderType, new[] { new ItemIdentifier(partialViewInfo.VirtualPath, cacheDelegate.CourierEntityId) }, entityName);
             if (partialViewInfo.HasMacro)
             {
                 // This uses the same derivation as on save, so both paths yield the same macro
                 // alias.
                 String macroAlias = Path.GetFileNameWithoutExtension(partialViewInfo.VirtualPath).SplitPascalCasing().ToFirstUpperInvariant().ToSafeAlias(false);
 
-                String macro_FullName = "Umbraco.Core.Models.Macro";
-                CacheDelegate macroCacheDelegate = _cacheDelegates[macro_FullName];
+                String macroTypeName = "Umbraco.Core.Models.Macro";
+                CacheDelegate macroCacheDelegate = _cacheDelegates[macroTypeName];
                 macroCacheDelegate.SendToCache(macroCacheDelegate.CourierItemProviderType, new[] { new ItemIdentifier(macroAlias, macroCacheDelegate.CourierEntityId) }, macroAlias);
             }
         }
@@ -165,31 +165,31 @@ namespace Torrinex.CacheHandler.Managers
         private void SavedSenderWithAlias(object sender, EventArgs args)
         {
             // For alias events the sender itself is the entity, and args is not read.
-            dynamic eventType = sender;
-            String eventTypeEntityAlias = eventType.Alias;
+            dynamic entity = sender;
+            String alias = entity.Alias;
 
-            Type type = ((Object)eventType).GetType();
-            String type_FullName = type.FullName;
+            Type type = ((Object)entity).GetType();
+            String typeName = type.FullName;
 
-            CacheDelegate cacheDelegate = _cacheDelegates[type_FullName];
+            CacheDelegate cacheDelegate = _cacheDelegates[typeName];
 
             // The alias serves as both the Courier item id and the display name.
-            cacheDelegate.SendToCache(cacheDelegate.CourierItemProviderType, new[] { new ItemIdentifier(eventTypeEntityAlias, cacheDelegate.CourierEntityId) }, eventTypeEntityAlias);
+            cacheDelegate.SendToCache(cacheDelegate.CourierItemProviderType, new[] { new ItemIdentifier(alias, cacheDelegate.CourierEntityId) }, alias);
         }
 
         private void DeletedSenderWithAlias(object sender, EventArgs args)
         {
-            dynamic eventType = sender;
-            String eventTypeEntityAlias = eventType.Alias;
+            dynamic entity = sender;
+            String alias = entity.Alias;
 
-            Type type = ((Object)eventType).GetType();
-            String type_FullName = type.FullName;
+            Type type = ((Object)entity).GetType();
+            String typeName = type.FullName;
 
-            CacheDelegate cacheDelegate = _cacheDelegates[type_FullName];
+            CacheDelegate cacheDelegate = _cacheDelegates[typeName];
 
             // Clearing uses the same alias-based identifier that saving sends, so the two must
             // stay in step.
-            cacheDelegate.ClearCache(cacheDelegate.CourierItemProviderType, new[] { new ItemIdentifier(eventTypeEntityAlias, cacheDelegate.CourierEntityId) }, eventTypeEntityAlias);
+            cacheDelegate.ClearCache(cacheDelegate.CourierItemProviderType, new[] { new ItemIdentifier(alias, cacheDelegate.CourierEntityId) }, alias);
         }
 
         #endregion
@@ -199,31 +199,31 @@ namespace Torrinex.CacheHandler.Managers
         private void SavedSenderWithUniqueId(object sender, EventArgs args)
         {
             // The sender is the entity, and its UniqueId is read dynamically.
-            dynamic eventType = sender;
-            Guid eventTypeEntityUniqueId = eventType.UniqueId;
+            dynamic entity = sender;
+            Guid uniqueId = entity.UniqueId;
 
-            Type type = ((Object)eventType).GetType();
-            String type_FullName = type.FullName;
+            Type type = ((Object)entity).GetType();
+            String typeName = type.FullName;
 
-            CacheDelegate cacheDelegate = _cacheDelegates[type_FullName];
+            CacheDelegate cacheDelegate = _cacheDelegates[typeName];
 
             // Guid.ToString() uses the default hyphenated 36-character form, and the same string
             // serves as id and name.
-            cacheDelegate.SendToCache(cacheDelegate.CourierItemProviderType, new[] { new ItemIdentifier(eventTypeEntityUniqueId.ToString(), cacheDelegate.CourierEntityId) }, eventTypeEntityUniqueId.ToString());
+            cacheDelegate.SendToCache(cacheDelegate.CourierItemProviderType, new[] { new ItemIdentifier(uniqueId.ToString(), cacheDelegate.CourierEntityId) }, uniqueId.ToString());
         }
 
         private void DeletedSenderWithUniqueId(object sender, EventArgs args)
         {
-            dynamic eventType = sender;
-            Guid eventTypeEntityUniqueId = eventType.UniqueId;
+            dynamic entity = sender;
+            Guid uniqueId = entity.UniqueId;
 
-            Type type = ((Object)eventType).GetType();
-            String type_FullName = type.FullName;
+            Type type = ((Object)entity).GetType();
+            String typeName = type.FullName;
 
-            CacheDelegate cacheDelegate = _cacheDelegates[type_FullName];
+            CacheDelegate cacheDelegate = _cacheDelegates[typeName];
             
             // This must produce the same identifier string as on save for the clear to match.
-            cacheDelegate.ClearCache(cacheDelegate.CourierItemProviderType, new[] { new ItemIdentifier(eventTypeEntityUniqueId.ToString(), cacheDelegate.CourierEntityId) }, eventTypeEntityUniqueId.ToString());
+            cacheDelegate.ClearCache(cacheDelegate.CourierItemProviderType, new[] { new ItemIdentifier(uniqueId.ToString(), cacheDelegate.CourierEntityId) }, uniqueId.ToString());
         }
 
         #endregion

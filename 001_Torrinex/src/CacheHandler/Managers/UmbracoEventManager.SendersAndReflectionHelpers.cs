@@ -69,11 +69,11 @@ namespace Torrinex.CacheHandler.Managers
             string typeFullName = type.FullName;
             // Access changes always refresh the single access.config item, whatever the sender
             // holds.
-            string escOff = "access.config";
+            string sectionFileName = "access.config";
 
             CacheDelegate cacheDelegate = _cacheDelegates[typeFullName];
 
-            cacheDelegate.SendToCache(cacheDelegate.CourierItemProviderType, new[] { new ItemIdentifier(escOff, cacheDelegate.CourierEntityId) }, escOff);
+            cacheDelegate.SendToCache(cacheDelegate.CourierItemProviderType, new[] { new ItemIdentifier(sectionFileName, cacheDelegate.CourierEntityId) }, sectionFileName);
         }
 
         private IList GetPropertyAsList(EventArgs args, string nameOfList)

@@ -20,15 +20,15 @@ namespace Torrinex.CacheHandler.Managers
             // The member name is case-sensitive for the binder; "key" (lower case) must exist on
             // the sender type or every save of that type throws.
             string key = sender.key;
-            Type contentTypeName = sender.GetType();
-            string contentType = contentTypeName.FullName;
+            Type type = sender.GetType();
+            string typeName = type.FullName;
             // The lookup uses the sender's full runtime type name, so a subclass or proxy type
             // needs its own entry; an unregistered type throws KeyNotFoundException.
-            var cacheHandeler = _cacheDelegates[contentType];
+            var cacheDelegate = _cacheDelegates[typeName];
 
             // The same value serves as the item identifier and the cache key, so clearing in the
             // delete handler finds what was sent here.
-            cacheHandeler.SendToCache(cacheHandeler.CourierItemProviderType, new[] { new Umbraco.Courier.Core.ItemIdentifier(key, cacheHandeler.CourierEntityId) }, key);
+            cacheDelegate.SendToCache(cacheDelegate.CourierItemProviderType, new[] { new Umbraco.Courier.Core.ItemIdentifier(key, cacheDelegate.CourierEntityId) }, key);
         }
 
         #endregion
@@ -37,11 +37,11 @@ namespace Torrinex.CacheHandler.Managers
         private void DeletedSenderWithKey(dynamic sender, EventArgs args)
         {
             string key = sender.key;
-            Type contentTypeName = sender.GetType();
-            string contentType = contentTypeName.FullName;
-            var cacheHandeler = _cacheDelegates[contentType];
+            Type type = sender.GetType();
+            string typeName = type.FullName;
+            var cacheDelegate = _cacheDelegates[typeName];
 
-            cacheHandeler.ClearCache(cacheHandeler.CourierItemProviderType, new[] { new Umbraco.Courier.Core.ItemIdentifier(key, cacheHandeler.CourierEntityId) }, key);
+            cacheDelegate.ClearCache(cacheDelegate.CourierItemProviderType, new[] { new Umbraco.Courier.Core.ItemIdentifier(key, cacheDelegate.CourierEntityId) }, key);
         }
 
         #endregion
@@ -53,11 +53,11 @@ namespace Torrinex.CacheHandler.Managers
             // A null CultureAlias is passed through unchanged as both the item identifier and the
             // cache key.
             string key = sender.CultureAlias;
-            Type contentTypeName = sender.GetType();
-            string contentType = contentTypeName.FullName;
-            var cacheHandeler = _cacheDelegates[contentType];
+            Type type = sender.GetType();
+            string typeName = type.FullName;
+            var cacheDelegate = _cacheDelegates[typeName];
 
-            cacheHandeler.SendToCache(cacheHandeler.CourierItemProviderType, new[] { new Umbraco.Courier.Core.ItemIdentifier(key, cacheHandeler.CourierEntityId) }, key);
+            cacheDelegate.SendToCache(cacheDelegate.CourierItemProviderType, new[] { new Umbraco.Courier.Core.ItemIdentifier(key, cacheDelegate.CourierEntityId) }, key);
         }
 
         #endregion
@@ -66,11 +66,11 @@ namespace Torrinex.CacheHandler.Managers
         private void DeletedSenderWithCultureAlias(dynamic sender, EventArgs args)
         {
             string key = sender.CultureAlias;
-            Type contentTypeName = sender.GetType();
-            string contentType = contentTypeName.FullName;
-            var cacheHandeler = _cacheDelegates[contentType];
+            Type type = sender.GetType();
+            string typeName = type.FullName;
+            var cacheDelegate = _cacheDelegates[typeName];
 
-            cacheHandeler.ClearCache(cacheHandeler.CourierItemProviderType, new[] { new Umbraco.Courier.Core.ItemIdentifier(key, cacheHandeler.CourierEntityId) }, key);
+            cacheDelegate.ClearCache(cacheDelegate.CourierItemProviderType, new[] { new Umbraco.Courier.Core.ItemIdentifier(key, cacheDelegate.CourierEntityId) }, key);
         }
 
         #endregion
@@ -80,11 +80,11 @@ namespace Torrinex.CacheHandler.Managers
         private void SavedSenderWithText(dynamic sender, EventArgs args)
         {
             string key = sender.Text;
-            Type contentTypeName = sender.GetType();
-            string contentType = contentTypeName.FullName;
-            var cacheHandeler = _cacheDelegates[contentType];
+            Type type = sender.GetType();
+            string typeName = type.FullName;
+            var cacheDelegate = _cacheDelegates[typeName];
 
-            cacheHandeler.SendToCache(cacheHandeler.CourierItemProviderType, new[] { new Umbraco.Courier.Core.ItemIdentifier(key, cacheHandeler.CourierEntityId) }, key);
+            cacheDelegate.SendToCache(cacheDelegate.CourierItemProviderType, new[] { new Umbraco.Courier.Core.ItemIdentifier(key, cacheDelegate.CourierEntityId) }, key);
         }
 
         #endregion
@@ -93,11 +93,11 @@ namespace Torrinex.CacheHandler.Managers
         private void DeletedSenderWithText(dynamic sender, EventArgs args)
         {
             string key = sender.Text;
-            Type contentTypeName = sender.GetType();
-            string contentType = contentTypeName.FullName;
-            var cacheHandeler = _cacheDelegates[contentType];
+            Type type = sender.GetType();
+            string typeName = type.FullName;
+            var cacheDelegate = _cacheDelegates[typeName];
 
-            cacheHandeler.ClearCache(cacheHandeler.CourierItemProviderType, new[] { new Umbraco.Courier.Core.ItemIdentifier(key, cacheHandeler.CourierEntityId) }, key);
+            cacheDelegate.ClearCache(cacheDelegate.CourierItemProviderType, new[] { new Umbraco.Courier.Core.ItemIdentifier(key, cacheDelegate.CourierEntityId) }, key);
         }
 
         #endregion
@@ -112,11 +112,11 @@ namespace Torrinex.CacheHandler.Managers
             // Reading Name into a string variable forces a string conversion; a non-string Name
             // throws at run time.
             string name = sender.Name;
-            Type contentTypeName = sender.GetType();
-            string contentType = contentTypeName.FullName;
-            var cacheHandeler = _cacheDelegates[contentType];
+            Type type = sender.GetType();
+            string typeName = type.FullName;
+            var cacheDelegate = _cacheDelegates[typeName];
 
-            cacheHandeler.SendToCache(cacheHandeler.CourierItemProviderType, new[] { new Umbraco.Courier.Core.ItemIdentifier(key, cacheHandeler.CourierEntityId) }, name);
+            cacheDelegate.SendToCache(cacheDelegate.CourierItemProviderType, new[] { new Umbraco.Courier.Core.ItemIdentifier(key, cacheDelegate.CourierEntityId) }, name);
         }
 
         #endregion

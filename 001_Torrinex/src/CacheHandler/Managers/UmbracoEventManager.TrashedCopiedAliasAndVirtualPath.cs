@@ -26,14 +26,14 @@ namespace Torrinex.CacheHandler.Managers
             // The args are read through dynamic because each service raises its own generic event
             // args type; a missing Entity member fails only at run time with a binder exception.
             dynamic dynamicArgs = args;
-            var o = dynamicArgs.Entity;
+            var entity = dynamicArgs.Entity;
             Guid id = dynamicArgs.Entity.Key;
-            string alias = dynamicArgs.Entity.Name;
+            string name = dynamicArgs.Entity.Name;
             Type type = dynamicArgs.Entity.GetType();
-            string sType = type.FullName;
+            string typeName = type.FullName;
             // The delegate is looked up by the runtime type's full name, so an entity type with no
             // registered delegate throws KeyNotFoundException and nothing is cleared.
-            var cacheDelegate = _cacheDelegates[sType];
+            var cacheDelegate = _cacheDelegates[typeName];
             ItemIdentifier[] items;
             // When the type has no properties id, only the entity item is cleared; otherwise the
             // same key is cleared under both the entity id and the properties id, so both cached
@@ -46,10 +46,10 @@ namespace Torrinex.CacheHandler.Managers
             // The entity's own items are cleared before its children, and the children are cleared
             // even though a trashed item still exists, since trashing is the usual way things
             // leave the tree.
-            cacheDelegate.ClearCache(cacheDelegate.CourierItemProviderType, items, alias);
+            cacheDelegate.ClearCache(cacheDelegate.CourierItemProviderType, items, name);
 
             // Clear cache for "children" of this entity
-            ClearCacheForChildren(o);
+            ClearCacheForChildren(entity);
         }
 
         /// <summary>
@@ -63,10 +63,10 @@ namespace Torrinex.CacheHandler.Managers
             // The copy, not the original, is cached: the original is unchanged by a copy and its
             // cached state stays valid.
             Guid id = dynamicArgs.Copy.Key;
-            string alias = dynamicArgs.Copy.Name;
+            string name = dynamicArgs.Copy.Name;
             Type type = dynamicArgs.Copy.GetType();
-            string sType = type.FullName;
-            var cacheDelegate = _cacheDelegates[sType];
+            string typeName = type.FullName;
+            var cacheDelegate = _cacheDelegates[typeName];
             ItemIdentifier[] items;
             if (cacheDelegate.CourierPropertiesId == Guid.Empty)
                 items = new[] { new ItemIdentifier(id.ToString(), cacheDelegate.CourierEntityId) };
@@ -74,7 +74,7 @@ namespace Torrinex.CacheHandler.Managers
                 items = new[] { new ItemIdentifier(id.ToString(), cacheDelegate.CourierEntityId), new ItemIdentifier(id.ToString(), cacheDelegate.CourierPropertiesId) };
 
             // This sends the copied item to the cache
-            cacheDelegate.SendToCache(cacheDelegate.CourierItemProviderType, items, alias);
+            cacheDelegate.SendToCache(cacheDelegate.CourierItemProviderType, items, name);
         }
 
         /// <summary>
@@ -92,18 +92,18 @@ namespace Torrinex.CacheHandler.Managers
                 foreach (var o in collection)
                 {
                     var type = o.GetType();
-                    var sType = type.FullName;
+                    var typeName = type.FullName;
 
                     // For these types the Alias property is the item identifier and Name is only
                     // the display label passed to the handler.
                     var id = GetPropertyValueAsString(type, o, "Alias");
-                    var alias = GetPropertyValueAsString(type, o, "Name");
+                    var name = GetPropertyValueAsString(type, o, "Name");
 
                     // Get the cache delegate for this entity
-                    var cacheDelegate = _cacheDelegates[sType];
+                    var cacheDelegate = _cacheDelegates[typeName];
 
                     // Execute cache delegate method
-                    cacheDelegate.SendToCache(cacheDelegate.CourierItemProviderType, new[] { new ItemIdentifier(id, cacheDelegate.CourierEntityId) }, alias);
+                    cacheDelegate.SendToCache(cacheDelegate.CourierItemProviderType, new[] { new ItemIdentifier(id, cacheDelegate.CourierEntityId) }, name);
                 }
             }
         }
@@ -121,18 +121,18 @@ namespace Torrinex.CacheHandler.Managers
                 foreach (var o in collection)
                 {
                     var type = o.GetType();
-                    var sType = type.FullName;
+                    var typeName = type.FullName;
 
                     // The identifier comes from the deleted entity itself, so it must be read
                     // here, while the object is still at hand.
                     var id = GetPropertyValueAsString(type, o, "Alias");
-                    var alias = GetPropertyValueAsString(type, o, "Name");
+                    var name = GetPropertyValueAsString(type, o, "Name");
 
                     // Get the cache delegate for this entity
-                    var cacheDelegate = _cacheDelegates[sType];
+                    var cacheDelegate = _cacheDelegates[typeName];
 
                     // Execute cache delegate method
-                    cacheDelegate.ClearCache(cacheDelegate.CourierItemProviderType, new[] { new ItemIdentifier(id, cacheDelegate.CourierEntityId) }, alias);
+                    cacheDelegate.ClearCache(cacheDelegate.CourierItemProviderType, new[] { new ItemIdentifier(id, cacheDelegate.CourierEntityId) }, name);
                 }
             }
         }
@@ -153,8 +153,8 @@ namespace Torrinex.CacheHandler.Managers
                 dynamic entity = o;
                 string id = entity.VirtualPath;
                 Type type = entity.GetType();
-                string sType = type.FullName;
-                var cacheDelegate = _cacheDelegates[sType];
+                string typeName = type.FullName;
+                var cacheDelegate = _cacheDelegates[typeName];
                 cacheDelegate.SendToCache(cacheDelegate.CourierItemProviderType, new[] { new ItemIdentifier(id, cacheDelegate.CourierEntityId) }, id);
             }
         }
