@@ -28,7 +28,7 @@ namespace Torrinex.CacheHandler.Messaging
         public MessagingService()
         {
             // The first argument is the commit queue that all outgoing requests use.
-            _messageOwnership = new MessageOwnership("torrinex.mainservice.receiver", "torrinex.mainservice.sender");
+            _messageOwnership = new MessageOwnership(CourierCloudConstants.ReceiverInputQueue, CourierCloudConstants.SenderInputQueue);
             _adapter = new BuiltinContainerAdapter();
         }
 
@@ -131,7 +131,7 @@ namespace Torrinex.CacheHandler.Messaging
             {
                 CorrelationId = correlationId.ToString(),
                 WebsiteName = _siteIdentifier,
-                Category = "CourierExtractions",
+                Category = CourierCloudConstants.CourierExtractionsCategory,
                 Action = action.ToString(),
                 Label = trackingLabel.ToString()
             };
@@ -151,7 +151,7 @@ namespace Torrinex.CacheHandler.Messaging
             {
                 CorrelationId = correlationId.ToString(),
                 WebsiteName = _siteIdentifier,
-                Category = "CourierRetryExtractions",
+                Category = CourierCloudConstants.CourierRetryExtractions,
                 Action = action.ToString(),
                 Label = trackingLabel.ToString()
             };
@@ -165,8 +165,7 @@ namespace Torrinex.CacheHandler.Messaging
         public static string GetWebsiteIdentifier()
         {
             // Returns null when the variable is missing, for example outside IIS.
-            var appPool = Environment.GetEnvironmentVariable("APP_POOL_ID");
-            return appPool;
+            return Environment.GetEnvironmentVariable("APP_POOL_ID");
         }
 
         /// <summary>

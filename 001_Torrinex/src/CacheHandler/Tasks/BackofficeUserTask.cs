@@ -35,7 +35,7 @@ namespace Torrinex.CacheHandler.Tasks
             // This is a unique ID we can use to stop duplication of messages
             UniqueId = Guid.NewGuid();
 
-            ConnectionStringSettings connectionStringSettings = ConfigurationManager.ConnectionStrings["umbracoDbDSN"];
+            ConnectionStringSettings connectionStringSettings = ConfigurationManager.ConnectionStrings[ActivationManager.UmbracoConnectionStringName];
             if (connectionStringSettings != null)
             {
                 _connectionString = connectionStringSettings.ConnectionString;
@@ -60,11 +60,11 @@ namespace Torrinex.CacheHandler.Tasks
                 {
                     List<string> filesToCopy = new List<string>();
                     List<string> filesToRemove = new List<string>();
-                    var umbracoDataPath = Path.Combine(HttpRuntime.BinDirectory, "Umbraco.Core.dll");
+                    var umbracoCorePath = Path.Combine(HttpRuntime.BinDirectory, ActivationManager.UmbracoCoreAssemblyFileName);
                     // Umbraco's database type is loaded by reflection from the site's bin folder,
                     // so Umbraco.Core.dll must be present there at run time.
-                    var umbracoCoreAssembly = Assembly.LoadFrom(umbracoDataPath);
-                    Type umbracoDatabase = umbracoCoreAssembly.GetType("Umbraco.Core.Persistence.UmbracoDatabase");
+                    var umbracoCoreAssembly = Assembly.LoadFrom(umbracoCorePath);
+                    Type umbracoDatabase = umbracoCoreAssembly.GetType(ActivationManager.UmbracoDatabaseTypeName);
                     // The connection string and provider stay null when "umbracoDbDSN" is absent
                     // from configuration.
                     var databaseInstance = Activator.CreateInstance(umbracoDatabase, _connectionString, _providerName);
@@ -123,11 +123,11 @@ namespace Torrinex.CacheHandler.Tasks
             string backOfficePassword = Configuration.UseLegacyEncodingForBackofficeUsers(AppDomain.CurrentDomain.BaseDirectory) ? user.HashedPasword : user.ModernHashedPasword;
 
             // Determine if the user already exists
-            var existingUserId = genericExecuteScalar.Invoke(databaseInstance, new object[] { "SELECT [id] FROM [umbracoUser] WHERE [userEmail] = @0", new object[] { user.Email } });
+            var existingUserId = genericExecuteScalar.Invoke(databaseInstance, new object[] { ActivationManager.UserIdSelectSql, new object[] { user.Email } });
             if (existingUserId != null)
             {
                 // Update Existing User Password Only
-                executeMethodInfo.Invoke(databaseInstance, new object[] { "UPDATE [umbracoUser] SET [userPassword] = @0 WHERE [userEmail] = @1", new object[] { backOfficePassword, user.Email } });
+                executeMethodInfo.Invoke(databaseInstance, new object[] { ActivationManager.UserUpdateSql, new object[] { backOfficePassword, user.Email } });
             }
             else
             {
@@ -141,7 +141,7 @@ namespace Torrinex.CacheHandler.Tasks
                 var startNodeContent = -1;
                 if (config.StartNodeContent != Guid.Empty)
                 {
-                    var foundContentNode = genericExecuteScalar.Invoke(databaseInstance, new object[] { "SELECT [id] FROM [umbracoNode] WHERE [uniqueID] = @0", new object[] { config.StartNodeContent } });
+                    var foundContentNode = genericExecuteScalar.Invoke(databaseInstance, new object[] { ActivationManager.NodeIdFromGuidSql, new object[] { config.StartNodeContent } });
                     if (foundContentNode != null)
                     {
                         startNodeContent = (int) foundContentNode;
@@ -155,7 +155,7 @@ namespace Torrinex.CacheHandler.Tasks
                 var startNodeMedia = -1;
                 if (config.StartNodeMedia != Guid.Empty)
                 {
-                    var foundMediaNode = genericExecuteScalar.Invoke(databaseInstance, new object[] { "SELECT [id] FROM [umbracoNode] WHERE [uniqueID] = @0", new object[] { config.StartNodeMedia } });
+                    var foundMediaNode = genericExecuteScalar.Invoke(databaseInstance, new object[] { ActivationManager.NodeIdFromGuidSql, new object[] { config.StartNodeMedia } });
                     if (foundMediaNode != null)
                     {
                         startNodeMedia = (int) foundMediaNode;
@@ -169,7 +169,7 @@ namespace Torrinex.CacheHandler.Tasks
                 // The cast throws if no user type has the configured alias, because ExecuteScalar
                 // then returns null.
                 int foundUserTypeId =
-                    (int) genericExecuteScalar.Invoke(databaseInstance, new object[] { "SELECT [id] FROM [umbracoUserType] WHERE [userTypeAlias] = @0",
+                    (int) genericExecuteScalar.Invoke(databaseInstance, new object[] { ActivationManager.UserTypeIdFromAlias,
                                                 new object[] { config.UserType } });
 
                 // The array order must match the @0..@8 placeholders in the INSERT; the email is
@@ -178,11 +178,11 @@ namespace Torrinex.CacheHandler.Tasks
 
                 // Create the user
                 executeMethodInfo.Invoke(databaseInstance, new object[] {
-                                         "INSERT INTO [umbracoUser] ([userDisabled], [userNoConsole], [userType], [startStructureID], [startMediaID], [userName], [userLogin], [userPassword], [userEmail], [userLanguage]) VALUES (0, @5, @4, @7, @8, @0, @1, @2, @3, @6)",
+                                         ActivationManager.UserInsertSql,
                                          parameters });
 
                 // Get the user id
-                var userId = (int) genericExecuteScalar.Invoke(databaseInstance, new object[] { "SELECT [id] FROM [umbracoUser] WHERE [userEmail] = @0",
+                var userId = (int) genericExecuteScalar.Invoke(databaseInstance, new object[] { ActivationManager.UserIdSelectSql,
                                             new object[] { user.Email } });
 
                 // Add application entries for the user
@@ -193,7 +193,7 @@ namespace Torrinex.CacheHandler.Tasks
                     {
                         // A "*" entry in the configured apps grants every backoffice app.
                         executeMethodInfo.Invoke(databaseInstance, new object[] {
-                                                 "INSERT INTO [umbracoUser2app] ([user], [app]) VALUES (@0, @1)",
+                                                 ActivationManager.UserAppInsertSql,
                                                  new object[] { userId, backofficeApp } });
                     }
                 }
