@@ -69,15 +69,7 @@ namespace Torrinex.CacheHandler
             {
                 EventResult result = this.HandleEvent(eventname, out flush);
 
-                var updateEventResult = result as UpdateEventResult;
-                if (updateEventResult != null)
-                {
-                    Response.Write(this.Serialize(result));
-                }
-                else
-                {
-                    Response.Write(this.Serialize(result));
-                }
+                Response.Write(this.Serialize(result));
             }
             catch (Exception ex)
             {

@@ -288,19 +288,11 @@ namespace Torrinex.CacheHandler.FileSystems
         /// <param name="filePath"></param>
         public void CopyBlobToDestination(byte[] blob, string filePath)
         {
-            Action action = null;
-
             // Null or empty blobs are ignored and no file is written.
             if (blob != null && blob.Length > 0)
             {
-                if (action == null)
-                {
-                    action = () => File.WriteAllBytes(filePath, blob);
-                }
-
-                // From the arguments, the write is presumably retried up to 3 times with a 250 ms
-                // wait; this is assumed from the call, since OperationManager is not shown.
-                OperationManager.Attempt(action, 3, 250);
+                // The write is tried up to 3 times, 250 ms apart.
+                OperationManager.Attempt(() => File.WriteAllBytes(filePath, blob), 3, 250);
             }
         }
 

@@ -529,10 +529,10 @@ namespace Torrinex.CacheHandler.Managers
                 return;
             }
 
-            var courierDataFolder = Path.Combine(gitDirectory, @"hooks");
-            if (!Directory.Exists(courierDataFolder))
+            var hooksFolder = Path.Combine(gitDirectory, @"hooks");
+            if (!Directory.Exists(hooksFolder))
             {
-                Directory.CreateDirectory(courierDataFolder);
+                Directory.CreateDirectory(hooksFolder);
             }
 
             var postMergeFileName = Path.Combine(gitDirectory, "hooks", "post-merge");

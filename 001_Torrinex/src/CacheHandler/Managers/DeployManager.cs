@@ -266,7 +266,7 @@ namespace Torrinex.CacheHandler.Managers
             CourierLogHelper.Info<DeployManager>("Adding BackofficeUserTask to task runner");
             // The user task goes straight to the task manager, outside the sequential list, so
             // completion events for it do not reset the run.
-            BackofficeUserTask userTask = new BackofficeUserTask(_fileSystem, _messagingService, string.Empty, string.Empty) { };
+            BackofficeUserTask userTask = new BackofficeUserTask(_fileSystem, _messagingService, string.Empty, string.Empty);
             TaskManager.Instance.Add(userTask);
 
             CourierLogHelper.Info<DeployManager>("Adding ExtractionTask to task runner");

@@ -126,17 +126,17 @@ namespace Torrinex.CacheHandler.Managers
 
         /// <summary>
         /// Walks depth-first: it clears an item's cache entry and repackages it, then does the same
-        /// for its child dependencies, then for its child documents.
+        /// for its child dependencies, then for its child items.
         /// </summary>
-        private void IterateItems(IEnumerable<SystemItem> documents, ItemProvider provider, Repository source, ExecutionContext ctx, Dictionary<Item, ItemProvider> itemsCached)
+        private void IterateItems(IEnumerable<SystemItem> systemItems, ItemProvider provider, Repository source, ExecutionContext ctx, Dictionary<Item, ItemProvider> itemsCached)
         {
-            foreach (var document in documents)
+            foreach (var systemItem in systemItems)
             {
-                var itemid = document.ItemId;
+                var itemid = systemItem.ItemId;
                 ItemCacheManager.Instance.ClearItem(itemid, provider);
                 // we need to package the newest version of this item from source
                 var item = source.Provider.Package(itemid);                
-                // A null package is skipped, but its child documents are still walked.
+                // A null package is skipped, but its child items are still walked.
                 if (item != null)
                 {
                     // Unlike SendChildToCache, this makes no check for an already cached id before
@@ -149,10 +149,10 @@ namespace Torrinex.CacheHandler.Managers
                     }
                 }
 
-                if (document.HasChildren)
+                if (systemItem.HasChildren)
                 {
-                    var childDocuments = provider.AvailableSystemItems(document.ItemId);
-                    this.IterateItems(childDocuments, provider, source, ctx, itemsCached);
+                    var childItems = provider.AvailableSystemItems(systemItem.ItemId);
+                    this.IterateItems(childItems, provider, source, ctx, itemsCached);
                 }
             }
         }

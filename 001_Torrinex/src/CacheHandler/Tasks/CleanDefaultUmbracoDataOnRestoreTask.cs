@@ -70,21 +70,21 @@ namespace Torrinex.CacheHandler.Tasks
         {
             var items = revision.GetAllRevisionItems(itemProviderId);
             // Items that do not deserialize to T are dropped rather than failing the lookup.
-            var deserializedMemberTypes =
+            var deserializedContentTypes =
                 items.Values.Select(x => x.Deserialize(ExecutionContext) as T)
                     .WhereNotNull();
-            var matchingMemberType = deserializedMemberTypes.FirstOrDefault(x => x.Alias == defaultAlias && x.UniqueId != defaultId);
-            if (matchingMemberType != null)
+            var matchingContentType = deserializedContentTypes.FirstOrDefault(x => x.Alias == defaultAlias && x.UniqueId != defaultId);
+            if (matchingContentType != null)
             {
-                var memberTypeCrudProvider = (ContentTypePersisterBase<T>)ExecutionContext.DatabasePersistence.GetCrudForType(typeof(T));
-                var defaultUmbracoMemberIdentifier = ExecutionContext.CreateId(defaultId.ToString(), itemProviderId);
-                var defaultUmbracoMemberType = memberTypeCrudProvider.RetrieveItem<T>(defaultUmbracoMemberIdentifier);
+                var contentTypeCrudProvider = (ContentTypePersisterBase<T>)ExecutionContext.DatabasePersistence.GetCrudForType(typeof(T));
+                var defaultContentTypeIdentifier = ExecutionContext.CreateId(defaultId.ToString(), itemProviderId);
+                var defaultContentType = contentTypeCrudProvider.RetrieveItem<T>(defaultContentTypeIdentifier);
                 // The local built-in type may have been removed; in that case there is nothing to
                 // rename.
-                if (defaultUmbracoMemberType != null)
+                if (defaultContentType != null)
                 {
 
-                    memberTypeCrudProvider.ChangeUniqueId(defaultUmbracoMemberIdentifier, matchingMemberType.UniqueId);
+                    contentTypeCrudProvider.ChangeUniqueId(defaultContentTypeIdentifier, matchingContentType.UniqueId);
                 }
 
 

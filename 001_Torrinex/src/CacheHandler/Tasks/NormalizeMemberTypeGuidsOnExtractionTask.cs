@@ -40,7 +40,7 @@ namespace Torrinex.CacheHandler.Tasks
                     ExecutionContext.DatabasePersistence.BeginTransaction("membertype");
                         var memberTypeProviderCrud = ExecutionContext.DatabasePersistence.GetCrudForType(typeof(MemberType));
 
-                        var nhibernatePersiter = (NHibernateProvider)ExecutionContext.DatabasePersistence; 
+                        var nhibernatePersister = (NHibernateProvider)ExecutionContext.DatabasePersistence; 
                         var allItems = revision.GetAllRevisionItems(ItemProviderIds.memberTypeItemProviderGuid);
 
                         var listedAliases = new List<string>();
@@ -57,7 +57,7 @@ namespace Torrinex.CacheHandler.Tasks
                                 throw new InvalidOperationException("Duplicates member types found.");
                             }
                         }
-                        var memberTypeHelper = nhibernatePersiter.MemberTypeHelper;
+                        var memberTypeHelper = nhibernatePersister.MemberTypeHelper;
                         var session = NHibernateProvider.GetCurrentSession();
                         // Deserializes the items a second time; this sequence is what the update
                         // loop walks.
