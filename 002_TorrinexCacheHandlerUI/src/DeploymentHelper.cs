@@ -64,24 +64,24 @@ namespace Torrinex.CacheHandler.UI
         /// <summary>
         /// Tasks the entry to task.
         /// </summary>
-        /// <param name="itask">The itask.</param>
+        /// <param name="taskEntry">The task entry.</param>
         /// <returns></returns>
-        internal static TaskStatus TaskEntryToTask(this TaskManager.TaskEntry itask)
+        internal static TaskStatus TaskEntryToTask(this TaskManager.TaskEntry taskEntry)
         {
             // Complete is always true for a task entry taken from the TaskManager. Error is set
             // only when the entry holds an exception.
             var model = new TaskStatus
             {
-                CurrentActivity = itask.Message,
-                Done = itask.Progress,
-                Description = itask.FriendlyName,
-                Id = itask.UniqueId,
-                Name = itask.TaskType,
+                CurrentActivity = taskEntry.Message,
+                Done = taskEntry.Progress,
+                Description = taskEntry.FriendlyName,
+                Id = taskEntry.UniqueId,
+                Name = taskEntry.TaskType,
                 Complete = true
             };
-            if (itask.Exception != null)
+            if (taskEntry.Exception != null)
             {
-                model.Exception = itask.Exception.ToString();
+                model.Exception = taskEntry.Exception.ToString();
                 model.Error = true;
             }
 

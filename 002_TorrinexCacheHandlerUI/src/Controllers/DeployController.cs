@@ -702,10 +702,10 @@ namespace Torrinex.CacheHandler.UI.Controllers
                 if (task.Exception != null)
                 {
                     // Version mismatches pass their own message straight to the user.
-                    var across = task.Exception as VersionMismatchException;
-                    if (across != null)
+                    var versionMismatch = task.Exception as VersionMismatchException;
+                    if (versionMismatch != null)
                     {
-                        throw new HttpResponseException(CreatePrettyErrorMessage(across.Message));
+                        throw new HttpResponseException(CreatePrettyErrorMessage(versionMismatch.Message));
                     }
 
                     // Both session-lock exceptions are reported as an ongoing deployment, the same

@@ -77,8 +77,8 @@ namespace Torrinex.CacheHandler.UI.Controllers
 
             // The default pre-deployment tasks are given the absolute data folder path of the same
             // file system that the extraction task uses.
-            var validationTasks = TaskHelper.CreateDefaultPreDeploymentTasks(ctx, sourceRepo, targetRepo, _fileSystem.AbsoluteDataFolderPath);
-            foreach (var revisionTask in validationTasks)
+            var preDeploymentTasks = TaskHelper.CreateDefaultPreDeploymentTasks(ctx, sourceRepo, targetRepo, _fileSystem.AbsoluteDataFolderPath);
+            foreach (var revisionTask in preDeploymentTasks)
             {
                 tasklist.Add(revisionTask);
             }
@@ -103,14 +103,14 @@ namespace Torrinex.CacheHandler.UI.Controllers
         {
             // This stays 0 only on the failure path, and that path throws before the value is
             // used.
-            var authenticated = 0;
-            IUser getByUsername;
+            var userId = 0;
+            IUser user;
             if ((Security.ValidateBackOfficeCredentials(model.Login, model.Password)))
             {
-                getByUsername = Services.UserService.GetByUsername(model.Login);
-                authenticated = getByUsername.Id;
+                user = Services.UserService.GetByUsername(model.Login);
+                userId = user.Id;
                 // The user is signed in here, before any task is queued.
-                Security.PerformLogin(getByUsername);
+                Security.PerformLogin(user);
             }
             else
             {
@@ -135,7 +135,7 @@ namespace Torrinex.CacheHandler.UI.Controllers
 
             // The signed-in user's id is handed to the remote repository provider for the
             // download.
-            var downloadTask = restoreHelper.CreateDownloadFromRemoteTask(authenticated, authority, ctx);
+            var downloadTask = restoreHelper.CreateDownloadFromRemoteTask(userId, authority, ctx);
             tasklist.Add(downloadTask);
 
             var summarizedTasks = new SequentialRevisionTaskList(tasklist);

@@ -11,8 +11,8 @@ namespace Torrinex.CacheHandler.UI.ExtensionMethods
         {
             // The value is read from the request property that the hosting layer sets. If it is
             // missing or not a Lazy<bool>, the request counts as not local.
-            var ctx = request.Properties["MS_IsLocal"] as System.Lazy<bool>;
-            return ctx != null && ctx.Value;
+            var isLocal = request.Properties["MS_IsLocal"] as System.Lazy<bool>;
+            return isLocal != null && isLocal.Value;
         }
     }
 }
