@@ -28,7 +28,7 @@ dotnet build Torrinex.sln -v q -nologo
 mkdir -p "$site/bin"
 cp -r site/. "$site/"
 rm -f "$site/nginx.conf.template"
-cp 002_TorrinexCacheHandlerUI/bin/Debug/net48/*.dll "$site/bin/"
+cp Torrinex.CacheHandler.UI/bin/Debug/net48/*.dll "$site/bin/"
 if [ ! -d "$site/.git" ]; then
     git init -q "$site"
 fi
