@@ -178,10 +178,6 @@ namespace Umbraco.Courier.Persistence.V6.NHibernate
 			}
 		}
 		/// <summary>
-		/// Gets the currently opened NHibernate session
-		/// </summary>
-		/// <returns></returns>
-		/// <summary>
 		/// Looks up and changes member types and their properties in the database.
 		/// </summary>
 		public Helpers.MemberTypeHelper MemberTypeHelper
@@ -189,6 +185,10 @@ namespace Umbraco.Courier.Persistence.V6.NHibernate
 			get { return m_memberTypeHelper; }
 		}
 
+		/// <summary>
+		/// Gets the currently opened NHibernate session
+		/// </summary>
+		/// <returns></returns>
 		public static ISession GetCurrentSession()
 		{
 			// Get the current session

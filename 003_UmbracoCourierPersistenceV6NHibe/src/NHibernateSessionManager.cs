@@ -32,7 +32,7 @@ namespace Umbraco.Courier.Persistence.V6.NHibernate
         {
             get
             {
-                return Nested.nHibernateNHibernateSessionManager;
+                return Nested.instance;
             }
         }
 
@@ -305,9 +305,9 @@ namespace Umbraco.Courier.Persistence.V6.NHibernate
                                         }))
             .Mappings(m =>
            {
-               foreach (var ass in getProviderAssemblies())
+               foreach (var assembly in getProviderAssemblies())
                {
-                   m.FluentMappings.AddFromAssembly(ass);
+                   m.FluentMappings.AddFromAssembly(assembly);
                }
            })
             .ExposeConfiguration(c =>
@@ -330,11 +330,11 @@ namespace Umbraco.Courier.Persistence.V6.NHibernate
                         .ShowSql())
             .Mappings(m =>
             {
-                foreach (var ass in getProviderAssemblies())
+                foreach (var assembly in getProviderAssemblies())
                 {
                     // The Never-lazy convention is added again for each assembly, so there is one
                     // copy per provider assembly.
-                    m.FluentMappings.AddFromAssembly(ass).Conventions.Add(DefaultLazy.Never());
+                    m.FluentMappings.AddFromAssembly(assembly).Conventions.Add(DefaultLazy.Never());
                 }
             })
             .CurrentSessionContext<ThreadStaticSessionContext>()
@@ -351,9 +351,9 @@ namespace Umbraco.Courier.Persistence.V6.NHibernate
             }))
             .Mappings(m =>
             {
-                foreach (var ass in getProviderAssemblies())
+                foreach (var assembly in getProviderAssemblies())
                 {
-                    m.FluentMappings.AddFromAssembly(ass);
+                    m.FluentMappings.AddFromAssembly(assembly);
                 }
             })
             .BuildSessionFactory();
@@ -361,7 +361,7 @@ namespace Umbraco.Courier.Persistence.V6.NHibernate
 
         private static List<Assembly> getProviderAssemblies()
         {
-            List<Assembly> ass = new List<Assembly>();
+            List<Assembly> assemblies = new List<Assembly>();
             var types = TypeFinder.FindClassesOfType<ItemCrud>(false, false);
             foreach (var type in types)
             {
@@ -374,13 +374,13 @@ namespace Umbraco.Courier.Persistence.V6.NHibernate
                     var attr = (ItemCrudAttribute)attrs[0];
                     // An assembly is added once, however many of its types qualify. If no type
                     // qualifies, no mappings are loaded.
-                    if (attr.ItemPersistenceProvider == typeof(NHibernateProvider) && !ass.Contains(type.Assembly))
+                    if (attr.ItemPersistenceProvider == typeof(NHibernateProvider) && !assemblies.Contains(type.Assembly))
                     {
-                        ass.Add(type.Assembly);
+                        assemblies.Add(type.Assembly);
                     }
                 }
             }
-            return ass;
+            return assemblies;
         }
 
         private class Nested
@@ -391,7 +391,7 @@ namespace Umbraco.Courier.Persistence.V6.NHibernate
             /// connection string or a mapping error, surfaces as a TypeInitializationException, and
             /// every later access to Instance throws the same way.
             /// </summary>
-            internal static readonly NHibernateSessionManager nHibernateNHibernateSessionManager = new NHibernateSessionManager();
+            internal static readonly NHibernateSessionManager instance = new NHibernateSessionManager();
         }
     }
 }

@@ -14,25 +14,25 @@ namespace Umbraco.Courier.Persistence.V6.NHibernate.Helpers
     /// </summary>
     public class MediatypeHelper
     {
-        public static CmsContentType Create(MediaType doctype, ISession session)
+        public static CmsContentType Create(MediaType mediaType, ISession session)
         {
             var ct = new CmsContentType();
             // A fresh Guid is used, so the new media type does not keep the source's unique id.
-            var node = CmsNodeHelper.Create(doctype.Name, Guid.NewGuid(), NodeObjectTypes.MediaType, session);
+            var node = CmsNodeHelper.Create(mediaType.Name, Guid.NewGuid(), NodeObjectTypes.MediaType, session);
             session.Save(node);
             ct.UmbracoNode = node;
-            return Update(doctype, ct, session);
+            return Update(mediaType, ct, session);
         }
 
-        public static CmsContentType Update(MediaType docType, CmsContentType ct, ISession session)
+        public static CmsContentType Update(MediaType mediaType, CmsContentType ct, ISession session)
         {
-            ct.Alias = docType.Alias;
+            ct.Alias = mediaType.Alias;
             // Null text fields are stored as empty strings rather than nulls.
-            ct.Thumbnail = safe(docType.Thumbnail);
-            ct.Icon = safe(docType.Icon);
-            ct.Description = safe(docType.Description);
-            ct.AllowAtRoot = docType.AllowAtRoot;
-            ct.IsContainer = docType.IsContainer;
+            ct.Thumbnail = safe(mediaType.Thumbnail);
+            ct.Icon = safe(mediaType.Icon);
+            ct.Description = safe(mediaType.Description);
+            ct.AllowAtRoot = mediaType.AllowAtRoot;
+            ct.IsContainer = mediaType.IsContainer;
             return ct;
         }
 
@@ -42,11 +42,11 @@ namespace Umbraco.Courier.Persistence.V6.NHibernate.Helpers
         /// </summary>
         public static CmsContentType Get(string alias, ISession session)
         {
-            var contentType = session.CreateCriteria<CmsContentType>()
+            var contentTypes = session.CreateCriteria<CmsContentType>()
                 .Add(Restrictions.Eq("Alias", alias))
                 .List<CmsContentType>();
 
-            foreach (var ct in contentType)
+            foreach (var ct in contentTypes)
             {
                 // Value throws if a node has no object type set.
                 if (ct.UmbracoNode.NodeObjectType.Value == NodeObjectTypes.MediaType)
