@@ -132,7 +132,7 @@ namespace Torrinex.Tests
             Assert.Throws<InvalidOperationException>(() => Run(new NormalizeMemberTypeGuidsOnExtractionTask(new ExecutionContext(), Local(), Local(), revision)));
         }
 
-        private static DataType DataType(Guid key, string name, params string[] prevalues)
+        internal static DataType DataType(Guid key, string name, params string[] prevalues)
         {
             var dataType = new DataType { ItemId = new ItemIdentifier(key.ToString(), ItemProviderIds.dataTypeItemProviderGuid), Name = name, UniqueID = key, PropertyEditorAlias = "Umbraco.ColorPicker", DataBaseDataType = "Nvarchar" };
             dataType.Prevalues.AddRange(prevalues.Select((v, i) => new DataTypePrevalue { Value = v, SortOrder = i, Alias = string.Empty }));

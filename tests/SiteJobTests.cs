@@ -6,6 +6,7 @@ using Newtonsoft.Json.Linq;
 using Torrinex.CacheHandler;
 using Torrinex.CacheHandler.FileSystems;
 using Umbraco.Core;
+using Umbraco.Core.Persistence;
 using Umbraco.Courier.Core;
 using Umbraco.Courier.ItemProviders;
 using Xunit;
@@ -38,11 +39,15 @@ namespace Torrinex.Tests
         [Fact]
         public void The_no_nodes_page_restores_the_site_and_reports_its_progress()
         {
-            var site = DeployApiTests.SignedInSite();
+            // A new site: the start creates the SQL CE data file and deploys the revision into it.
+            var site = Site.Create("site", StartTests.EmptySqlServer);
+            var fileSystem = new FileSystem(site.Root);
             var key = Guid.NewGuid();
-            DeployTests.WriteItem(new FileSystem(site.Root), "documenttypes", new DocumentType { ItemId = new ItemIdentifier(key.ToString(), ItemProviderIds.documentTypeItemProviderGuid), Name = "News", Alias = "news", UniqueId = key });
-            // What a start that created the site's database leaves.
-            File.WriteAllText(site.MapPath("data/deploy-initialize"), string.Empty);
+            DeployTests.WriteItem(fileSystem, "documenttypes", new DocumentType { ItemId = new ItemIdentifier(key.ToString(), ItemProviderIds.documentTypeItemProviderGuid), Name = "News", Alias = "news", UniqueId = key });
+            var video = Guid.NewGuid();
+            DeployTests.WriteItem(fileSystem, "mediatypes", new MediaType { ItemId = new ItemIdentifier(video.ToString(), ItemProviderIds.mediaTypeItemProviderGuid), Name = "Video", Alias = "video", UniqueId = video });
+            var colours = PersistenceTests.DataType(Guid.NewGuid(), "Colours", "red", "green");
+            DeployTests.WriteItem(fileSystem, "datatypes", colours);
             var browser = site.Create<Browser>();
             Func<string, JToken> send = name =>
             {
@@ -53,11 +58,14 @@ namespace Torrinex.Tests
 
             Assert.True((bool)send("courier-initiate")["HasConfiguredDatabase"]);
             TestDatabase.WaitFor(() => File.Exists(site.MapPath("data/deploy-complete")), "the start's deploy");
+            var data = new Database("Data Source=" + site.MapPath("App_Data/Umbraco.sdf"), "System.Data.SqlServerCe.4.0");
+            Assert.Equal(new[] { "Colours", "Video" }, data.Fetch<string>("SELECT text FROM umbracoNode WHERE uniqueID IN (@0) ORDER BY text", new[] { colours.UniqueID, video }));
+            Assert.Equal(2, data.ExecuteScalar<int>("SELECT COUNT(*) FROM cmsDataTypePreValues p JOIN umbracoNode n ON n.id = p.datatypeNodeId WHERE n.uniqueID = @0", colours.UniqueID));
             send("courier-extract");
             var update = send("courier-update");
             Assert.True((bool)update["IsDone"]);
             Assert.Contains("Extracting [Document types] 'News'", update["Updates"].Select(u => (string)u));
-            Assert.Equal(1, (int)send("courier-summary")["ItemsExtracted"]);
+            Assert.Equal(3, (int)send("courier-summary")["ItemsExtracted"]);
             send("courier-reset");
             Assert.Equal(0, (int)send("courier-summary")["ItemsExtracted"]);
         }

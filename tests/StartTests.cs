@@ -15,13 +15,7 @@ namespace Torrinex.Tests
         [Fact]
         public void A_first_local_start_creates_the_data_file_with_the_users_and_a_second_leaves_it()
         {
-            Action<XDocument> emptySqlServer = config =>
-            {
-                var dsn = config.Root.Element("connectionStrings").Element("add");
-                dsn.SetAttributeValue("connectionString", "Server=;Database=;User ID=;Password=");
-                dsn.SetAttributeValue("providerName", "System.Data.SqlClient");
-            };
-            var site = Site.Create("site", emptySqlServer);
+            var site = Site.Create("site", EmptySqlServer);
             Directory.CreateDirectory(site.MapPath("data/backoffice/users"));
             File.WriteAllText(site.MapPath("data/backoffice/users/jane.courier"),
                 "{\"Name\":\"Jane\",\"Email\":\"jane@example.org\",\"HashedPasword\":\"legacy\",\"ModernHashedPasword\":\"modern\"}");
@@ -49,7 +43,7 @@ namespace Torrinex.Tests
             // The deploy-database marker creates the data file, also with no version setting.
             var marked = Site.Create("marked", config =>
             {
-                emptySqlServer(config);
+                EmptySqlServer(config);
                 config.Root.Element("appSettings").Elements("add").Single(a => (string)a.Attribute("key") == "umbracoConfigurationStatus").Remove();
             });
             Directory.CreateDirectory(marked.MapPath("data"));
@@ -57,6 +51,16 @@ namespace Torrinex.Tests
             marked.Create<LocalStart>().Initialize();
             Assert.True(File.Exists(marked.MapPath("App_Data/Umbraco.sdf")));
             Assert.True(File.Exists(marked.MapPath("data/deploy-initialize")));
+        }
+
+        /// <summary>
+        /// The connection string of a new site, which the start turns to a SQL CE data file.
+        /// </summary>
+        internal static void EmptySqlServer(XDocument config)
+        {
+            var dsn = config.Root.Element("connectionStrings").Element("add");
+            dsn.SetAttributeValue("connectionString", "Server=;Database=;User ID=;Password=");
+            dsn.SetAttributeValue("providerName", "System.Data.SqlClient");
         }
 
         /// <summary>

@@ -4,10 +4,13 @@
 // (|DataDirectory| is the application's App_Data; backslashes are path separators). Mono's
 // Mono.Data.Sqlite does the work.
 using System.Collections;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Data.Common;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
+using System.Threading;
 using Mono.Data.Sqlite;
 
 namespace System.Data.SqlServerCe
@@ -54,11 +57,20 @@ namespace System.Data.SqlServerCe
 
     public sealed class SqlCeConnection : DbConnection
     {
+        /// <summary>
+        /// The open transactions by thread and file. SQLite lets one connection write a file at a
+        /// time, where SQL Server Compact lets others write rows that a transaction has not
+        /// locked; so a connection opened on a thread that holds a transaction on the same file
+        /// works through that transaction's SQLite connection.
+        /// </summary>
+        private static readonly ConcurrentDictionary<Tuple<int, string>, SqliteConnection> Writers = new ConcurrentDictionary<Tuple<int, string>, SqliteConnection>();
+
+        private readonly SqliteConnection _own = new SqliteConnection();
+        private SqliteConnection _joined;
         private string _connectionString;
 
         public SqlCeConnection()
         {
-            Inner = new SqliteConnection();
         }
 
         public SqlCeConnection(string connectionString) : this()
@@ -66,7 +78,7 @@ namespace System.Data.SqlServerCe
             ConnectionString = connectionString;
         }
 
-        internal SqliteConnection Inner { get; private set; }
+        internal SqliteConnection Inner { get { return _joined ?? _own; } }
 
         /// <summary>
         /// The file that a connection string names.
@@ -87,7 +99,7 @@ namespace System.Data.SqlServerCe
             set
             {
                 _connectionString = value;
-                Inner.ConnectionString = "Data Source=" + FilePath(value) + ";Version=3;";
+                _own.ConnectionString = "Data Source=" + FilePath(value) + ";Version=3;";
             }
         }
 
@@ -97,12 +109,35 @@ namespace System.Data.SqlServerCe
         public override ConnectionState State { get { return Inner.State; } }
 
         public override void ChangeDatabase(string databaseName) { Inner.ChangeDatabase(databaseName); }
-        public override void Close() { Inner.Close(); }
-        public override void Open() { Inner.Open(); }
+        public override void Close()
+        {
+            if (_joined == null)
+                _own.Close();
+            _joined = null;
+        }
+
+        public override void Open()
+        {
+            if (!Writers.TryGetValue(WriterKey(), out _joined))
+                _own.Open();
+        }
 
         protected override DbTransaction BeginDbTransaction(IsolationLevel isolationLevel)
         {
-            return new SqlCeTransaction(this, Inner.BeginTransaction());
+            var key = WriterKey();
+            return new SqlCeTransaction(this, Inner.BeginTransaction(), Writers.TryAdd(key, Inner) ? key : null);
+        }
+
+        internal static void EndWriting(Tuple<int, string> key)
+        {
+            SqliteConnection writer;
+            if (key != null)
+                Writers.TryRemove(key, out writer);
+        }
+
+        private Tuple<int, string> WriterKey()
+        {
+            return Tuple.Create(Thread.CurrentThread.ManagedThreadId, FilePath(_connectionString));
         }
 
         protected override DbCommand CreateDbCommand()
@@ -113,7 +148,8 @@ namespace System.Data.SqlServerCe
         protected override void Dispose(bool disposing)
         {
             if (disposing)
-                Inner.Dispose();
+                _own.Dispose();
+            _joined = null;
             base.Dispose(disposing);
         }
     }
@@ -121,10 +157,12 @@ namespace System.Data.SqlServerCe
     public sealed class SqlCeTransaction : DbTransaction
     {
         private readonly SqlCeConnection _connection;
+        private readonly Tuple<int, string> _writer;
 
-        internal SqlCeTransaction(SqlCeConnection connection, SqliteTransaction inner)
+        internal SqlCeTransaction(SqlCeConnection connection, SqliteTransaction inner, Tuple<int, string> writer)
         {
             _connection = connection;
+            _writer = writer;
             Inner = inner;
         }
 
@@ -132,8 +170,26 @@ namespace System.Data.SqlServerCe
 
         public override IsolationLevel IsolationLevel { get { return Inner.IsolationLevel; } }
         protected override DbConnection DbConnection { get { return _connection; } }
-        public override void Commit() { Inner.Commit(); }
-        public override void Rollback() { Inner.Rollback(); }
+
+        public override void Commit()
+        {
+            SqlCeConnection.EndWriting(_writer);
+            Inner.Commit();
+        }
+
+        public override void Rollback()
+        {
+            SqlCeConnection.EndWriting(_writer);
+            Inner.Rollback();
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            SqlCeConnection.EndWriting(_writer);
+            if (disposing)
+                Inner.Dispose();
+            base.Dispose(disposing);
+        }
     }
 
     public sealed class SqlCeParameter : DbParameter
@@ -218,6 +274,7 @@ namespace System.Data.SqlServerCe
 
     public sealed class SqlCeCommand : DbCommand
     {
+        private static readonly Regex Identity = new Regex("@@IDENTITY", RegexOptions.IgnoreCase);
         private readonly SqlCeParameterCollection _parameters = new SqlCeParameterCollection();
 
         public SqlCeCommand()
@@ -279,7 +336,8 @@ namespace System.Data.SqlServerCe
 
         private SqliteCommand ToSqlite()
         {
-            var command = new SqliteCommand(CommandText, Connection.Inner);
+            // SQLite gives the connection's last generated id by last_insert_rowid().
+            var command = new SqliteCommand(Identity.Replace(CommandText, "last_insert_rowid()"), Connection.Inner);
             if (Transaction != null)
                 command.Transaction = Transaction.Inner;
             foreach (var parameter in _parameters.Cast<SqlCeParameter>())
@@ -299,8 +357,8 @@ namespace System.Data.SqlServerCe
             _command = command;
         }
 
-        public override object this[int ordinal] { get { return _inner[ordinal]; } }
-        public override object this[string name] { get { return _inner[name]; } }
+        public override object this[int ordinal] { get { return GetValue(ordinal); } }
+        public override object this[string name] { get { return GetValue(GetOrdinal(name)); } }
         public override int Depth { get { return _inner.Depth; } }
         public override int FieldCount { get { return _inner.FieldCount; } }
         public override bool HasRows { get { return _inner.HasRows; } }
@@ -317,7 +375,7 @@ namespace System.Data.SqlServerCe
         public override decimal GetDecimal(int ordinal) { return _inner.GetDecimal(ordinal); }
         public override double GetDouble(int ordinal) { return _inner.GetDouble(ordinal); }
         public override IEnumerator GetEnumerator() { return _inner.GetEnumerator(); }
-        public override Type GetFieldType(int ordinal) { return _inner.GetFieldType(ordinal); }
+        public override Type GetFieldType(int ordinal) { return IsIdentity(ordinal) ? typeof(int) : _inner.GetFieldType(ordinal); }
         public override float GetFloat(int ordinal) { return _inner.GetFloat(ordinal); }
         public override Guid GetGuid(int ordinal) { return new Guid(_inner.GetString(ordinal)); }
         public override short GetInt16(int ordinal) { return _inner.GetInt16(ordinal); }
@@ -326,8 +384,21 @@ namespace System.Data.SqlServerCe
         public override string GetName(int ordinal) { return _inner.GetName(ordinal); }
         public override int GetOrdinal(string name) { return _inner.GetOrdinal(name); }
         public override string GetString(int ordinal) { return _inner.GetString(ordinal); }
-        public override object GetValue(int ordinal) { return _inner.GetValue(ordinal); }
-        public override int GetValues(object[] values) { return _inner.GetValues(values); }
+
+        public override object GetValue(int ordinal)
+        {
+            var value = _inner.GetValue(ordinal);
+            return IsIdentity(ordinal) && value is long ? (object)Convert.ToInt32(value) : value;
+        }
+
+        public override int GetValues(object[] values)
+        {
+            var count = Math.Min(values.Length, FieldCount);
+            for (var i = 0; i < count; i++)
+                values[i] = GetValue(i);
+            return count;
+        }
+
         public override bool IsDBNull(int ordinal) { return _inner.IsDBNull(ordinal); }
         public override bool NextResult() { return _inner.NextResult(); }
         public override bool Read() { return _inner.Read(); }
@@ -336,6 +407,15 @@ namespace System.Data.SqlServerCe
         {
             _inner.Close();
             _command.Dispose();
+        }
+
+        /// <summary>
+        /// An int IDENTITY column is kept as SQLite's INTEGER PRIMARY KEY, which SQLite reads as
+        /// a long; INTEGER is int to SQL Server Compact.
+        /// </summary>
+        private bool IsIdentity(int ordinal)
+        {
+            return string.Equals(_inner.GetDataTypeName(ordinal), "INTEGER", StringComparison.OrdinalIgnoreCase);
         }
     }
 }
