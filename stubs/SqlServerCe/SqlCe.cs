@@ -68,6 +68,7 @@ namespace System.Data.SqlServerCe
         private readonly SqliteConnection _own = new SqliteConnection();
         private SqliteConnection _joined;
         private string _connectionString;
+        private string _file;
 
         public SqlCeConnection()
         {
@@ -99,7 +100,8 @@ namespace System.Data.SqlServerCe
             set
             {
                 _connectionString = value;
-                _own.ConnectionString = "Data Source=" + FilePath(value) + ";Version=3;";
+                _file = FilePath(value);
+                _own.ConnectionString = "Data Source=" + _file + ";Version=3;";
             }
         }
 
@@ -137,7 +139,7 @@ namespace System.Data.SqlServerCe
 
         private Tuple<int, string> WriterKey()
         {
-            return Tuple.Create(Thread.CurrentThread.ManagedThreadId, FilePath(_connectionString));
+            return Tuple.Create(Thread.CurrentThread.ManagedThreadId, _file);
         }
 
         protected override DbCommand CreateDbCommand()
