@@ -64,6 +64,7 @@ namespace Torrinex.Tests
             send("courier-extract");
             var update = send("courier-update");
             Assert.True((bool)update["IsDone"]);
+            Assert.Equal(100, (int)update["PercentComplete"]);
             Assert.Contains("Extracting [Document types] 'News'", update["Updates"].Select(u => (string)u));
             Assert.Equal(3, (int)send("courier-summary")["ItemsExtracted"]);
             send("courier-reset");

@@ -226,7 +226,7 @@ namespace Umbraco.Courier.Core.Extraction
                 CopyResources(item);
                 Raise("ExtractedItemResources", ExtractedItemResources, item);
             }
-            foreach (var item in items)
+            foreach (var item in items.OfType<Document>())
                 Raise("PostProcessedItem", PostProcessedItem, item);
 
             Context.ExecuteQueue(this, EventManagerSystemQueues.PostProcess);
