@@ -10,6 +10,11 @@ if [ -n "$missing" ]; then
     apt-get update -qq
     DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $missing
 fi
+# Each test site's application domain lives for the whole run, and Mono's ASP.NET watches its bin,
+# App_Code, Global.asax and web.config with inotify instances of their own: a run needs more than
+# Linux's default of 128 a user. A site that starts when none is left never answers its request.
+limit=/proc/sys/fs/inotify/max_user_instances
+[ "$(cat "$limit")" -ge 1024 ] || echo 1024 > "$limit" || echo "could not raise $limit: site tests may time out" >&2
 bash scripts/mariadb.sh
 dotnet restore Torrinex.sln
 rm -rf TestResults
